@@ -1,0 +1,34 @@
+using Microsoft.AspNetCore.Mvc;
+using Resultado.Api.Service;
+using Resultado.TELBELOR.Entidade;
+using System;
+
+namespace Resultado.Api.Controllers
+{
+    [Route("autenticar")]
+    [ApiController]
+    public class AutenticarController : ControllerBase
+    {
+        private readonly AutenticarService _autenticarService;
+
+        public AutenticarController(AutenticarService autenticarService)
+        {
+            _autenticarService = autenticarService;
+        }
+
+        [HttpPost]
+        public IActionResult Execute([FromBody] AutenticaRequest request)
+        {
+            try
+            {
+                // Any exception, including rejected credentials, is returned as 404 with its
+                // message rather than 401.
+                return Ok(_autenticarService.Execute(request));
+            }
+            catch (Exception ex)
+            {
+                return NotFound(ex.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Resultado.TELBELOR.servico
+{
+    class ArrayList<T>
+    {
+        public ArrayList()
+        {
+        }
+    }
+}
