@@ -10,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using PdfSharpCore.Pdf;
 using PdfSharpCore.Pdf.IO;
 using PdfSharpCore.Drawing;
-using Resultado.TELBELOR.Repositorio;
 using Resultado.TELBELOR.Entidade;
 using System.Collections.Concurrent;
 
@@ -112,6 +111,19 @@ namespace Resultado.TELBELOR.Modelos
 
         public static String getPdfEmBranco() {
             return "";
+        }
+        /// <summary>
+        /// Base64 of a blank one-page PDF, sent in place of the report while a hold applies.
+        /// </summary>
+        public static String getPdfBase64EmBranco()
+        {
+            using (PdfDocument documento = new PdfDocument())
+            using (MemoryStream ms = new MemoryStream())
+            {
+                documento.AddPage();
+                documento.Save(ms, false);
+                return Convert.ToBase64String(ms.ToArray());
+            }
         }
         public static String PENDENCIA_FINANCEIRA()
 

@@ -1,14 +1,10 @@
 using Newtonsoft.Json;
 using PxLibrary.Dados;
-using PxLibrary.Interface;
-using PxLibrary.Lib;
-using PxLibrary.Objeto;
 using PxLibrary.Util;
 using Resultado.TELBELOR.Entidade;
 using Resultado.TELBELOR.Entidade.Receiver;
 using Resultado.TELBELOR.interfaces;
 using Resultado.TELBELOR.Modelos;
-using Resultado.TELBELOR.Smtp;
 using System;
 using System.Collections.Generic;
 using System.Data;

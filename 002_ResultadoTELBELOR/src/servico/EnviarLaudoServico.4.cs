@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using Resultado.TELBELOR.interfaces;
 using Resultado.TELBELOR.Entidade;
 using Resultado.TELBELOR.Modelos;
-using Resultado.TELBELOR.repositorio;
 using System.Data.Common;
 using Resultado.TELBELOR.Entidade.Exam;
 using Resultado.TELBELOR.Entidade.Receiver;

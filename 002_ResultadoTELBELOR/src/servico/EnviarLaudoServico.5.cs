@@ -4,7 +4,6 @@ using System.Data;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.IO;
-using Resultado.TELBELOR.Controle;
 using Newtonsoft.Json;
 using Resultado.TELBELOR.interfaces;
 using System.Collections.Generic;

@@ -411,7 +411,7 @@ namespace Resultado.TELBELOR.servico
         /// Returns the next number for the counter identified by chave and serie, and stores it
         /// back in cnt. For example, a stored cnt_num of 41 returns 42 and writes 42.
         /// </summary>
-        public int getNumeradorCntByTipo(string chave, int serie)
+        public int getNumeradorCntByTipo(string chave, int serie = 0)
         {
             int numeroAtual = 0;
             Smart smartData = _iconexaoDB.getInstacia();

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Mail;
 using System.Resources;
 using Encoder = System.Text.Encoder;
-using smm_laudo_clickvita_lab1.Control.Metodos;
 using Resultado.TELBELOR.Entidade;
 using Resultado.TELBELOR.interfaces;
 

@@ -165,6 +165,10 @@ namespace Resultado.TELBELOR.servico
 
             return geraLaudo.InserirRegistro(bodyLogGl);
         }
+        public string GeraLaudoIndividual(FilaRCLClickvita item)
+        {
+            return GeraLaudoIndividual(item, 1);
+        }
         public string GeraLaudoIndividual(FilaRCLClickvita item, int totalProcessosParalelos)
         {
             var processStartInfo = new ProcessStartInfo();

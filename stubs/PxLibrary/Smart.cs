@@ -1,0 +1,115 @@
+// Stand-in for PxLibrary.Dados.Smart of the lab system maker's data library PxLibrary:
+// runs the project's SQL on PostgreSQL through Npgsql. The SQL is SQL Server's dialect; the one
+// construct PostgreSQL lacks, SELECT TOP n, becomes LIMIT n at the end of that select.
+using System;
+using System.Data;
+using System.Text;
+using System.Text.RegularExpressions;
+using Npgsql;
+using PxLibrary.Models;
+
+namespace PxLibrary.Dados
+{
+    public class Smart
+    {
+        private static readonly Regex SelectTop = new Regex(@"\bselect\s+top\s+(\d+)\s", RegexOptions.IgnoreCase);
+        private readonly string _connectionString;
+
+        public Smart(DataConn conn)
+        {
+            string[] servidor = (conn.Server ?? "").Split(':');
+            var builder = new NpgsqlConnectionStringBuilder
+            {
+                Host = servidor[0],
+                Username = conn.User,
+                Password = conn.Password,
+                Database = conn.Catalog
+            };
+            if (servidor.Length > 1)
+            {
+                builder.Port = int.Parse(servidor[1]);
+            }
+            _connectionString = builder.ConnectionString;
+        }
+
+        public DataSet getDataSet(string sql)
+        {
+            var dataSet = new DataSet();
+            using (var conexao = new NpgsqlConnection(_connectionString))
+            {
+                conexao.Open();
+                using (var comando = new NpgsqlCommand(TraduzirTop(sql), conexao))
+                using (var leitor = comando.ExecuteReader())
+                {
+                    var tabela = new DataTable();
+                    tabela.Load(leitor);
+                    dataSet.Tables.Add(tabela);
+                }
+            }
+            return dataSet;
+        }
+
+        public void Execute(string sql)
+        {
+            using (var conexao = new NpgsqlConnection(_connectionString))
+            {
+                conexao.Open();
+                using (var comando = new NpgsqlCommand(TraduzirTop(sql), conexao))
+                {
+                    comando.ExecuteNonQuery();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Moves each "SELECT TOP n" to a "LIMIT n" at the end of that select: before the
+        /// parenthesis that closes its subquery, or at the end of the statement.
+        /// </summary>
+        public static string TraduzirTop(string sql)
+        {
+            Match top = SelectTop.Match(sql);
+            while (top.Success)
+            {
+                var texto = new StringBuilder(sql);
+                int fim = FimDoSelect(sql, top.Index + top.Length);
+                texto.Insert(fim, " LIMIT " + top.Groups[1].Value + " ");
+                texto.Remove(top.Index, top.Length);
+                texto.Insert(top.Index, "SELECT ");
+                sql = texto.ToString();
+                top = SelectTop.Match(sql);
+            }
+            return sql;
+        }
+
+        private static int FimDoSelect(string sql, int inicio)
+        {
+            int nivel = 0;
+            bool emTexto = false;
+            for (int i = inicio; i < sql.Length; i++)
+            {
+                char c = sql[i];
+                if (c == '\'')
+                {
+                    emTexto = !emTexto;
+                }
+                else if (!emTexto && c == '(')
+                {
+                    nivel++;
+                }
+                else if (!emTexto && c == ')')
+                {
+                    if (nivel == 0)
+                    {
+                        return i;
+                    }
+                    nivel--;
+                }
+                else if (!emTexto && nivel == 0 && c == ';')
+                {
+                    return i;
+                }
+            }
+            return sql.TrimEnd().Length;
+        }
+    }
+}
