@@ -46,5 +46,5 @@ CREATE TABLE cfg (cfg_cgc varchar(20));
 INSERT INTO cfg (cfg_cgc) VALUES ('00000000000000');
 CREATE TABLE ini (ini_ing_cod varchar(40), ini_cod varchar(40), ini_valor varchar(4000));
 CREATE TABLE log_gl (
-    log_gl_id numeric, log_gl_dthr timestamp, log_gl_acao varchar(40), log_gl_dado text, log_gl_concluido numeric, log_gl_mensagem varchar(4000)
+    log_gl_id numeric PRIMARY KEY, log_gl_dthr timestamp, log_gl_acao varchar(40), log_gl_dado text, log_gl_concluido numeric, log_gl_mensagem varchar(4000)
 );

@@ -770,9 +770,8 @@ namespace Resultado.Monitor
 
             caminhoOriginal = Constantes.PATHGERALAUDO;
             novoNome = Constantes.NOMEEXEGERALAUDOCONCATENAR();
-            // The trailing separator is harmless, because Path.Combine joins the directory and
-            // file name either way.
-            diretorioDestino = Path.GetDirectoryName(caminhoOriginal) + "\\";
+            // Path.Combine joins the directory and the file name with the host's separator.
+            diretorioDestino = Path.GetDirectoryName(caminhoOriginal);
             caminhoDestino = Path.Combine(diretorioDestino, novoNome);
 
             // Se o arquivo de destino já existir, removê-lo

@@ -1016,7 +1016,7 @@ namespace Resultado.Monitor.Service
             #region verifica status diligenciamento atual vs périodo
             var statusLib = "";
             var statusLibDataDate = "";
-            _ienviaLaudo.GetDiligenciamento((item.OsSerie).Trim(), (item.OsNum).Trim(), (item.OsSmmNUm).Trim(), ref statusLib, ref statusLibDataDate);
+            _ienviaLaudo.GetDiligenciamento((item.OsSerie).Trim(), (item.OsNum).Trim(), (item.OsSmmNUm).Trim(), out statusLib, out statusLibDataDate);
             String statusDiligenciamento = statusLib;
             #endregion
 
