@@ -13,8 +13,9 @@ int porta = args.Length > 0 ? int.Parse(args[0]) : 5599;
 string pasta = Path.GetFullPath(args.Length > 1 ? args[1] : "recebidos");
 Directory.CreateDirectory(pasta);
 
-var requisicao = new[] { "header.id", "header.institution.unitID", "header.protocol.identifier", "header.patient.id", "header.patient.name", "information.report.status", "information.report.data" };
-var exame = new[] { "header.id", "header.institution.unitID", "exams[0].id", "exams[0].status", "exams[0].information.report.data" };
+// A released report (status L or R) must carry its PDF in data; other statuses come without it.
+var requisicao = new[] { "header.id", "header.institution.unitID", "header.protocol.identifier", "header.patient.id", "header.patient.name", "information.report.status" };
+var exame = new[] { "header.id", "header.institution.unitID", "exams[0].id", "exams[0].status" };
 
 var ouvinte = new HttpListener();
 ouvinte.Prefixes.Add($"http://127.0.0.1:{porta}/");
@@ -37,7 +38,13 @@ while (true)
         try
         {
             var json = JObject.Parse(corpo);
-            foreach (string campo in rota == "request" ? requisicao : exame)
+            string relatorio = rota == "request" ? "information.report" : "exams[0].information.report";
+            var campos = new List<string>(rota == "request" ? requisicao : exame);
+            if (new[] { "L", "R" }.Contains((string)json.SelectToken(rota == "request" ? "information.report.status" : "exams[0].status")))
+            {
+                campos.Add(relatorio + ".data");
+            }
+            foreach (string campo in campos)
             {
                 var valor = json.SelectToken(campo);
                 if (valor == null || valor.Type == JTokenType.Null || string.IsNullOrWhiteSpace(valor.ToString()))
