@@ -36,15 +36,9 @@ namespace PxLibrary.Dados
         {
             var dataSet = new DataSet();
             using (var conexao = new NpgsqlConnection(_connectionString))
+            using (var adaptador = new NpgsqlDataAdapter(TraduzirTop(sql), conexao))
             {
-                conexao.Open();
-                using (var comando = new NpgsqlCommand(TraduzirTop(sql), conexao))
-                using (var leitor = comando.ExecuteReader())
-                {
-                    var tabela = new DataTable();
-                    tabela.Load(leitor);
-                    dataSet.Tables.Add(tabela);
-                }
+                adaptador.Fill(dataSet);
             }
             return dataSet;
         }
