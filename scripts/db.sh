@@ -31,6 +31,7 @@ start)
         PSQL=(psql -h 127.0.0.1 -p "$PORT" -U postgres -v ON_ERROR_STOP=1 -q)
         "${PSQL[@]}" -c "CREATE ROLE smart LOGIN SUPERUSER PASSWORD 'smart'" \
                      -c "CREATE DATABASE smart OWNER smart" \
+                     -c "CREATE DATABASE hangfire OWNER smart" -c "CREATE DATABASE hangfire_retroativo OWNER smart" \
                      -c "ALTER DATABASE smart SET datestyle = 'ISO, DMY'"
         "${PSQL[@]}" -d smart -f "$ROOT/stubs/db/lab.sql" -f "$ROOT/002_ResultadoTELBELOR/sql/integracao.sql"
     fi

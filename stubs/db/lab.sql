@@ -48,3 +48,6 @@ CREATE TABLE ini (ini_ing_cod varchar(40), ini_cod varchar(40), ini_valor varcha
 CREATE TABLE log_gl (
     log_gl_id numeric PRIMARY KEY, log_gl_dthr timestamp, log_gl_acao varchar(40), log_gl_dado text, log_gl_concluido numeric, log_gl_mensagem varchar(4000)
 );
+-- SQL Server compares a varchar with an integer by converting implicitly; the integration's SQL
+-- relies on it (AtualizarStatusService: id_integracao = <int>).
+CREATE CAST (integer AS text) WITH INOUT AS IMPLICIT;

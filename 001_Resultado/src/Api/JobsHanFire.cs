@@ -99,10 +99,9 @@ namespace Resultado.Api
 
                 var novoNomeGeraLaudo = Constantes.NOMEEXEGERALAUDOCONCATENAR();
                 var pastaPath = Constantes.PATHGERALAUDO;
-                // The copy goes in the same folder as the configured generator.
-                // Path.GetDirectoryName yields the folder without a trailing separator, so one is
-                // appended before combining.
-                var caminho = Path.GetDirectoryName(pastaPath) + "\\";
+                // The copy goes in the same folder as the configured generator; Path.Combine joins
+                // the folder and the file name with the host's separator.
+                var caminho = Path.GetDirectoryName(pastaPath);
                 var NovoCaminhoPath = Path.Combine(caminho, novoNomeGeraLaudo);
 
                 // A copy left over from an earlier run is deleted first, so the copy used always
@@ -181,7 +180,9 @@ namespace Resultado.Api
                 var urlExam = new GetIniService(new ConexaoDB()).GetIniValue(pathIni, chaveIng, urlExame, "");
                 if (urlExam.Trim().Length == 0) throw new Exception("Erro ao carregar a variável Ing_Cod_Exam do CADGF ou não informada no INI.");
 
-                var serviceLaudo = new LaudoService(new ProcessaLaudoServico(new ConexaoDB()), new EnviarLaudoServico(new ConexaoDB(), new SmartUtilService()), new InsereLaudoNaFilaService(new ConexaoDB()));
+                // Every read of the services is capped by QuantidadeRegistros, as the Monitor's Worker sets it.
+                var quantidadeRegistros = string.IsNullOrEmpty(config.GetValue<string>("QuantidadeRegistros")) ? 50 : int.Parse(config.GetValue<string>("QuantidadeRegistros"));
+                var serviceLaudo = new LaudoService(new ProcessaLaudoServico(new ConexaoDB()) { QuantidadeRegistros = quantidadeRegistros }, new EnviarLaudoServico(new ConexaoDB(), new SmartUtilService()) { QuantidadeRegistros = quantidadeRegistros }, new InsereLaudoNaFilaService(new ConexaoDB()) { QuantidadeRegistros = quantidadeRegistros });
 
                 var postGresService = new PostGresService();
 

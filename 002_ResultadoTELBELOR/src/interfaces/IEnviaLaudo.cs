@@ -70,5 +70,11 @@ namespace Resultado.TELBELOR.interfaces
 
         void setdatasExecucao(List<DatasExecucao> listadt);
         void execComando(string query);
+        void EnviarLaudos(OsAgrupada item, List<FilaEnvioClickvita> minhaLista, string urlReq, string urlExame, int tempoParaProcessarMinutos, int totalProcessosParalelos);
+        void EnviarLaudosConcatenados(OsAgrupada item, List<FilaEnvioClickvita> minhaLista, string urlReq, string urlExame, string logarDadosClickVita, bool anexaPDF);
+        List<FilaEnvioClickvita> BuscarLaudosDt(string ignorar, string dataCorteIni, string dataCorteFin, string dtViaIni);
+        List<FilaEnvioClickvita> BuscarLaudosConcatenarIntegrarDt(string dataCorteIni, string dataCorteFin, string dtViaIni);
+        List<FilaEnvioClickvita> BuscarLaudosConcatenarDt(string dataCorteIni, string dataCorteFin, string dtViaIni);
+        List<FilaEnvioClickvita> BuscarLaudosEnviadosAlteradosDt(string dataCorteIni, string dataCorteFin, string dtViaIni);
     }
 }

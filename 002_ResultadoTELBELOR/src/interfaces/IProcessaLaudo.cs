@@ -14,6 +14,7 @@ namespace Resultado.TELBELOR.interfaces
         /// Query1 serviço para retornar arquivos rcl para serem processados
         /// </summary>
         List<FilaRCLClickvita> BuscarRCLS();
+        List<FilaRCLClickvita> BuscarRCLSDt(string dataCorteIni, string dataCorteFin, string dtViaIni);
         void GeraLaudos(List<FilaRCLClickvita> minhaLista);
         string GeraLaudoIndividual(Entidade.FilaRCLClickvita item);
         string GeraLaudoIndividual(Entidade.FilaRCLClickvita item , int totalProcessosParalelos);

@@ -113,6 +113,14 @@ namespace Resultado.TELBELOR.servico
             }
             return minhaLista;
         }
+        /// <summary>
+        /// BuscarRCLS with the date window as the first entry of datasExecucao.
+        /// </summary>
+        public List<FilaRCLClickvita> BuscarRCLSDt(string dataCorteIni, string dataCorteFin, string dtViaIni)
+        {
+            datasExecucao = new List<DatasExecucao> { new DatasExecucao { Inicial = dataCorteIni, Final = dataCorteFin } };
+            return BuscarRCLS();
+        }
         public void GeraLaudos(List<FilaRCLClickvita> minhaLista)
         {
             var smart = _iconexaoDB.getInstacia();

@@ -9,9 +9,9 @@ namespace Resultado.Api.Controllers
     [ApiController]
     public class AutenticarController : ControllerBase
     {
-        private readonly AutenticarService _autenticarService;
+        private readonly TokenService _autenticarService;
 
-        public AutenticarController(AutenticarService autenticarService)
+        public AutenticarController(TokenService autenticarService)
         {
             _autenticarService = autenticarService;
         }
@@ -23,7 +23,7 @@ namespace Resultado.Api.Controllers
             {
                 // Any exception, including rejected credentials, is returned as 404 with its
                 // message rather than 401.
-                return Ok(_autenticarService.Execute(request));
+                return Ok(_autenticarService.GenerateToken(request));
             }
             catch (Exception ex)
             {

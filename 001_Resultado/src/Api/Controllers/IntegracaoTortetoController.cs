@@ -117,7 +117,7 @@ namespace Resultado.Api.Controllers
         {
             try
             {
-                _insereLaudoNaFila.ResetArquivosIntegracaoTorteto(request.serie, request.os, request.smm);
+                _insereLaudoNaFila.ResetArquivosIntegracaoClickvita(request.serie, request.os, request.smm);
                 return Ok("Requisicao recebida");
 
             }
@@ -134,7 +134,7 @@ namespace Resultado.Api.Controllers
         {
             try
             {
-                _insereLaudoNaFila.ResetFilaRclTorteto(request.serie, request.os, request.smm);
+                _insereLaudoNaFila.ResetFilaRclClickvita(request.serie, request.os, request.smm);
                 return Ok("Requisicao recebida");
 
             }

@@ -84,11 +84,11 @@ namespace Resultado.Api.Service
                     // are serialized into the job and run later.
                     if (Constantes.ATIVARHANGFIRE.Equals("S"))
                     {
-                        jobId = BackgroundJob.Enqueue(() => _iprocessaLaudo.GeraLaudoIndividualQtdProcessos(item, totalProcessosParalelos, tempoParaProcessarMinutos, logarCommandline));
+                        jobId = BackgroundJob.Enqueue(() => _iprocessaLaudo.GeraLaudoIndividualQtdProcessos(item, totalProcessosParalelos, tempoParaProcessarMinutos));
                     }
                     else
                     {
-                        _iprocessaLaudo.GeraLaudoIndividualQtdProcessos(item, totalProcessosParalelos, tempoParaProcessarMinutos, logarCommandline);
+                        _iprocessaLaudo.GeraLaudoIndividualQtdProcessos(item, totalProcessosParalelos, tempoParaProcessarMinutos);
                     }
                     _iprocessaLaudo.AtualizaJobId(item, jobId);
 
@@ -629,7 +629,7 @@ namespace Resultado.Api.Service
 
             string smk_diligen = "";
             string liberacao_mostrar_diligen = "";
-            _ienviaLaudo.GetDiligenciamento(item.OsSerie.Trim(), item.OsNum.Trim(), item.OsSmmNUm.Trim(), ref smk_diligen, ref liberacao_mostrar_diligen);
+            _ienviaLaudo.GetDiligenciamento(item.OsSerie.Trim(), item.OsNum.Trim(), item.OsSmmNUm.Trim(), out smk_diligen, out liberacao_mostrar_diligen);
 
             //Travar integracao de adendos antes de integrar o laudo a primeira vez
             if (smkCodAdendo.Length > 0)
