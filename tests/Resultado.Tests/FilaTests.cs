@@ -32,5 +32,22 @@ namespace Resultado.Tests
             Assert.Single(processa.BuscarRCLS());
             Assert.Empty(processa.BuscarRCLS());
         }
+    
+        [Fact]
+        public void LeiturasPorJanelaDeDatasFiltramALiberacao()
+        {
+            var conexao = Banco.Conexao();
+            var smart = conexao.getInstacia();
+            smart.Execute("INSERT INTO osm (osm_serie, osm_num) VALUES (1, 100);" +
+                          "INSERT INTO rcl (rcl_osm_serie, rcl_osm, rcl_smm, rcl_dthr_lib) VALUES (1, 100, 1, '2026-11-10 10:00'), (1, 100, 2, '2026-12-10 10:00');" +
+                          "INSERT INTO fila_rcl_clickvita (id, os_serie, os_num, os_smm_num, status_fila) VALUES ('F1', 1, 100, 1, 'PENDENTE'), ('F2', 1, 100, 2, 'PENDENTE');" +
+                          "INSERT INTO arquivos_integracao_clickvita (id_arquivo, os_serie, os_num, os_smm_num, status) VALUES ('A1', 1, 100, 1, 'PENDENTE_ENVIO'), ('A2', 1, 100, 2, 'PENDENTE_ENVIO')");
+
+            var laudos = new EnviarLaudoServico(conexao, new SmartUtilService()) { QuantidadeRegistros = 10 }.BuscarLaudosDt("", "2026-12-01", "2026-12-31", "N");
+            var fila = new ProcessaLaudoServico(conexao) { QuantidadeRegistros = 10 }.BuscarRCLSDt("2026-12-01", "2026-12-31", "N");
+
+            Assert.Equal("2", Assert.Single(laudos).OsSmmNUm);
+            Assert.Equal("F2", Assert.Single(fila).Id);
+        }
     }
 }

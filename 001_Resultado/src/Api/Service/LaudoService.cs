@@ -141,7 +141,7 @@ namespace Resultado.Api.Service
                 // Groups rows by series and number, so every service order appears once however
                 // many exam rows it has. Only the group key is used to build listaOs.
                 var listaAgrupada2 = from lista in minhaLista
-                                     group lista by new { lista.OsSerie, lista.OsNum } into grupos
+                                     group lista by new { lista.OsSerie, lista.OsNum, lista.status } into grupos
                                      select new
                                      {
                                          key = grupos.Key,
@@ -158,7 +158,8 @@ namespace Resultado.Api.Service
                     new OsAgrupada()
                     {
                         OsNum = x.key.OsNum,
-                        OsSerie = x.key.OsSerie
+                        OsSerie = x.key.OsSerie,
+                        RclStat = x.key.status
                     }));
                 Constantes.WriteLineLog("Atualiza status dos exames " + listaOs.Count().ToString() + "recuperados.");
 
