@@ -6,6 +6,7 @@
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 PATH="$PATH:$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | tail -1)"
+export LC_ALL=C.UTF-8
 PORT="${RESULTADO_PGPORT:-55432}"
 DATA="${RESULTADO_PGDATA:-/tmp/resultado-pgdata-$(echo "$ROOT" | md5sum | cut -c1-8)}"
 RUN=()
@@ -21,14 +22,13 @@ start)
         mkdir -p "$DATA"
         [ "$(id -u)" = 0 ] && chown postgres "$DATA"
         "${RUN[@]}" initdb -D "$DATA" -U postgres -A trust >/dev/null
-        NOVO=1
     fi
     if ! "${RUN[@]}" pg_ctl -D "$DATA" status >/dev/null 2>&1; then
         "${RUN[@]}" pg_ctl -D "$DATA" -l "$DATA/server.log" -w \
             -o "-p $PORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
     fi
-    if [ -n "${NOVO:-}" ]; then
-        PSQL=(psql -h 127.0.0.1 -p "$PORT" -U postgres -v ON_ERROR_STOP=1 -q)
+    PSQL=(psql -h 127.0.0.1 -p "$PORT" -U postgres -v ON_ERROR_STOP=1 -q)
+    if [ -z "$("${PSQL[@]}" -tAc "SELECT 1 FROM pg_database WHERE datname = 'smart'")" ]; then
         "${PSQL[@]}" -c "CREATE ROLE smart LOGIN SUPERUSER PASSWORD 'smart'" \
                      -c "CREATE DATABASE smart OWNER smart" \
                      -c "CREATE DATABASE hangfire OWNER smart" -c "CREATE DATABASE hangfire_retroativo OWNER smart" \
