@@ -83,6 +83,7 @@ namespace Resultado.Informacoes
 
         public Form1(string[] args)
         {
+            Font = new Font("Segoe UI", 9F);
             InitializeComponent();
             notifyIcon.Visible = true;
             notifyIcon.Text = "Integração TorteTo";
@@ -316,7 +317,7 @@ namespace Resultado.Informacoes
             // This is checked before extraction, so it also marks a freshly created folder. A
             // fresh folder gets the full settings write, while an existing one only gets
             // DataAtualDiasBuscar.
-            bool notExists = !Path.Exists(pathEnv);
+            bool notExists = !Directory.Exists(pathEnv);
             // Descompactar
             if (notExists)
                 ExtractZip(zipFilePath, pathEnv);
@@ -352,7 +353,7 @@ namespace Resultado.Informacoes
                             jsonData["ConcatenarLaudoGeralaudo"] = ConcatenarLaudoGeralaudo;
 
                         if (tipo.Equals("IL"))
-                            jsonData["LimparRegistroarquivos_integracao_torteto"] = LimparRegistroarquivos_integracao_torteto;
+                            jsonData["LimparRegistroarquivos_integracao_clickvita"] = LimparRegistroarquivos_integracao_torteto;
 
 
 
@@ -451,7 +452,7 @@ namespace Resultado.Informacoes
                 {
                     // Launches through "cmd /c start", so cmd returns right after spawning the
                     // program and the program keeps running on its own.
-                    string argumentsComando = "/c start " + exePath + " " + arguments + "\"";
+                    string argumentsComando = "/c start " + exePath + " " + arguments;
                     ProcessStartInfo startInfo = new ProcessStartInfo
                     {
                         FileName = "cmd.exe",  // Chama o cmd.exe
@@ -484,7 +485,7 @@ namespace Resultado.Informacoes
             {
                 if (File.Exists(exePath))
                 {
-                    string argumentsComando = "/c start " + exePath + " " + arguments + "\"";
+                    string argumentsComando = "/c start " + exePath + " " + arguments;
                     ProcessStartInfo startInfo = new ProcessStartInfo
                     {
                         FileName = "cmd.exe",  // Chama o cmd.exe
@@ -558,6 +559,31 @@ namespace Resultado.Informacoes
         {
             var files = recuperarPathExe(tipo);
             RunExeAwaitSemTela(files[0], files[1]);
+        }
+        /// <summary>
+        /// Starts the modes the restart buttons start, only when no ProcessoAlvo process runs.
+        /// </summary>
+        public void DispararProcessos()
+        {
+            if (Process.GetProcessesByName(processoAlvo).Length > 0)
+                return;
+            DispararProcessos("MGL");
+            DispararProcessos("GL");
+            DispararProcessos("ML");
+            DispararProcessos("GLC");
+            DispararProcessos("IL");
+            if (fluxoComplementarELA == "S")
+                DispararProcessos("ELA");
+            if (fluxoComplementarASE == "S")
+                DispararProcessos("ASE");
+        }
+        public void DispararProcessos(string tipo)
+        {
+            executar(tipo);
+        }
+        public void DispararProcessosAwait(string tipo)
+        {
+            executarAwait(tipo);
         }
 
 
