@@ -8,3 +8,8 @@ trap '"$ROOT/scripts/db.sh" stop' EXIT
 export PATH="$ROOT/stubs/bin:$PATH"
 # The test projects share the database, so they run one after the other.
 dotnet test "$ROOT/Resultado.sln" -m:1
+# Resultado.Informacoes (net48) runs under Mono, its forms on a virtual display.
+dotnet build -v q --nologo "$ROOT/tests/Resultado.Informacoes.Tests"
+PACOTES="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
+cd "$ROOT/tests/Resultado.Informacoes.Tests/bin/Debug/net48"
+MONO_IOMAP=all xvfb-run -a mono "$PACOTES/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" Resultado.Informacoes.Tests.dll
