@@ -22,7 +22,7 @@ namespace Resultado.Tests
         public readonly LaudoService Laudo;
         public const string UrlReq = "http://127.0.0.1:5598/request";
         public const string UrlExame = "http://127.0.0.1:5598/exam";
-        public static readonly string Recebidos = Path.GetFullPath("recebidos");
+        public static readonly string Recebidos = Path.Combine(Path.GetTempPath(), "resultado-portal-5598");
 
         public Monitor(string concatenar = "S")
         {

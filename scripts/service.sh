@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Starts Resultado.Service, which unpacks lib/publish.zip (Resultado.Informacoes) into pathZip and
+# keeps Resultado.Informacoes running, with the stand-ins of the Informacoes start. As Windows runs
+# .exe files, this host runs them through Mono: binfmt_misc gets Mono for the MZ header (as root).
+#   scripts/service.sh
+set -euo pipefail
+ROOT="$(cd "$(dirname "$0")/.." && pwd)"
+SMART="$ROOT/005_Monitor/bin/Debug/net10.0"
+export LANG=pt_BR.UTF-8 DOTNET_CLI_UI_LANGUAGE=en MONO_IOMAP=all PATH="$ROOT/stubs/bin:$PATH"
+dotnet build -v q --nologo "$ROOT/004_Service" >/dev/null
+dotnet build -v q --nologo "$ROOT/stubs/portal" >/dev/null
+"$ROOT/scripts/db.sh" start "$SMART"
+if ! (exec 3<>/dev/tcp/127.0.0.1/5599) 2>/dev/null; then
+    nohup "$ROOT/stubs/portal/bin/Debug/net10.0/portal" 5599 "$ROOT/stubs/portal/recebidos" > "$ROOT/stubs/portal/portal.log" 2>&1 &
+fi
+BINFMT=/proc/sys/fs/binfmt_misc
+[ -f "$BINFMT/register" ] || mount -t binfmt_misc binfmt_misc "$BINFMT"
+[ -f "$BINFMT/CLR" ] || echo ':CLR:M::MZ::/usr/bin/mono:' > "$BINFMT/register"
+cd "$SMART"
+if [ -z "${DISPLAY:-}" ]; then
+    exec xvfb-run -a -s "-screen 0 1280x800x24" "$ROOT/004_Service/bin/Debug/net10.0/Resultado.Service"
+fi
+exec "$ROOT/004_Service/bin/Debug/net10.0/Resultado.Service"
