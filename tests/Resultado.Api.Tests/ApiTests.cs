@@ -88,6 +88,31 @@ namespace Resultado.Tests
         }
 
         [Fact]
+        public void ComHangfireOsJobsFicamAgendadosNoCron()
+        {
+            Banco.Conexao();
+            string hangfire = "Host=127.0.0.1;Port=" + (Environment.GetEnvironmentVariable("RESULTADO_PGPORT") ?? "55432") + ";Database=hangfire;Username=smart;Password=smart";
+            List<string> Agendados()
+            {
+                using var conexao = new Npgsql.NpgsqlConnection(hangfire);
+                conexao.Open();
+                using var leitor = new Npgsql.NpgsqlCommand("SELECT value FROM hangfire.set WHERE key = 'recurring-jobs' ORDER BY value", conexao).ExecuteReader();
+                var lista = new List<string>();
+                while (leitor.Read()) lista.Add(leitor.GetString(0));
+                return lista;
+            }
+
+            using (new Api("{\"ExecutarApenasWebService\": \"N\", \"AtivarHangFire\": \"S\", \"ProcessosManutencao\": \"S\"}"))
+            {
+                Assert.Equal(10, Agendados().Count);
+                Assert.Contains("Inserir laudo na fila.", Agendados());
+            }
+            using var limpeza = new Npgsql.NpgsqlConnection(hangfire);
+            limpeza.Open();
+            new Npgsql.NpgsqlCommand("DELETE FROM hangfire.hash WHERE key LIKE 'recurring-job:%'; DELETE FROM hangfire.set WHERE key = 'recurring-jobs'", limpeza).ExecuteNonQuery();
+        }
+
+        [Fact]
         public void SemHangfireOsJobsRodamUmaVezNoInicioDoQueueAoEnvio()
         {
             var smart = Banco.Conexao().getInstacia();

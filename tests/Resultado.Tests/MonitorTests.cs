@@ -182,6 +182,23 @@ INSERT INTO arquivos_integracao_clickvita (id_arquivo, os_serie, os_num, os_smm_
             }
         }
 
+        [Fact]
+        public void ResetsDevolvemOsErrosEOsPresosHaMaisDoLimite()
+        {
+            var monitor = new Monitor();
+            string antigo = DateTime.Now.AddMinutes(-40).ToString("yyyy-MM-dd HH:mm:ss"), recente = DateTime.Now.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss");
+            monitor.Smart.Execute("DELETE FROM fila_rcl_clickvita; INSERT INTO fila_rcl_clickvita (id, os_serie, os_num, os_smm_num, status_fila, dthr_insert) VALUES " +
+                "('F1', 1, 1, 1, 'ERRO', '" + recente + "'), ('F2', 1, 2, 1, 'EM_PROCESSAMENTO', '" + antigo + "'), ('F3', 1, 3, 1, 'EM_PROCESSAMENTO', '" + recente + "');" +
+                "INSERT INTO arquivos_integracao_clickvita (id_arquivo, os_serie, os_num, os_smm_num, status, dt_reg) VALUES " +
+                "('A1', 1, 1, 1, 'ERRO', '" + recente + "'), ('A2', 1, 2, 1, 'COMUNICANDO(1)', '" + antigo + "'), ('A3', 1, 3, 1, 'COMUNICANDO(1)', '" + recente + "')");
+
+            monitor.Laudo.ResetarFilaRcl(30);
+            monitor.Laudo.ResetarArquivosIntegracao(30);
+
+            Assert.Equal("PENDENTE PENDENTE EM_PROCESSAMENTO", string.Join(" ", Banco.Linhas(monitor.Smart, "SELECT status_fila FROM fila_rcl_clickvita ORDER BY id").Cast<DataRow>().Select(r => r[0])));
+            Assert.Equal("PENDENTE_ENVIO PENDENTE_ENVIO COMUNICANDO(1)", string.Join(" ", Banco.Linhas(monitor.Smart, "SELECT status FROM arquivos_integracao_clickvita ORDER BY id_arquivo").Cast<DataRow>().Select(r => r[0])));
+        }
+
         private static string Exame(Monitor monitor, int os, string item)
         {
             var arquivo = Banco.Linhas(monitor.Smart, "SELECT arquivo FROM arq_intconc_clickvita WHERE tipo = 'EXAM' AND os_num = " + os + " AND os_smm_nums = '" + item + "'")[0][0].ToString();
