@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts Resultado.Service, which unpacks lib/publish.zip (Resultado.Informacoes) into pathZip and
 # keeps Resultado.Informacoes running, with the stand-ins of the Informacoes start. As Windows runs
-# .exe files, this host runs them through Mono: binfmt_misc gets Mono for the MZ header (as root).
+# .exe files, this host runs them through Mono: binfmt_misc gets stubs/bin/mono-exe for the MZ
+# header (as root).
 #   scripts/service.sh
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
@@ -15,7 +16,10 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/5599) 2>/dev/null; then
 fi
 BINFMT=/proc/sys/fs/binfmt_misc
 [ -f "$BINFMT/register" ] || mount -t binfmt_misc binfmt_misc "$BINFMT"
-[ -f "$BINFMT/CLR" ] || echo ':CLR:M::MZ::/usr/bin/mono:' > "$BINFMT/register"
+if ! grep -qs "$ROOT/stubs/bin/mono-exe" "$BINFMT/CLR"; then
+    [ -f "$BINFMT/CLR" ] && echo -1 > "$BINFMT/CLR"
+    echo ":CLR:M::MZ::$ROOT/stubs/bin/mono-exe:" > "$BINFMT/register"
+fi
 cd "$SMART"
 if [ -z "${DISPLAY:-}" ]; then
     exec xvfb-run -a -s "-screen 0 1280x800x24" "$ROOT/004_Service/bin/Debug/net10.0/Resultado.Service"
