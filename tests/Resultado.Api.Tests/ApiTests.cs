@@ -11,6 +11,8 @@ namespace Resultado.Tests
 
         private static string Valor(PxLibrary.Dados.Smart smart, string sql) => Banco.Linhas(smart, sql)[0][0].ToString();
 
+        private static readonly string Hangfire = "Host=127.0.0.1;Port=" + (Environment.GetEnvironmentVariable("RESULTADO_PGPORT") ?? "55432") + ";Database=hangfire;Username=smart;Password=smart";
+
         [Fact]
         public void EndpointsDoWebService()
         {
@@ -40,7 +42,7 @@ namespace Resultado.Tests
             Assert.Equal(HttpStatusCode.Forbidden, cliente.PostAsync("/atualizar-status/laudo", status).Result.StatusCode);
             cliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)autenticado["access_token"]);
             Assert.StartsWith("Dados recebidos", cliente.PostAsync("/atualizar-status/laudo", status).Result.Content.ReadAsStringAsync().Result);
-            Api.Esperar(() => Banco.Linhas(smart, "SELECT 1 FROM lil WHERE lil_usr_login = 'INTEGRA'").Count == 1);
+            Standins.Esperar(() => Banco.Linhas(smart, "SELECT 1 FROM lil WHERE lil_usr_login = 'INTEGRA'").Count == 1, 90);
             Assert.Equal("E", Valor(smart, "SELECT smm_exec FROM smm"));
             Assert.Equal("E", Valor(smart, "SELECT rcl_stat FROM rcl"));
 
@@ -71,19 +73,18 @@ namespace Resultado.Tests
             Assert.Equal(HttpStatusCode.OK, cliente.GetAsync("/hangfire").Result.StatusCode);
 
             // LimparTabelas drops the succeeded jobs only when enabled and past the size limit.
-            string hangfire = "Host=127.0.0.1;Port=" + (Environment.GetEnvironmentVariable("RESULTADO_PGPORT") ?? "55432") + ";Database=hangfire;Username=smart;Password=smart";
             int Sucesso()
             {
-                using var conexao = new Npgsql.NpgsqlConnection(hangfire);
+                using var conexao = new Npgsql.NpgsqlConnection(Hangfire);
                 conexao.Open();
                 return Convert.ToInt32(new Npgsql.NpgsqlCommand("SELECT count(*) FROM hangfire.job WHERE statename = 'Succeeded'", conexao).ExecuteScalar());
             }
             Assert.True(Sucesso() > 0);
             var postGres = new Resultado.TELBELOR.servico.PostGresService();
-            postGres.LimparTabelas(hangfire, 0, "N");
-            postGres.LimparTabelas(hangfire, 100000, "S");
+            postGres.LimparTabelas(Hangfire, 0, "N");
+            postGres.LimparTabelas(Hangfire, 100000, "S");
             Assert.True(Sucesso() > 0);
-            postGres.LimparTabelas(hangfire, 0, "S");
+            postGres.LimparTabelas(Hangfire, 0, "S");
             Assert.Equal(0, Sucesso());
         }
 
@@ -91,10 +92,9 @@ namespace Resultado.Tests
         public void ComHangfireOsJobsFicamAgendadosNoCron()
         {
             Banco.Conexao();
-            string hangfire = "Host=127.0.0.1;Port=" + (Environment.GetEnvironmentVariable("RESULTADO_PGPORT") ?? "55432") + ";Database=hangfire;Username=smart;Password=smart";
             List<string> Agendados()
             {
-                using var conexao = new Npgsql.NpgsqlConnection(hangfire);
+                using var conexao = new Npgsql.NpgsqlConnection(Hangfire);
                 conexao.Open();
                 using var leitor = new Npgsql.NpgsqlCommand("SELECT value FROM hangfire.set WHERE key = 'recurring-jobs' ORDER BY value", conexao).ExecuteReader();
                 var lista = new List<string>();
@@ -107,7 +107,7 @@ namespace Resultado.Tests
                 Assert.Equal(10, Agendados().Count);
                 Assert.Contains("Inserir laudo na fila.", Agendados());
             }
-            using var limpeza = new Npgsql.NpgsqlConnection(hangfire);
+            using var limpeza = new Npgsql.NpgsqlConnection(Hangfire);
             limpeza.Open();
             new Npgsql.NpgsqlCommand("DELETE FROM hangfire.hash WHERE key LIKE 'recurring-job:%'; DELETE FROM hangfire.set WHERE key = 'recurring-jobs'", limpeza).ExecuteNonQuery();
         }

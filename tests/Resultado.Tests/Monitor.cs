@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using PxLibrary.Dados;
 using Resultado.Monitor.Service;
 using Resultado.TELBELOR.Entidade;
@@ -22,7 +21,6 @@ namespace Resultado.Tests
         public readonly LaudoService Laudo;
         public const string UrlReq = "http://127.0.0.1:5598/request";
         public const string UrlExame = "http://127.0.0.1:5598/exam";
-        public static readonly string Recebidos = Path.Combine(Path.GetTempPath(), "resultado-portal-5598");
 
         public Monitor(string concatenar = "S")
         {
@@ -34,7 +32,7 @@ namespace Resultado.Tests
             Envia = new EnviarLaudoServico(Conexao, new SmartUtilService()) { QuantidadeRegistros = 50, datasExecucao = datas, LimparRegistroarquivos_integracao_clickvita = "N" };
             Fila = new InsereLaudoNaFilaService(Conexao) { QuantidadeRegistros = 50, datasExecucao = datas };
             Laudo = new LaudoService(Processa, Envia, Fila) { QuantidadeRegistros = 50, datasExecucao = datas, ConcatenarLaudoGeralaudo = concatenar };
-            IniciarPortal();
+            Standins.IniciarPortal();
             Smart.Execute(@"
 INSERT INTO osm (osm_serie, osm_num, osm_str, osm_dthr, osm_cnv, osm_pln_cod, osm_mreq) VALUES (1, 100, 'S1', '2026-12-10 08:00', 'PART', '', 'M1'), (1, 200, 'S1', '2026-12-10 09:00', 'PART', '', 'M1');
 INSERT INTO smk (smk_cod, smk_tipo, smk_nome, smk_cod_tuss, smk_ind_web_laudo, smk_ind_sigiloso) VALUES ('HMG', 'S', 'Hemograma', '40304361', 'S', 'N'), ('GLI', 'S', 'Glicose', '40302040', 'S', 'N');
@@ -50,29 +48,6 @@ INSERT INTO cnv VALUES ('PART', 'Particular', 'N');
 INSERT INTO psv VALUES ('M1', 'Dr. Carlos', '1133334444', 'carlos@example.com', '12345', 'SP');");
         }
 
-        private static void IniciarPortal()
-        {
-            try
-            {
-                new TcpClient("127.0.0.1", 5598).Dispose();
-            }
-            catch (SocketException)
-            {
-                Process.Start(new ProcessStartInfo(Path.GetFullPath("portal"), "5598 " + Recebidos) { UseShellExecute = false, RedirectStandardOutput = true });
-                Esperar(() => { try { new TcpClient("127.0.0.1", 5598).Dispose(); return true; } catch (SocketException) { return false; } });
-            }
-        }
-
-        public static void Esperar(Func<bool> condicao)
-        {
-            var relogio = Stopwatch.StartNew();
-            while (!condicao())
-            {
-                Assert.True(relogio.Elapsed < TimeSpan.FromSeconds(60), "tempo esgotado");
-                Thread.Sleep(200);
-            }
-        }
-
         public int Contar(string sql)
         {
             return int.Parse(Banco.Linhas(Smart, "SELECT count(*) FROM " + sql)[0][0].ToString());
@@ -82,14 +57,14 @@ INSERT INTO psv VALUES ('M1', 'Dr. Carlos', '1133334444', 'carlos@example.com', 
         public void Gerar()
         {
             Laudo.GerarLaudo("", "2026-01-01", 4, 20, "N");
-            Esperar(() => Contar("arquivos_integracao_clickvita WHERE status = 'PENDENTE_ENVIO' AND arquivo LIKE 'JVBER%'") == 3);
+            Standins.Esperar(() => Contar("arquivos_integracao_clickvita WHERE status = 'PENDENTE_ENVIO' AND arquivo LIKE 'JVBER%'") == 3);
         }
 
         /// <summary>ML: the portal payloads of each order.</summary>
         public void Montar()
         {
             Laudo.IntegrarLaudo(UrlReq, UrlExame, "", 20, 4);
-            Esperar(() => Contar("arquivos_integracao_clickvita WHERE status IN ('PROCESSANDO(1)', 'PROCESSANDO(2)', 'PROCESSANDO(3)', 'AGD_PROCESSAMENTO')") == 0
+            Standins.Esperar(() => Contar("arquivos_integracao_clickvita WHERE status IN ('PROCESSANDO(1)', 'PROCESSANDO(2)', 'PROCESSANDO(3)', 'AGD_PROCESSAMENTO')") == 0
                 && Contar("arq_intconc_clickvita WHERE tipo = 'HEAD'") == 2);
         }
 
@@ -97,7 +72,7 @@ INSERT INTO psv VALUES ('M1', 'Dr. Carlos', '1133334444', 'carlos@example.com', 
         public void Concatenar()
         {
             Laudo.GerarLaudosConcatenados(20, 4);
-            Esperar(() => Contar("arq_intconc_clickvita WHERE tipo = 'BASE64' AND status = 'PROCESSADO' AND arquivo LIKE 'JVBER%'") == 2);
+            Standins.Esperar(() => Contar("arq_intconc_clickvita WHERE tipo = 'BASE64' AND status = 'PROCESSADO' AND arquivo LIKE 'JVBER%'") == 2);
         }
     }
 }

@@ -51,7 +51,7 @@ INSERT INTO arquivos_integracao_clickvita (id_arquivo, os_serie, os_num, os_smm_
  ('A4002', 1, 400, 2, 'PSA', 'S', 'S1', 8, 'PENDENTE_ENVIO', 'JVBERi0='), ('A4003', 1, 400, 3, 'TSH', 'S', 'S1', 8, 'PENDENTE_ENVIO', 'JVBERi0=');");
 
             monitor.Laudo.IntegrarLaudo(Monitor.UrlReq, Monitor.UrlExame, "", 20, 4);
-            Monitor.Esperar(() => monitor.Contar("arq_intconc_clickvita WHERE tipo = 'EXAM'") == 4);
+            Standins.Esperar(() => monitor.Contar("arq_intconc_clickvita WHERE tipo = 'EXAM'") == 4);
 
             string branco = Resultado.TELBELOR.Modelos.Constantes.getPdfBase64EmBranco();
             foreach (var (os, item) in new[] { (300, "1"), (400, "1"), (400, "2"), (400, "3") })
@@ -87,10 +87,10 @@ INSERT INTO arquivos_integracao_clickvita (id_arquivo, os_serie, os_num, os_smm_
             var antes = DateTime.Now;
 
             monitor.Laudo.EnviarLaudos(Monitor.UrlReq, Monitor.UrlExame, "N", 4);
-            Monitor.Esperar(() => monitor.Contar("arquivos_integracao_clickvita WHERE status = 'FINALIZADO'") == 3);
+            Standins.Esperar(() => monitor.Contar("arquivos_integracao_clickvita WHERE status = 'FINALIZADO'") == 3);
 
             Assert.Equal(0, monitor.Contar("arq_intconc_clickvita"));
-            var recebidos = Directory.GetFiles(Monitor.Recebidos).Where(f => File.GetLastWriteTime(f) >= antes.AddSeconds(-1)).ToList();
+            var recebidos = Directory.GetFiles(Standins.Recebidos).Where(f => File.GetLastWriteTime(f) >= antes.AddSeconds(-1)).ToList();
             Assert.Equal(2, recebidos.Count(f => f.EndsWith("-request-200.json")));
             Assert.Equal(3, recebidos.Count(f => f.EndsWith("-exam-200.json")));
         }
@@ -105,9 +105,9 @@ INSERT INTO arquivos_integracao_clickvita (id_arquivo, os_serie, os_num, os_smm_
             monitor.Concatenar();
 
             monitor.Laudo.EnviarLaudos(Monitor.UrlReq, Monitor.UrlExame, "N", 4);
-            Monitor.Esperar(() => monitor.Contar("arquivos_integracao_clickvita WHERE status = 'FINALIZADO'") == 2);
+            Standins.Esperar(() => monitor.Contar("arquivos_integracao_clickvita WHERE status = 'FINALIZADO'") == 2);
 
-            Monitor.Esperar(() => monitor.Contar("arquivos_integracao_clickvita WHERE os_num = 200 AND status = 'ERRO_ENVIOH:header.patient.name is required'") == 1);
+            Standins.Esperar(() => monitor.Contar("arquivos_integracao_clickvita WHERE os_num = 200 AND status = 'ERRO_ENVIOH:header.patient.name is required'") == 1);
         }
 
         [Fact]

@@ -47,13 +47,12 @@ namespace Resultado.TELBELOR.servico
             // QuantidadeRegistros caps the row count through TOP, so a value of zero returns no
             // rows.
             var sql = string.Format("SELECT TOP {0} id_arquivo, os_serie, os_num, os_smm_num,	fl.rcl_cod, fl.rcl_tpcod, os_str, pac, status, id_integracao, id_integracao_item, osm_click_prot_id protocol_identifier, osm_click_prot_senha protocol_password, rcl.rcl_dthr_lib, dt_reg from arquivos_integracao_clickvita fl inner join osm on osm.osm_serie = fl.os_serie and osm.osm_num = fl.os_num ", QuantidadeRegistros);
-            string wr = "";
-            UtilSmart.RegistrarLogWindows("Teste inicio EncviarLaudoServico");
             // The RCL join, which the select's rcl_dthr_lib needs, is always there; the
             // release-date filter is added only when a date range was supplied.
+            string wr = " INNER JOIN RCL ON rcl.RCL_OSM_SERIE = fl.OS_SERIE AND rcl.RCL_OSM = fl.OS_NUM AND rcl.RCL_SMM = fl.OS_SMM_NUM  WHERE status = 'PENDENTE_ENVIO' ";
+            UtilSmart.RegistrarLogWindows("Teste inicio EncviarLaudoServico");
             if (this.datasExecucao.Count > 0)
             {
-                wr += " INNER JOIN RCL ON rcl.RCL_OSM_SERIE = fl.OS_SERIE AND rcl.RCL_OSM = fl.OS_NUM AND rcl.RCL_SMM = fl.OS_SMM_NUM  WHERE status = 'PENDENTE_ENVIO' ";
                 // Only the first entry of datasExecucao is read, and any others are ignored. If
                 // both of its bounds are null, the RCL join still applies but no date filter is
                 // added.
@@ -67,10 +66,6 @@ namespace Resultado.TELBELOR.servico
                 {
                     wr += " AND rcl.RCL_DTHR_LIB >= '" + ValorSql(this.datasExecucao.FirstOrDefault().Inicial) + "'";
                 }
-            }
-            else
-            {
-                wr = " INNER JOIN RCL ON rcl.RCL_OSM_SERIE = fl.OS_SERIE AND rcl.RCL_OSM = fl.OS_NUM AND rcl.RCL_SMM = fl.OS_SMM_NUM  WHERE status = 'PENDENTE_ENVIO' ";
             }
             var ds = smart.getDataSet(sql + wr);
 
