@@ -6,8 +6,9 @@ export LANG=pt_BR.UTF-8 DOTNET_CLI_UI_LANGUAGE=en
 "$ROOT/scripts/db.sh" start
 trap '"$ROOT/scripts/db.sh" stop' EXIT
 export PATH="$ROOT/stubs/bin:$PATH"
+dotnet build "$ROOT/Resultado.sln"
 # The test projects share the database, so they run one after the other.
-dotnet test "$ROOT/Resultado.sln" -m:1
+dotnet test "$ROOT/Resultado.sln" -m:1 --no-build
 # Resultado.Informacoes (net48) runs under Mono, its forms on a virtual display.
 dotnet build -v q --nologo "$ROOT/tests/Resultado.Informacoes.Tests"
 PACOTES="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"

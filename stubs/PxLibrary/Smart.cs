@@ -1,6 +1,8 @@
 // Stand-in for PxLibrary.Dados.Smart of the lab system maker's data library PxLibrary:
 // runs the project's SQL on PostgreSQL through Npgsql. The SQL is SQL Server's dialect; the one
-// construct PostgreSQL lacks, SELECT TOP n, becomes LIMIT n at the end of that select.
+// construct PostgreSQL lacks, SELECT TOP n, becomes LIMIT n at the end of that select. As SQL
+// Server stores an empty string given for a datetime as 1900-01-01 00:00:00, a '' literal that
+// PostgreSQL refuses as a timestamp becomes that date and the statement runs again.
 using System;
 using System.Data;
 using System.Text;
@@ -45,12 +47,25 @@ namespace PxLibrary.Dados
 
         public void Execute(string sql)
         {
+            sql = TraduzirTop(sql);
             using (var conexao = new NpgsqlConnection(_connectionString))
             {
                 conexao.Open();
-                using (var comando = new NpgsqlCommand(TraduzirTop(sql), conexao))
+                while (true)
                 {
-                    comando.ExecuteNonQuery();
+                    try
+                    {
+                        using (var comando = new NpgsqlCommand(sql, conexao))
+                        {
+                            comando.ExecuteNonQuery();
+                        }
+                        return;
+                    }
+                    catch (PostgresException erro) when (erro.SqlState == PostgresErrorCodes.InvalidDatetimeFormat
+                        && erro.Position > 0 && string.CompareOrdinal(sql, erro.Position - 1, "''", 0, 2) == 0)
+                    {
+                        sql = sql.Remove(erro.Position - 1, 2).Insert(erro.Position - 1, "'1900-01-01 00:00:00'");
+                    }
                 }
             }
         }

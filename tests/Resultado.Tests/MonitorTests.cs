@@ -144,14 +144,18 @@ INSERT INTO arquivos_integracao_clickvita (id_arquivo, os_serie, os_num, os_smm_
         {
             var monitor = new Monitor();
             Resultado.Monitor.Service.LaudoService.AddOrUpdateAppSettings("UltimaDataExecucaoStatusIntClickVita", "01/12/2026");
-            monitor.Smart.Execute("UPDATE rcl SET rcl_stat = 'A', rcl_dthr_atual = '2026-12-01 10:00' WHERE rcl_osm = 100 AND rcl_smm = 1");
+            // Order 100 on the day: one exam cancelled before release, one sent back to P.
+            monitor.Smart.Execute("UPDATE rcl SET rcl_stat = 'A', rcl_dthr_lib = NULL, rcl_dthr_atual = '2026-12-01 10:00' WHERE rcl_osm = 100 AND rcl_smm = 1;" +
+                "UPDATE rcl SET rcl_stat = 'P', rcl_dthr_atual = '2026-12-01 11:00' WHERE rcl_osm = 100 AND rcl_smm = 2");
+            var antes = DateTime.Now;
 
             monitor.Laudo.AtualizaStatusExame("", 4, 20, "N", Monitor.UrlReq, Monitor.UrlExame, "N");
 
-            var controle = Banco.Linhas(monitor.Smart, "SELECT rcl_c_osm_num, rcl_c_smm_num, rcl_c_rcl_stat FROM rcl_status_clickvita");
-            Assert.Single(controle);
-            Assert.Equal("100 1 A", controle[0][0] + " " + controle[0][1] + " " + controle[0][2]);
-            Assert.Equal(1, monitor.Contar("arquivos_integracao_clickvita WHERE status = 'FINALIZADO(2)'"));
+            var controle = Banco.Linhas(monitor.Smart, "SELECT rcl_c_osm_num, rcl_c_smm_num, rcl_c_rcl_stat FROM rcl_status_clickvita ORDER BY rcl_c_smm_num");
+            Assert.Equal("100 1 A|100 2 P", string.Join("|", controle.Cast<DataRow>().Select(r => r[0] + " " + r[1] + " " + r[2])));
+            Assert.Equal(2, monitor.Contar("arquivos_integracao_clickvita WHERE status = 'FINALIZADO(2)'"));
+            var recebidos = Directory.GetFiles(Standins.Recebidos).Where(f => File.GetLastWriteTime(f) >= antes.AddSeconds(-1)).ToList();
+            Assert.Single(recebidos, f => f.EndsWith("-request-200.json"));
             Assert.Equal("2026-12-02", monitor.Laudo.BuscaUltimaDataExecStatusExame());
         }
 

@@ -139,9 +139,9 @@ namespace Resultado.Api.Service
                 var minhaLista = _ienviaLaudo.BuscaExamesNaoIntegrados(dataCorteIni, dataCorteFin);
 
                 // Groups rows by series and number, so every service order appears once however
-                // many exam rows it has. Only the group key is used to build listaOs.
+                // many exam rows it has. The group key and the status of the order's first row build listaOs.
                 var listaAgrupada2 = from lista in minhaLista
-                                     group lista by new { lista.OsSerie, lista.OsNum, lista.status } into grupos
+                                     group lista by new { lista.OsSerie, lista.OsNum } into grupos
                                      select new
                                      {
                                          key = grupos.Key,
@@ -159,7 +159,7 @@ namespace Resultado.Api.Service
                     {
                         OsNum = x.key.OsNum,
                         OsSerie = x.key.OsSerie,
-                        RclStat = x.key.status
+                        RclStat = x.rcl_dthr_envio.First().status
                     }));
                 Constantes.WriteLineLog("Atualiza status dos exames " + listaOs.Count().ToString() + "recuperados.");
 

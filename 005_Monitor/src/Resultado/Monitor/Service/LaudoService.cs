@@ -258,11 +258,13 @@ namespace Resultado.Monitor.Service
 
                 // Agrupando lista por numero e serie da os
                 var listaAgrupadaOSSerieAscDesc = from lista in minhaLista
-                                                  group lista by new { lista.OsSerie, lista.OsNum, lista.status } into grupos
+                                                  group lista by new { lista.OsSerie, lista.OsNum } into grupos
                                                   select new
                                                   {
-                                                      // Only the group key is used afterwards: the order and
-                                                      // the status that MontaLaudosSemPDF sends for it.
+                                                      // Only the group key and the status of the order's first
+                                                      // row are used afterwards. Grouping removes duplicate
+                                                      // OS/series pairs, so each OS is handled once even when
+                                                      // it has several items.
                                                       grupos.Key,
                                                       ListAsc = grupos.OrderBy(x => x.OsNum),
                                                       ListDesc = grupos.OrderBy(x => x.OsSerie),
@@ -270,7 +272,7 @@ namespace Resultado.Monitor.Service
                                                   };
 
                 List<OsAgrupada> listaOs = new List<OsAgrupada>();
-                listaAgrupadaOSSerieAscDesc.ToList().ForEach(x => { listaOs.Add(new OsAgrupada { OsNum = x.Key.OsNum, OsSerie = x.Key.OsSerie, RclStat = x.Key.status }); });
+                listaAgrupadaOSSerieAscDesc.ToList().ForEach(x => { listaOs.Add(new OsAgrupada { OsNum = x.Key.OsNum, OsSerie = x.Key.OsSerie, RclStat = x.ListAsc.First().status }); });
 
                 Constantes.WriteLineLog("Atualiza status dos exames " + listaOs.Count().ToString() + "recuperados.");
                 Console.WriteLine("Atualiza status dos exames " + listaOs.Count().ToString() + "recuperados. Regs: " + listaOs.Count().ToString() + " Tot: " + listaAgrupadaOSSerieAscDesc.Count().ToString());
