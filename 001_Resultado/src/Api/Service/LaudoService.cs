@@ -139,7 +139,8 @@ namespace Resultado.Api.Service
                 var minhaLista = _ienviaLaudo.BuscaExamesNaoIntegrados(dataCorteIni, dataCorteFin);
 
                 // Groups rows by series and number, so every service order appears once however
-                // many exam rows it has. The group key and the status of the order's first row build listaOs.
+                // many exam rows it has. The group key and the status of the order's first row
+                // build listaOs.
                 var listaAgrupada2 = from lista in minhaLista
                                      group lista by new { lista.OsSerie, lista.OsNum } into grupos
                                      select new
