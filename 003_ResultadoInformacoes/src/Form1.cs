@@ -567,6 +567,13 @@ namespace Resultado.Informacoes
         {
             if (Process.GetProcessesByName(processoAlvo).Length > 0)
                 return;
+            DispararModos();
+        }
+        /// <summary>
+        /// Starts the pipeline's modes, and ELA and ASE when their flows are on.
+        /// </summary>
+        private void DispararModos()
+        {
             DispararProcessos("MGL");
             DispararProcessos("GL");
             DispararProcessos("ML");
@@ -914,15 +921,7 @@ namespace Resultado.Informacoes
                         }
                         lblWait.Text = "";
 
-                        DispararProcessos("MGL");
-                        DispararProcessos("GL");
-                        DispararProcessos("ML");
-                        DispararProcessos("GLC");
-                        DispararProcessos("IL");
-                        if (fluxoComplementarELA == "S")
-                            DispararProcessos("ELA");
-                        if (fluxoComplementarASE == "S")
-                            DispararProcessos("ASE");
+                        DispararModos();
 
                         //inicia looping na leitura da fila reset
                         DateTime dataRegistroRemovido = DateTime.Now;
