@@ -32,7 +32,25 @@ namespace Resultado.Tests
             Assert.Single(processa.BuscarRCLS());
             Assert.Empty(processa.BuscarRCLS());
         }
-    
+
+        [Fact]
+        public void DoisExamesNoMesmoItemFicamAmbosNaFila()
+        {
+            var conexao = Banco.Conexao();
+            var smart = conexao.getInstacia();
+            smart.Execute("INSERT INTO osm (osm_serie, osm_num, osm_str) VALUES (1, 100, 'S1');" +
+                          "INSERT INTO smk (smk_cod, smk_tipo, smk_nome, smk_ind_web_laudo) VALUES ('HMG', 'S', 'Hemograma', 'S'), ('GLI', 'S', 'Glicose', 'S');" +
+                          "INSERT INTO rcl (rcl_osm_serie, rcl_osm, rcl_smm, rcl_cod, rcl_tpcod, rcl_pac, rcl_stat, rcl_dthr_lib) VALUES (1, 100, 1, 'HMG', 'S', 7, 'L', '2026-12-01 10:00:00'), (1, 100, 1, 'GLI', 'S', 7, 'L', '2026-12-01 10:00:00')");
+            var fila = new InsereLaudoNaFilaService(conexao);
+
+            fila.InserirNaFila("01/01/2026", "2026-01-01 00:00:00", "N");
+            string ids = string.Join(",", Banco.Linhas(smart, "SELECT id FROM fila_rcl_clickvita ORDER BY id").Cast<System.Data.DataRow>().Select(r => r[0]));
+            fila.InserirNaFila("01/01/2026", "2026-01-01 00:00:00", "N");
+
+            Assert.Equal(2, ids.Split(',').Length);
+            Assert.Equal(ids, string.Join(",", Banco.Linhas(smart, "SELECT id FROM fila_rcl_clickvita ORDER BY id").Cast<System.Data.DataRow>().Select(r => r[0])));
+        }
+
         [Fact]
         public void LeiturasPorJanelaDeDatasFiltramALiberacao()
         {

@@ -28,6 +28,7 @@ namespace Resultado.Tests
             var linhas = Banco.Linhas(monitor.Smart, "SELECT tipo, count(*) total FROM arq_intconc_clickvita WHERE os_num = 100 GROUP BY tipo ORDER BY tipo");
             Assert.Equal("BASE64:1 EXAM:2 HEAD:1", string.Join(" ", linhas.Cast<DataRow>().Select(r => r["tipo"] + ":" + r["total"])));
             Assert.Equal(3, monitor.Contar("arquivos_integracao_clickvita WHERE status = 'CONCATENANDOLAUDOS' AND id_integracao_item LIKE 'SMART_INST1_UNIT1_%'"));
+            Assert.Matches("^UNIT1[0-9]{8}$", Banco.Linhas(monitor.Smart, "SELECT osm_click_prot_senha FROM osm WHERE osm_num = 100")[0][0].ToString());
             var exame = JObject.Parse(Exame(monitor, 200, "1"));
             Assert.Equal("L", (string)exame.SelectToken("exams[0].status"));
         }

@@ -188,8 +188,8 @@ namespace Resultado.TELBELOR.servico
                 var protocol_password = "";
                 if (minhaLista.Where(w => w.OsSerie.Equals(item.OsSerie) && w.OsNum.Equals(item.OsNum)).FirstOrDefault().protocol_password.ToString().Trim().Length == 0)
                 {
-                    // A new password is the unit id followed by the next "PCC" counter value.
-                    protocol_password = unitid + getNumeradorCntByTipo("PCC", 0).ToString().Trim();
+                    // A new password is the unit id followed by eight random digits.
+                    protocol_password = unitid + System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000000).ToString("D8");
                     updateProt = true;
                 }
                 else
@@ -273,12 +273,11 @@ namespace Resultado.TELBELOR.servico
                                               " where rcl_osm_serie=" + NumeroSql(itemExame.OsSerie) + " and rcl_osm=" + NumeroSql(itemExame.OsNum) + " and rcl_smm=" + NumeroSql(itemExame.OsSmmNUm);
                     var rowSmk = execConsulta(sqlRegistro, banco);
                     var isLaudoLiberado = false;
-                    // Looks for the item key by substring match, so one item number can match a
-                    // longer key that contains it. A "P" value here counts as a hold and blanks
-                    // the file.
+                    // Looks for the item key by its whole number. A "P" value here counts as a
+                    // hold and blanks the file.
                     if (PendenciaFinanceiraItensOs.Count > 0)
                     {
-                        var res = PendenciaFinanceiraItensOs.Where(k => k.Key.Contains(itemExame.OsSmmNUm.Trim())).FirstOrDefault();
+                        var res = PendenciaFinanceiraItensOs.Where(k => k.Key.Trim().Equals(itemExame.OsSmmNUm.Trim())).FirstOrDefault();
                         isLaudoLiberado = res.Value.Equals("P") ? true : false;
                     }
 
@@ -477,15 +476,14 @@ namespace Resultado.TELBELOR.servico
                     return;
                 }
                 var dateAux = DateTime.Now;
-                // The timestamp is formatted as dd/MM/yyyy and parsed back with the current
-                // culture. This round trip only works when the current culture reads day-first
-                // dates. rcl_dthr_lib must also be parseable, or the exception stops the remaining
-                // log inserts.
+                // The timestamp is formatted as dd/MM/yyyy and parsed back with that same format.
+                // rcl_dthr_lib must be parseable, or the exception stops the remaining log
+                // inserts.
                 string dataAux = dateAux.ToString("dd/MM/yyyy HH:mm:ss");
                 foreach (var itensOs in listaItensOs)
                 {
                     var Obs = "";
-                    KeyValuePair<string, string> res = PendenciaFinanceiraItensOs.Where(k => k.Key.Contains(itensOs.OsSmmNUm.Trim())).FirstOrDefault();
+                    KeyValuePair<string, string> res = PendenciaFinanceiraItensOs.Where(k => k.Key.Trim().Equals(itensOs.OsSmmNUm.Trim())).FirstOrDefault();
                     // The observation lists financial and diligence holds, separated by
                     // semicolons, and the trailing semicolon is removed. Other holds, such as
                     // confidentiality, leave the observation empty.
@@ -507,7 +505,7 @@ namespace Resultado.TELBELOR.servico
                     var insertArqRegistrados = "INSERT INTO arq_integrados_clickvita (id, os_serie, os_num, os_smm_num, rcl_dthr_lib, dt_integracao, obs, id_arquivo) values ('" + Guid.NewGuid() + "', " +
                             osSerieSql + ", " + osNumSql + ", " + NumeroSql(itensOs.OsSmmNUm) + ", '" +
                             DateTime.Parse(itensOs.rcl_dthr_lib).ToString("yyyy-MM-dd HH:mm:ss") + "', '" +
-                            DateTime.Parse(dataAux).ToString("yyyy-MM-dd HH:mm:ss") + "', '" + EscaparSql(Obs) + "', '" + EscaparSql(itensOs.Id) + "')";
+                            DateTime.ParseExact(dataAux, "dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture).ToString("yyyy-MM-dd HH:mm:ss") + "', '" + EscaparSql(Obs) + "', '" + EscaparSql(itensOs.Id) + "')";
                     banco.Execute(insertArqRegistrados);
                 }
 

@@ -158,6 +158,7 @@ namespace Resultado.TELBELOR.servico
 
                         _smartTransaction.Execute("UPDATE arq_intconc_clickvita SET status = 'PROCESSADO' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
 
+                        return;
                     }
                 }
 
@@ -385,7 +386,7 @@ namespace Resultado.TELBELOR.servico
             start.Arguments = OsSerie + ";" + OsNum + ";" + itensJuntar;
             start.FileName = dir + @"\\lib\\geralaudoConcatenar.exe";
             start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
+            start.RedirectStandardOutput = false;
 
             if (Process.GetProcessesByName("geralaudoConcatenar").Count() >= totalProcessosParalelos)
             {
@@ -437,7 +438,7 @@ namespace Resultado.TELBELOR.servico
             start.Arguments = OsSerie + ";" + OsNum + ";" + itensJuntar;
             start.FileName = dir + @"\\lib\\geralaudoConcatenar.exe";
             start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
+            start.RedirectStandardOutput = false;
 
             if (Process.GetProcessesByName("geralaudoConcatenar").Count() >= totalProcessosParalelos)
             {

@@ -428,8 +428,8 @@ namespace Resultado.TELBELOR.servico
         }
 
         /// <summary>
-        /// Item-level hold for "B", "F" or "C" agreements. Any of the three checks below returning
-        /// a value gives true; other agreement types always give false.
+        /// Item-level hold for "B", "F" or "C" agreements. Any of the three checks below finding a
+        /// row (a count above zero) gives true; other agreement types always give false.
         /// </summary>
         public bool getPendenciaFinanceiraItensOsItem(DataRow CnvDataRow, FilaEnvioClickvita itemExame)
         {
@@ -439,7 +439,7 @@ namespace Resultado.TELBELOR.servico
             {
                     var query01 = "SELECT count(1) totalPendencia01 FROM smm WHERE smm_osm_serie =" + Numero(itemExame.OsSerie) + " AND smm_osm =" + Numero(itemExame.OsNum) + " and smm_num=" + Numero(itemExame.OsSmmNUm) + " AND (smm_sfat = 'F' or(smm_sfat = 'A' AND smm_vlr = 0) ) ";
                     DataRow ret01 = execConsulta(query01, smart);
-                    if (ValidaDataRow(ret01, "totalPendencia01"))
+                    if (ValidaDataRow(ret01, "totalPendencia01") && int.Parse(ret01["totalPendencia01"].ToString()) > 0)
                     {
                         return true;
                     }
@@ -455,7 +455,7 @@ namespace Resultado.TELBELOR.servico
 
                     var query03 = "SELECT COUNT(*) totalPendencia03 FROM rdi, mte, smm WHERE ( mte.mte_serie = rdi.rdi_mte_serie ) AND ( mte.mte_seq = rdi.rdi_mte_seq ) AND ( mte.mte_serie = smm.smm_mte_serie ) AND ( mte.mte_seq = smm.smm_mte_seq ) AND ( smm.smm_osm_serie =" + Numero(itemExame.OsSerie) + " ) AND ( smm.smm_osm =" + Numero(itemExame.OsNum) + " ) and (smm.smm_num = " + Numero(itemExame.OsSmmNUm) + ") AND ( mte.mte_status = 'D' ) AND ( mte.mte_del_logica = 'N' ) AND ( rdi.rdi_valor <> 0 ) AND ( rdi.rdi_forma_pag = 'A' ) AND ( rdi.rdi_recepcao <> 'S' ) ";
                     DataRow ret03 = execConsulta(query03, smart);
-                    if (ValidaDataRow(ret03, "totalPendencia03"))
+                    if (ValidaDataRow(ret03, "totalPendencia03") && int.Parse(ret03["totalPendencia03"].ToString()) > 0)
                     {
                         return true;
                     }
@@ -490,8 +490,9 @@ namespace Resultado.TELBELOR.servico
             string query = "select arquivo from arquivos_integracao_clickvita where os_serie=" + Numero(OsSerie) + " and os_num=" + Numero(OsNum);
 
             // execConsultaDados returns null, not an empty set, when the order has no stored
-            // reports.
+            // reports; the order then gets the blank PDF.
             DataSet dataSet = execConsultaDados(query, smart);
+            if (dataSet == null) return Constantes.getPdfBase64EmBranco();
           
 
             object[] parametros = new object[2];
@@ -534,7 +535,7 @@ namespace Resultado.TELBELOR.servico
         }
 
         /// <summary>
-        /// Like getLaudosConcatenadosBase64, but an item whose os_smm_num appears in an entry of
+        /// Like getLaudosConcatenadosBase64, but an item whose os_smm_num equals an entry of
         /// itensComPendencia gets a blank PDF instead of its report. The merged document keeps one
         /// slot per item, in query order.
         /// </summary>
@@ -545,6 +546,7 @@ namespace Resultado.TELBELOR.servico
             string query = "select arquivo, os_smm_num from arquivos_integracao_clickvita where os_serie=" + Numero(OsSerie) + " and os_num=" + Numero(OsNum);
 
             DataSet dataSet = execConsultaDados(query, smart);
+            if (dataSet == null) return Constantes.getPdfBase64EmBranco();
            
 
 
@@ -562,9 +564,9 @@ namespace Resultado.TELBELOR.servico
 
             foreach (DataRow itemLaudo in dataSet.Tables[0].Rows)
             {
-                // Matching uses Contains on each entry, not equality. An empty list skips the
-                // search and releases every report.
-                string compCod = itensComPendencia.Count > 0 ? itensComPendencia.Where(k => { return k.Contains(itemLaudo["os_smm_num"].ToString().Trim()); }).FirstOrDefault() : "";
+                // Matching compares each whole entry. An empty list skips the search and releases
+                // every report.
+                string compCod = itensComPendencia.Count > 0 ? itensComPendencia.Where(k => { return k.Trim().Equals(itemLaudo["os_smm_num"].ToString().Trim()); }).FirstOrDefault() : "";
                 // FirstOrDefault yields null when nothing matches; this turns it into an empty
                 // string so the Length test below works.
                 compCod = compCod ?? String.Empty;

@@ -345,9 +345,8 @@ namespace Resultado.TELBELOR.servico
                     state.abbreviation = row["psv_psv_uf"].ToString().Trim();
                     license.state = state;
                     requester.license = license;
-                    // When rclStat was given, this is still the full laudoBase64Concatenado. So
-                    // requesters receive the PDF even though report.data was left null.
-                    reportsRequester.data = laudoBase64Concatenado;
+                    // Requesters get the same data as the report: the PDF only when it is released.
+                    reportsRequester.data = informationObj.report.data;
                     reportsRequester.type = "PDF";
                     reportsRequester.status = informationObj.report.status;
                     reportsRequester.requester = requester;
@@ -371,7 +370,7 @@ namespace Resultado.TELBELOR.servico
                     state.abbreviation = row["psv2_psv_uf"].ToString().Trim();
                     license.state = state;
                     requester.license = license;
-                    reportsRequester.data = laudoBase64Concatenado;
+                    reportsRequester.data = informationObj.report.data;
                     reportsRequester.type = "PDF";
                     reportsRequester.status = informationObj.report.status;
                     reportsRequester.requester = requester;
@@ -395,7 +394,7 @@ namespace Resultado.TELBELOR.servico
                     state.abbreviation = row["psv3_psv_uf"].ToString().Trim();
                     license.state = state;
                     requester.license = license;
-                    reportsRequester.data = laudoBase64Concatenado;
+                    reportsRequester.data = informationObj.report.data;
                     reportsRequester.type = "PDF";
                     reportsRequester.status = informationObj.report.status;
                     reportsRequester.requester = requester;
@@ -424,10 +423,9 @@ namespace Resultado.TELBELOR.servico
             // That is why an empty string, and not a zero row count, signals a missing counter.
             if (data.Tables[0].Rows.Count == 0 || data.Tables[0].Select().FirstOrDefault()["numerador"].ToString().Trim().Length == 0)
             {
-                // The not exists check looks only at cnt_tipo and ignores serie. If the tipo
-                // already exists under another serie, nothing is inserted and the re-query still
-                // returns empty.
-                smartData.Execute($"insert into cnt(cnt_tipo, cnt_serie, cnt_num) select '{chaveSql}',{serie.ToString()}, 0 from cfg where not exists(select 1 from cnt where cnt_tipo = '{chaveSql}')");
+                // The not exists check looks at cnt_tipo and serie, so a tipo that exists only
+                // under another serie gets its own row for this serie.
+                smartData.Execute($"insert into cnt(cnt_tipo, cnt_serie, cnt_num) select '{chaveSql}',{serie.ToString()}, 0 from cfg where not exists(select 1 from cnt where cnt_tipo = '{chaveSql}' and cnt_serie={serie.ToString()})");
                 data = smartData.getDataSet(commandText);
             }
             // The aggregate query returns at most one row, so this loop runs once. If the query

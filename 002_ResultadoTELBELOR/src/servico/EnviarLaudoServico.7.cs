@@ -16,7 +16,8 @@ namespace Resultado.TELBELOR.servico
     {
         /// <summary>
         /// Kills generator processes whose queue entry (status EM_PROCESSAMENTO or ERRO) was
-        /// inserted more than tempoMinutos ago. The queue status is not changed here. Example: with
+        /// inserted more than tempoMinutos ago; a stored id that is no running geralaudo, or no
+        /// number, kills nothing. The queue status is not changed here. Example: with
         /// tempoMinutos 30, an entry inserted at 10:00 has its process killed on any run after
         /// 10:30.
         /// </summary>
@@ -29,8 +30,8 @@ namespace Resultado.TELBELOR.servico
             string id_fila = "";
             if (idsLaudos != null)
             {
-                // A parse exception on a row propagates out of the loop after the finally logs, so
-                // the remaining rows are not checked.
+                // A date parse exception on a row propagates out of the loop after the finally
+                // logs, so the remaining rows are not checked.
                 foreach (DataRow linha in idsLaudos.Tables[0].Rows)
                 {
                     try
@@ -39,8 +40,8 @@ namespace Resultado.TELBELOR.servico
                         // depend on the current culture reading this format.
                         string insert = DateTime.Parse(linha["dthr_insert"].ToString()).ToString("yyyy/MM/dd HH:mm:ss");
                         id_fila = linha["id"].ToString();
-                        int id_processo = int.Parse(linha["processo_id"].ToString());
-                        if (DateTime.Parse(insert).AddMinutes(tempoMinutos) < DateTime.Now)
+                        if (int.TryParse(linha["processo_id"].ToString(), out int id_processo) && DateTime.Parse(insert).AddMinutes(tempoMinutos) < DateTime.Now
+                            && Process.GetProcessesByName("geralaudo").Any(p => p.Id == id_processo))
                         {
                             Process.Start("taskkill", "/F /PID " + id_processo);
                         }
@@ -231,7 +232,7 @@ namespace Resultado.TELBELOR.servico
                     // this loop runs is seen as missing.
                     foreach (var lb in Process.GetProcessesByName("geralaudo"))
                     {
-                        if(lb.Id==int.Parse(linha["processo_id"].ToString()))
+                        if(lb.Id.ToString()==linha["processo_id"].ToString().Trim())
                         {
                             achou = true;
                         }

@@ -26,11 +26,10 @@ namespace Resultado.TELBELOR.servico
 
             if (ini != null)
             {
-                valueReturn = ini.ProfileString(ini_ing_cod, ini_cod, defaultValue);
+                valueReturn = ini.ProfileString(ini_ing_cod, ini_cod, "");
             }
 
-            // Because ProfileString is given defaultValue, the database is consulted only when
-            // defaultValue is itself blank or the file holds a blank value.
+            // A key missing from the file, or blank there, is looked up in the database.
             if (valueReturn == null || valueReturn.Trim().Length == 0)
             {
                 string query = "select ini_valor from ini where ini_ing_cod = '" + ini_ing_cod?.Replace("'", "''") + "' and ini_cod = '" + ini_cod?.Replace("'", "''") + "'";

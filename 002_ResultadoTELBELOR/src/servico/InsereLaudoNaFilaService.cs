@@ -103,9 +103,8 @@ namespace Resultado.TELBELOR.servico
             UtilSmart.RegistrarLogWindows(
                 $"[01] - GerarLaudo->InserirNaFila: encontrados: {(dataSet.Tables[0].Rows != null ? dataSet.Tables[0].Rows.Count : 0)} registros");
 
-            // For each row, any queue entry for the same order and smm is removed before
-            // inserting, so one order/smm keeps a single entry. The delete ignores rcl_cod and
-            // tpcod, so it also removes entries for other exams of that order.
+            // For each row, any queue entry for the same order, smm and exam is removed before
+            // inserting, so each exam keeps a single entry.
             foreach (DataRow tables in dataSet.Tables[0].Rows)
             {
                 var id = Guid.NewGuid().ToString();
@@ -118,7 +117,7 @@ namespace Resultado.TELBELOR.servico
                 var rcl_tpcod = TextoSql(tables["rcl_tpcod"].ToString());
 
                 smart.Execute("DELETE FROM fila_rcl_clickvita WHERE os_serie =" + rcl_osm_serie +
-                                      " AND os_num=" + rcl_osm + " AND os_smm_num=" + rcl_smm);
+                                      " AND os_num=" + rcl_osm + " AND os_smm_num=" + rcl_smm + " AND rcl_cod='" + rcl_cod + "' AND rcl_tpcod='" + rcl_tpcod + "'");
                 // The local clock formatted as text, which the database compares as a date.
                 var dthr_insert = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 smart.Execute(
@@ -140,7 +139,7 @@ namespace Resultado.TELBELOR.servico
             var dthr_insert = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             var id = Guid.NewGuid();
             smart.Execute("DELETE FROM fila_rcl_clickvita WHERE os_serie =" + NumeroSql(item.OsSerie) +
-                                      " AND os_num=" + NumeroSql(item.OsNum) + " AND os_smm_num=" + NumeroSql(item.OsSmmNUm));
+                                      " AND os_num=" + NumeroSql(item.OsNum) + " AND os_smm_num=" + NumeroSql(item.OsSmmNUm) + " AND rcl_cod='" + TextoSql(item.RclCod) + "' AND rcl_tpcod='" + TextoSql(item.RclTpCod) + "'");
             smart.Execute(
                 "INSERT INTO fila_rcl_clickvita (id, os_serie, os_num, os_smm_num, rcl_tpcod, rcl_cod, os_str, pac, dthr_insert, status_rcl, status_fila) VALUES ('" +
                 id + "'," + NumeroSql(item.OsSerie) + "," + NumeroSql(item.OsNum) + "," + NumeroSql(item.OsSmmNUm) + ",'" + TextoSql(item.RclTpCod) + "','" +

@@ -87,10 +87,9 @@ namespace Resultado.TELBELOR.servico
             if (dsMinhaLista.Tables[0].Rows != null && dsMinhaLista.Tables[0].Rows.Count > 0)
             {
                 var dt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                // The update repeats the same TOP count and filter as a subquery, so the rows it
-                // marks are picked by the same rule as the rows just read. Marked rows leave
-                // PENDENTE, and the next read skips them.
-                queryInicial = $"(SELECT  TOP {QuantidadeRegistros} ID from fila_rcl_clickvita fl " + where + ")";
+                // The update marks the ids just read, so the rows it marks are the rows returned.
+                // Marked rows leave PENDENTE, and the next read skips them.
+                queryInicial = "(" + string.Join(",", dsMinhaLista.Tables[0].Rows.Cast<DataRow>().Select(r => "'" + Texto(r["ID"]) + "'")) + ")";
                 queryInicial = "update fila_rcl_clickvita set status_fila = 'PRE_EM_PROCESSAMENTO', dthr_proc='" + dt + "' WHERE ID in " + queryInicial;
                 smart.Execute(queryInicial);
             }
@@ -141,7 +140,7 @@ namespace Resultado.TELBELOR.servico
                     processStartInfo.Arguments = string.Format("{0}", idLogGeraLaudo);
                     processStartInfo.FileName = Constantes.PATHGERALAUDO;
                     processStartInfo.UseShellExecute = false;
-                    processStartInfo.RedirectStandardOutput = true;
+                    processStartInfo.RedirectStandardOutput = false;
                     Constantes.WriteLineLog("chamando geralaudo.exe");
                     var processo = Process.Start(processStartInfo);
                     var NumProcesso = processo.Id;
@@ -186,7 +185,7 @@ namespace Resultado.TELBELOR.servico
             processStartInfo.Arguments = string.Format("{0}", idLogGeraLaudo);
             processStartInfo.FileName = Constantes.PATHGERALAUDO;
             processStartInfo.UseShellExecute = false;
-            processStartInfo.RedirectStandardOutput = true;
+            processStartInfo.RedirectStandardOutput = false;
             Stopwatch sw = Stopwatch.StartNew();
             var processo = Process.Start(processStartInfo);
             var numProcesso = processo.Id;
@@ -223,7 +222,7 @@ namespace Resultado.TELBELOR.servico
                 processStartInfo.Arguments = string.Format("{0}", idLogGeraLaudo);
                 processStartInfo.FileName = Constantes.PATHGERALAUDOCONCATENAR;
                 processStartInfo.UseShellExecute = false;
-                processStartInfo.RedirectStandardOutput = true;
+                processStartInfo.RedirectStandardOutput = false;
                 Stopwatch sw = Stopwatch.StartNew();
                 var processo = Process.Start(processStartInfo);
                 var numProcesso = processo.Id;
@@ -250,7 +249,7 @@ namespace Resultado.TELBELOR.servico
                 string dtIntegracao = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
                 // This status update matches only series and order number, so every grouping of
                 // the order is marked PROCESSADO, not only this item list.
-                sql = "UPDATE arq_intconc_clickvita SET dt_integracao ='" + DateTime.Parse(dtIntegracao).ToString("yyyy-MM-dd HH:mm:ss") + @"', status = 'PROCESSADO' WHERE os_serie = " + Numero(item.OsSerie) + @" and os_num = " + Numero(item.OsNum);
+                sql = "UPDATE arq_intconc_clickvita SET dt_integracao ='" + DateTime.ParseExact(dtIntegracao, "dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture).ToString("yyyy-MM-dd HH:mm:ss") + @"', status = 'PROCESSADO' WHERE os_serie = " + Numero(item.OsSerie) + @" and os_num = " + Numero(item.OsNum);
                 smart.Execute(sql);
                 // Only rows whose tipo is BASE64 receive the file content.
                 sql = "UPDATE arq_intconc_clickvita SET arquivo = '" + Constantes.getPdfEmBranco() + @"' WHERE  os_serie = " + Numero(item.OsSerie) + @" and os_num= " + Numero(item.OsNum) + @" AND tipo = 'BASE64';";
@@ -352,7 +351,7 @@ namespace Resultado.TELBELOR.servico
                 File.Delete(outputFile);
 
                 string dtIntegracao = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
-                sql = "UPDATE arq_intconc_clickvita SET dt_integracao ='" + DateTime.Parse(dtIntegracao).ToString("yyyy-MM-dd HH:mm:ss") + @"', status = 'PROCESSADO' WHERE os_serie = " + Numero(item.OsSerie) + @" and os_num = " + Numero(item.OsNum);
+                sql = "UPDATE arq_intconc_clickvita SET dt_integracao ='" + DateTime.ParseExact(dtIntegracao, "dd/MM/yyyy HH:mm:ss", CultureInfo.CurrentCulture).ToString("yyyy-MM-dd HH:mm:ss") + @"', status = 'PROCESSADO' WHERE os_serie = " + Numero(item.OsSerie) + @" and os_num = " + Numero(item.OsNum);
                 smart.Execute(sql);
                 // The merged base64 is passed through Texto before it goes into the SQL literal.
                 sql = "UPDATE arq_intconc_clickvita SET arquivo = '" + Texto(file) + @"' WHERE  os_serie = " + Numero(item.OsSerie) + @" and os_num= " + Numero(item.OsNum) + @" AND tipo = 'BASE64';";
@@ -424,7 +423,7 @@ namespace Resultado.TELBELOR.servico
         public void ColocanarNaFilaNovamenteConcatenado(FilaEnvioClickvita item)
         {
             var smart = _iconexaoDB.getInstacia();
-            smart.Execute($"UPDATE arq_intconc_clickvita SET STATUS ='PROCESSADO' WHERE os_serie =" + Numero(item.OsSerie) + @" and os_num=" + Numero(item.OsNum));
+            smart.Execute($"UPDATE arq_intconc_clickvita SET STATUS ='PENDENTE' WHERE os_serie =" + Numero(item.OsSerie) + @" and os_num=" + Numero(item.OsNum));
         }
         public void ResetarStatusLaudosComTempoAltoProcessamentoProcessId(int tempoMinutos)
         {
@@ -549,7 +548,7 @@ namespace Resultado.TELBELOR.servico
                     // PENDENTE. Rows already PROCESSADO are never reopened.
                     foreach (var process in Process.GetProcessesByName("geralaudo"))
                     {
-                        if (process.Id == int.Parse(value["processo_id"].ToString()))
+                        if (process.Id.ToString() == value["processo_id"].ToString().Trim())
                         {
                             existe = true;
                         }

@@ -29,7 +29,7 @@ namespace Resultado.TELBELOR.servico
             }
             catch (COMException e)
             {
-                return ("Error code : " + e.ErrorCode.ToString() + ", Error message : " + e.Message);
+                throw new Exception("Error code : " + e.ErrorCode.ToString() + ", Error message : " + e.Message, e);
             }
         }
 
