@@ -110,6 +110,14 @@ namespace Resultado.Tests
             using var limpeza = new Npgsql.NpgsqlConnection(Hangfire);
             limpeza.Open();
             new Npgsql.NpgsqlCommand("DELETE FROM hangfire.hash WHERE key LIKE 'recurring-job:%'; DELETE FROM hangfire.set WHERE key = 'recurring-jobs'", limpeza).ExecuteNonQuery();
+
+            // The job table is some kB, far below a 1 MB limit: LimparTabelas leaves it alone.
+            new Npgsql.NpgsqlCommand("INSERT INTO hangfire.job (statename, invocationdata, arguments, createdat) VALUES ('Succeeded', '{}', '[]', now())", limpeza).ExecuteNonQuery();
+            var sucesso = new Npgsql.NpgsqlCommand("SELECT count(*) FROM hangfire.job WHERE statename = 'Succeeded'", limpeza);
+            long antes = (long)sucesso.ExecuteScalar();
+            new Resultado.TELBELOR.servico.PostGresService().LimparTabelas(Hangfire, 1, "S");
+            Assert.Equal(antes, (long)sucesso.ExecuteScalar());
+            new Npgsql.NpgsqlCommand("DELETE FROM hangfire.job", limpeza).ExecuteNonQuery();
         }
 
         [Fact]

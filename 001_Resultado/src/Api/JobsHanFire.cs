@@ -38,6 +38,7 @@ namespace Resultado.Api
                 var hangFireConnectionString = envioRetroativo.Trim().Equals("S") ? config.GetConnectionString("HangfireConnectionRetroativo") : config.GetConnectionString("HangfireConnection");
                 var tamanhoLimiteTabelaJob = 5000;
                 Int32.TryParse(config.GetValue<string>("LimiteTamanhoTabelaJobEmMB"), out tamanhoLimiteTabelaJob);
+                if (tamanhoLimiteTabelaJob == 0) tamanhoLimiteTabelaJob = 5000;
                 var IntervaloTempoVerificarTabelaJob = config.GetValue<string>("IntervaloTempoVerificarTabelaJob").Length > 0 ? config.GetValue<string>("IntervaloTempoVerificarTabelaJob") : "0 */12 * * *"; //padrao 12 horas "0 */12 * * *"
                 var HabilitarIntervaloTempoVerificarTabelaJob = config.GetValue<string>("HabilitarIntervaloTempoVerificarTabelaJob").Length > 0 ? config.GetValue<string>("HabilitarIntervaloTempoVerificarTabelaJob") : "N";
                 var processosManuntecao = config.GetValue<string>("ProcessosManutencao");
@@ -298,7 +299,7 @@ namespace Resultado.Api
                     {
                         // Runs against the Hangfire connection chosen above. The size limit is in
                         // megabytes, taken from LimiteTamanhoTabelaJobEmMB.
-                        RecurringJob.AddOrUpdate("Limpa a tabelade job do HangFire, evitando que ocupe espaco em disco", () => postGresService.LimparTabelas(hangFireConnectionString, tamanhoLimiteTabelaJob, HabilitarIntervaloTempoVerificarTabelaJob), timerIntegrarExamesEnviados);
+                        RecurringJob.AddOrUpdate("Limpa a tabelade job do HangFire, evitando que ocupe espaco em disco", () => postGresService.LimparTabelas(hangFireConnectionString, tamanhoLimiteTabelaJob, HabilitarIntervaloTempoVerificarTabelaJob), IntervaloTempoVerificarTabelaJob);
                     }
                     else
                     {

@@ -71,15 +71,15 @@ namespace Resultado.Api.Service
             codeProcessStartInfo.Arguments = system + " " + pathToSave;
             codeProcessStartInfo.FileName = "c:\\smart\\libs\\" + system + invokeDest + "_invoke_function.exe";
             codeProcessStartInfo.UseShellExecute = false;
-            codeProcessStartInfo.RedirectStandardOutput = true;
+            codeProcessStartInfo.RedirectStandardOutput = false;
             Constantes.WriteLineLog("chamando invoke_function.exe");
 
             try
             {
-                // Process.Start does not wait for the process to exit, so the result file is read
-                // straight away.
-                Process codeProcess = Process.Start(codeProcessStartInfo);
+                // The result file is read once the process has exited, after it has written it.
+                using Process codeProcess = Process.Start(codeProcessStartInfo);
                 int invokeId = codeProcess.Id;
+                codeProcess.WaitForExit();
 
                 nomeArquivo = @"c:\smart\temp\" + nomeArquivo;
 
@@ -97,9 +97,9 @@ namespace Resultado.Api.Service
         public String getFileName()
         {
             Random rnd = new Random();
-            // The random part is below 2^15, so 0 to 32767; the format uses mm (minutes) and hh
-            // (12-hour), e.g. 05 minutes then 2024 then 03 hours.
-            return "SMDLWL" + DateTime.Now.ToString("ddmmyyyyhhmmssfff") + rnd.Next((int)(Math.Pow(2, 15))).ToString() + ".xml";
+            // The random part is below 2^15, so 0 to 32767; the time is day, month, year, then
+            // the 24-hour clock down to milliseconds.
+            return "SMDLWL" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + rnd.Next((int)(Math.Pow(2, 15))).ToString() + ".xml";
         }
 
         public void createFile(String path)

@@ -158,13 +158,6 @@ namespace Resultado.TELBELOR.servico
                             }
                         }
                         connection.Close();
-
-                        // Compares the raw number regardless of unit, so "600 kB" with limit 500
-                        // also triggers cleanup.
-                        if (size_int >= tamanhoTabela)
-                        {
-                            ExecutarLimpeza = true;
-                        }
                     }
                     catch (Exception)
                     { }
