@@ -524,8 +524,8 @@ namespace Resultado.Informacoes
                         FileName = exePath,  //Executar diretamente
                         Arguments = argumentsComando,
                         UseShellExecute = false, // Necessário para redirecionar entrada/saída
-                        RedirectStandardOutput = true,
-                        RedirectStandardError = true,
+                        RedirectStandardOutput = false,
+                        RedirectStandardError = false,
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
@@ -794,6 +794,21 @@ namespace Resultado.Informacoes
             return list;
         }
         /// <summary>
+        /// Sets a label's text on the thread that owns the form, since ResetRegistros also runs
+        /// from Loop on a thread-pool thread.
+        /// </summary>
+        private void DefinirTexto(Label label, string texto)
+        {
+            if (label.InvokeRequired)
+            {
+                label.BeginInvoke((Action)(() => label.Text = texto));
+            }
+            else
+            {
+                label.Text = texto;
+            }
+        }
+        /// <summary>
         /// This method has no awaits, so it runs synchronously to the end. Loop therefore starts
         /// the next pass only after this one returns. The 60 second pause at the bottom applies
         /// only to the paths that do not return early.
@@ -818,7 +833,7 @@ namespace Resultado.Informacoes
             // unread file falls back to a line whose count is 0. A line without "@", or with a
             // non-numeric count, throws here.
             int qtdRegistrosFila = int.Parse((listRegistros.Count() > 0 ? listRegistros.ToArray() : new string[] { "2020-01-01@0" })[0].Split('@')[1]);
-            lblTotalRegistros.Text = qtdRegistrosFila.ToString();
+            DefinirTexto(lblTotalRegistros, qtdRegistrosFila.ToString());
 
             string fileNameRegistrosReset = "log_quantidade_registros_filareset.txt";
             path = Path.Combine(pathWorkDir, fileNameRegistrosReset);
@@ -853,7 +868,7 @@ namespace Resultado.Informacoes
                     // when the host and reset counts are equal, and it has no timeout.
                     while (qtdRegistrosFilaHost != qtdRegistrosFilaReset)
                     {
-                        lblWait.Text = "Aguardando analise fila host, fila reset...";
+                        DefinirTexto(lblWait, "Aguardando analise fila host, fila reset...");
                         executarAwaitSemTela("CRF");
                         Thread.Sleep(5000);
 
@@ -872,7 +887,7 @@ namespace Resultado.Informacoes
                         listRegistrosHost = ReadFileTentativas(path, 1);
                         qtdRegistrosFilaHost = int.Parse((listRegistrosHost.Count() > 0 ? listRegistrosHost.ToArray() : new string[] { "0" })[0]);
                     }
-                    lblWait.Text = "";
+                    DefinirTexto(lblWait, "");
 
                     KillProcess("geralaudo");
                     KillProcess("geralaudoConcatenar");
@@ -899,7 +914,7 @@ namespace Resultado.Informacoes
                             // the read retries.
                             while (!resetBitOk)
                             {
-                                lblWait.Text = "Aguardando fila reset...";
+                                DefinirTexto(lblWait, "Aguardando fila reset...");
                                 executarAwaitSemTela("CROK");
                                 Thread.Sleep(1000);
 
@@ -919,7 +934,7 @@ namespace Resultado.Informacoes
                                 }
                             }
                         }
-                        lblWait.Text = "";
+                        DefinirTexto(lblWait, "");
 
                         DispararModos();
 
@@ -931,13 +946,13 @@ namespace Resultado.Informacoes
                         // Counts completed restarts for display only. It is never reset while the
                         // form lives.
                         contadorResetQtd++;
-                        lblReset.Text = "Reset: " + dataRegistroRemovido.ToString("dd/MM/yyyy HH:mm:ss") + " (" + contadorResetQtd.ToString() + "x)...";
+                        DefinirTexto(lblReset, "Reset: " + dataRegistroRemovido.ToString("dd/MM/yyyy HH:mm:ss") + " (" + contadorResetQtd.ToString() + "x)...");
                         // Exits early as soon as the reset queue count rises above 0. Otherwise it
                         // exits when the deadline passes. Each pass takes at least 4 seconds plus
                         // the CRF run.
                         while (date1 > dataRegistroRemovido)
                         {
-                            lblWait.Text = "Aguardando fila reset(2)...";
+                            DefinirTexto(lblWait, "Aguardando fila reset(2)...");
                             Thread.Sleep(2000);
                             executarAwaitSemTela("CRF");
                             Thread.Sleep(2000);
@@ -950,15 +965,15 @@ namespace Resultado.Informacoes
                             qtdRegistrosFilaReset = int.Parse(listRegistrosReset.Count > 0 ? listRegistrosReset.ToArray()[0] : "0");
                             if (qtdRegistrosFilaReset > 0)
                             {
-                                lblReset.Text = "Reset: " + (DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")) + " (" + contadorResetQtd.ToString() + "x), saiu fila reset.";
-                                lblWait.Text = "";
+                                DefinirTexto(lblReset, "Reset: " + (DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")) + " (" + contadorResetQtd.ToString() + "x), saiu fila reset.");
+                                DefinirTexto(lblWait, "");
                                 return;
                             }
                             dataRegistroRemovido = DateTime.Now;
                         }
-                        lblReset.Text = "Reset: " + (DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")) + " (" + contadorResetQtd.ToString() + "x), saiu timer.";
+                        DefinirTexto(lblReset, "Reset: " + (DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")) + " (" + contadorResetQtd.ToString() + "x), saiu timer.");
 
-                        lblWait.Text = "";
+                        DefinirTexto(lblWait, "");
                         return;
                     }
                 }

@@ -95,6 +95,19 @@ namespace Resultado.Tests
         }
 
         [Fact]
+        public void ProgramaSemTelaComMuitaSaidaTermina()
+        {
+            string programa = Path.Combine(Base, "muita-saida.sh");
+            // Past the pipe buffer on each output that is not the runner's own, which keeps the log clean.
+            File.WriteAllText(programa, "#!/bin/sh\nfor fd in 1 2; do [ \"$(readlink /proc/$PPID/fd/$fd)\" = \"$(readlink /proc/$$/fd/$fd)\" ] || head -c 300000 /dev/zero >&$fd; done\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + programa).WaitForExit();
+
+            var execucao = System.Threading.Tasks.Task.Run(() => Formulario().RunExeAwaitSemTela(programa, ""));
+
+            Assert.True(execucao.Wait(TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
         public void ResetRegistrosLeAContagemDaFila()
         {
             var form = Formulario();
