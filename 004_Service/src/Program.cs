@@ -10,5 +10,3 @@ IHost host = Host.CreateDefaultBuilder(args)
               .Build();
 
 await host.RunAsync();
-
-host.Run();

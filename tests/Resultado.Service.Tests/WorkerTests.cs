@@ -60,6 +60,30 @@ namespace Resultado.Tests
         }
 
         [Fact]
+        public void ErroNoLacoFalhaOServico()
+        {
+            File.WriteAllText(Path.Combine(Base, "appsettings.json"), "{ \"ProcessoMain\": \"MAIN\", \"AutoExec\": \"S\" }");
+            var worker = new Worker();
+
+            worker.StartAsync(CancellationToken.None);
+
+            Assert.Throws<AggregateException>(() => worker.ExecuteTask.Wait(20000));
+        }
+
+        [Fact]
+        public void ParadoPeloSistemaTerminaSemErro()
+        {
+            Preparar("N");
+            var servico = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(Base, "Resultado.Service")) { RedirectStandardOutput = true });
+            while (!servico.StandardOutput.ReadLine().Contains("rodando")) { }
+
+            System.Diagnostics.Process.Start("kill", "-TERM " + servico.Id).WaitForExit();
+
+            Assert.True(servico.WaitForExit(20000));
+            Assert.Equal(0, servico.ExitCode);
+        }
+
+        [Fact]
         public void ExtractZipTrocaAPastaInteira()
         {
             var (pasta, _) = Preparar("N");

@@ -92,9 +92,10 @@ namespace Resultado.Service
                             {
                                 processo1.Start();
 
-                                // Lê a saída e o erro de forma assíncrona
-                                string output = await processo1.StandardOutput.ReadToEndAsync();
+                                // Lê a saída e o erro de forma assíncrona, os dois ao mesmo tempo
+                                Task<string> saida = processo1.StandardOutput.ReadToEndAsync();
                                 string error = await processo1.StandardError.ReadToEndAsync();
+                                string output = await saida;
 
                                 // Aguarda o término do processo
                                 processo1.WaitForExit();
@@ -124,9 +125,10 @@ namespace Resultado.Service
             }
             catch (Exception ex)
             {
-                // Any exception ends ExecuteAsync for good, because the loop sits inside this try
-                // and is not restarted.
+                // Any exception ends the loop, which sits inside this try; it is rethrown so the
+                // host stops with the failure instead of running on without the loop.
                 Console.WriteLine(ex.Message.ToString() + ":" + ex.StackTrace);
+                throw;
             }
         }
 
