@@ -61,17 +61,17 @@ INSERT INTO psv VALUES ('M1', 'Dr. Carlos', '1133334444', 'carlos@example.com', 
         }
 
         /// <summary>ML: the portal payloads of each order.</summary>
-        public void Montar()
+        public void Montar(int paralelos = 4)
         {
-            Laudo.IntegrarLaudo(UrlReq, UrlExame, "", 20, 4);
+            Laudo.IntegrarLaudo(UrlReq, UrlExame, "", 20, paralelos);
             Standins.Esperar(() => Contar("arquivos_integracao_clickvita WHERE status IN ('PROCESSANDO(1)', 'PROCESSANDO(2)', 'PROCESSANDO(3)', 'AGD_PROCESSAMENTO')") == 0
                 && Contar("arq_intconc_clickvita WHERE tipo = 'HEAD'") == 2);
         }
 
         /// <summary>GLC: one merged PDF per order.</summary>
-        public void Concatenar()
+        public void Concatenar(int paralelos = 4)
         {
-            Laudo.GerarLaudosConcatenados(20, 4);
+            Laudo.GerarLaudosConcatenados(20, paralelos);
             Standins.Esperar(() => Contar("arq_intconc_clickvita WHERE tipo = 'BASE64' AND status = 'PROCESSADO' AND arquivo LIKE 'JVBER%'") == 2);
         }
     }

@@ -32,6 +32,26 @@ namespace Resultado.Tests
         }
 
         [Fact]
+        public void SemArgumentoIniciaRodaOFluxoEParaSemErro()
+        {
+            Banco.Conexao();
+            var inicio = new ProcessStartInfo(Path.GetFullPath("Resultado.Monitor")) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            inicio.Environment["LANG"] = "pt_BR.UTF-8";
+            using var processo = Process.Start(inicio);
+            string linha;
+            while ((linha = processo.StandardOutput.ReadLine()) != null && !linha.Contains("Worker rodando")) { }
+            Assert.NotNull(linha);
+            Thread.Sleep(3000);
+
+            Process.Start("kill", "-TERM " + processo.Id).WaitForExit();
+            processo.StandardOutput.ReadToEnd();
+
+            Assert.True(processo.WaitForExit(60000));
+            Assert.Equal(0, processo.ExitCode);
+            Assert.DoesNotContain("Unhandled exception", processo.StandardError.ReadToEnd());
+        }
+
+        [Fact]
         public void CrfContaAsFilasNoConsoleENosArquivos()
         {
             var smart = Banco.Conexao().getInstacia();

@@ -97,6 +97,22 @@ INSERT INTO arquivos_integracao_clickvita (id_arquivo, os_serie, os_num, os_smm_
         }
 
         [Fact]
+        public void UmProcessoParaleloPorVezNaoTrava()
+        {
+            var monitor = new Monitor("N");
+            monitor.Gerar();
+            bool Termina(Action passo) => Task.Run(passo).Wait(TimeSpan.FromSeconds(90));
+
+            Assert.True(Termina(() => monitor.Montar(1)));
+            Assert.True(Termina(() => monitor.Concatenar(1)));
+            Assert.True(Termina(() => monitor.Laudo.EnviarLaudos(Monitor.UrlReq, Monitor.UrlExame, "N", 1)));
+            Standins.Esperar(() => monitor.Contar("arquivos_integracao_clickvita WHERE status = 'FINALIZADO'") == 3);
+            Thread.Sleep(1100); // the portal's files of these sends stay out of the next test's one-second window
+            monitor.Smart.Execute("INSERT INTO arq_intconc_clickvita (id, os_serie, os_num, os_smm_nums, status, tipo) VALUES ('C1', 1, 100, '1', 'PROCESSADO', 'BASE64'), ('C2', 1, 200, '1', 'PROCESSADO', 'BASE64')");
+            Assert.True(Termina(() => monitor.Laudo.MatarProcessosAltoTempoProcessamento(20, 1)));
+        }
+
+        [Fact]
         public void IlGuardaOErroDoPortal()
         {
             var monitor = new Monitor();

@@ -524,7 +524,7 @@ namespace Resultado.TELBELOR.servico
             }
             finally
             {
-                contadorParalelos = contadorParalelos - 1;
+                System.Threading.Interlocked.Decrement(ref contadorParalelos);
                 sw1.Stop();
                 if (lErro)
                 {

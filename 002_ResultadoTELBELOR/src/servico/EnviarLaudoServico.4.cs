@@ -228,7 +228,7 @@ namespace Resultado.TELBELOR.servico
 
             finally
             {
-                contadorParalelos = contadorParalelos - 1;
+                System.Threading.Interlocked.Decrement(ref contadorParalelos);
                 sw.Stop();
 
                 if (falhaProcesso)

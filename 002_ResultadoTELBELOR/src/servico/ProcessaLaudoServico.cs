@@ -369,7 +369,7 @@ namespace Resultado.TELBELOR.servico
             {
                 // paralelos is passed by ref and always goes down by one here, on success and on
                 // failure, so the caller's running count drops once the job finishes.
-                paralelos--;
+                System.Threading.Interlocked.Decrement(ref paralelos);
             }
         }
         public string GeraLaudoIndividualQtdProcessos(FilaRCLClickvita item, int totalProcessosParalelos, int tempoParaProcessarMinutos)

@@ -175,7 +175,7 @@ namespace Resultado.Monitor
                 var msgdebug = $"fluxo do while de fora contadorParalelos: {contadorParalelos}, x: {x}, y:{y} rodando as: {DateTimeOffset.Now}";
                 _logger.LogInformation(msgdebug);
 
-                while (contadorParalelos >= totalProcessosParalelos)
+                while (contadorParalelos > totalProcessosParalelos)
                 {
                     msgdebug = $"Entrou no while da quantidade de threads contadorParalelos: {contadorParalelos}, x: {x}, y:{y} rodando as: {DateTimeOffset.Now}";
                     _logger.LogInformation(msgdebug);
@@ -237,8 +237,8 @@ namespace Resultado.Monitor
         }
 
         /// <summary>
-        /// The first argument picks the step. An empty argument also matches the INI branch below,
-        /// so the process ends there after initialisation.
+        /// The first argument picks the step. An empty argument initialises as INI does, then runs
+        /// every step.
         /// </summary>
         public async void StartApp(CancellationToken stoppingToken)
         {
@@ -257,9 +257,9 @@ namespace Resultado.Monitor
 
                 serviceLaudo.Inicializa();
                 serviceLaudo.ResetarArquivosIntegracao(tempoEmMinutos);
-                // Ends the whole process, so the INI mode runs once and never reaches the loops
-                // below.
-                Environment.Exit(0);
+                // INI ends the whole process, so it runs once; with no argument the loops below
+                // run next.
+                if (tipoExecucao == "INI") Environment.Exit(0);
             }
 
             if (tipoExecucao == "" || tipoExecucao == "MGL")
@@ -400,8 +400,8 @@ namespace Resultado.Monitor
                     }
 
                     // IntervaloThread is in milliseconds, already converted from the minutes set
-                    // in the configuration.
-                    await Task.Delay(this.IntervaloThread, stoppingToken);
+                    // in the configuration. WhenAny ends the wait on a stop without throwing.
+                    await Task.WhenAny(Task.Delay(this.IntervaloThread, stoppingToken));
                 }
             }
         }

@@ -449,13 +449,13 @@ namespace Resultado.Monitor.Service
                 {
                     String jobId = "";
 
-                    // The slot is counted before the wait. With a cap of 1, the first item already
-                    // waits until a running task lowers the counter.
-                    contadorParalelos++;
+                    // The slot is counted before the wait, which lasts while the running tasks
+                    // and this one are over the cap. With a cap of 1, the first item starts at once.
+                    Interlocked.Increment(ref contadorParalelos);
 
                     // Only the tasks can end this wait, by lowering the captured counter. Nothing
                     // in this loop decrements it.
-                    while (contadorParalelos >= totalProcessosParalelos)
+                    while (contadorParalelos > totalProcessosParalelos)
                     {
                         System.Threading.Thread.Sleep(1000);
                     }
@@ -553,9 +553,9 @@ namespace Resultado.Monitor.Service
 
                     // The counter works as in IntegrarLaudo: it is raised here and can only be
                     // lowered by EnviarLaudosConcatenados through the ref argument.
-                    contadorParalelos++;
+                    Interlocked.Increment(ref contadorParalelos);
 
-                    while (contadorParalelos >= totalProcessosParalelos)
+                    while (contadorParalelos > totalProcessosParalelos)
                     {
                         System.Threading.Thread.Sleep(1000);
                     }
@@ -692,11 +692,10 @@ namespace Resultado.Monitor.Service
 
 
                     String jobId = "";
-                    contadorParalelos++;
+                    Interlocked.Increment(ref contadorParalelos);
 
-                    // Nothing in this loop lowers contadorParalelos, so it waits once the count
-                    // reaches totalProcessosParalelos.
-                    while (contadorParalelos >= totalProcessosParalelos)
+                    // The task below lowers contadorParalelos, so the wait ends once it has run.
+                    while (contadorParalelos > totalProcessosParalelos)
                     {
 
                         System.Threading.Thread.Sleep(1000);
@@ -704,6 +703,7 @@ namespace Resultado.Monitor.Service
 
                     Task.Run(async () =>
                     {
+                        Interlocked.Decrement(ref contadorParalelos);
                     });
 
                     Thread.Sleep(100);
@@ -878,9 +878,9 @@ namespace Resultado.Monitor.Service
                     }
                     else
                     {
-                        contadorParalelos++;
+                        Interlocked.Increment(ref contadorParalelos);
 
-                        while (contadorParalelos >= totalProcessosParalelos)
+                        while (contadorParalelos > totalProcessosParalelos)
                         {
                             System.Threading.Thread.Sleep(1000);
                         }
