@@ -142,7 +142,7 @@ namespace Resultado.TELBELOR.servico
                     processStartInfo.UseShellExecute = false;
                     processStartInfo.RedirectStandardOutput = false;
                     Constantes.WriteLineLog("chamando geralaudo.exe");
-                    var processo = Process.Start(processStartInfo);
+                    using var processo = Process.Start(processStartInfo);
                     var NumProcesso = processo.Id;
                     Constantes.WriteLineLog($"Número do processo {NumProcesso} ");
                     Constantes.WriteLineLog("Processo finalizado !!!");
@@ -187,7 +187,7 @@ namespace Resultado.TELBELOR.servico
             processStartInfo.UseShellExecute = false;
             processStartInfo.RedirectStandardOutput = false;
             Stopwatch sw = Stopwatch.StartNew();
-            var processo = Process.Start(processStartInfo);
+            using var processo = Process.Start(processStartInfo);
             var numProcesso = processo.Id;
             Constantes.WriteLineLog($"GeraLaudoIndividual: {processStartInfo.FileName} {processStartInfo.Arguments} Numero do processo: {numProcesso}");
             UtilSmart.RegistrarLogWindows($"GeraLaudoIndividual: {processStartInfo.FileName} {processStartInfo.Arguments} Numero do processo: {numProcesso}");
@@ -224,7 +224,7 @@ namespace Resultado.TELBELOR.servico
                 processStartInfo.UseShellExecute = false;
                 processStartInfo.RedirectStandardOutput = false;
                 Stopwatch sw = Stopwatch.StartNew();
-                var processo = Process.Start(processStartInfo);
+                using var processo = Process.Start(processStartInfo);
                 var numProcesso = processo.Id;
                 Constantes.WriteLineLog($"GeraLaudoIndividualConcatenado: {processStartInfo.FileName} {processStartInfo.Arguments} Numero do processo: {numProcesso}");
                 UtilSmart.RegistrarLogWindows($"GeraLaudoIndividualConcatenado: {processStartInfo.FileName} {processStartInfo.Arguments} Numero do processo: {numProcesso}");
