@@ -42,13 +42,14 @@ namespace Resultado.Tests
                           "INSERT INTO smk (smk_cod, smk_tipo, smk_nome, smk_ind_web_laudo) VALUES ('HMG', 'S', 'Hemograma', 'S'), ('GLI', 'S', 'Glicose', 'S');" +
                           "INSERT INTO rcl (rcl_osm_serie, rcl_osm, rcl_smm, rcl_cod, rcl_tpcod, rcl_pac, rcl_stat, rcl_dthr_lib) VALUES (1, 100, 1, 'HMG', 'S', 7, 'L', '2026-12-01 10:00:00'), (1, 100, 1, 'GLI', 'S', 7, 'L', '2026-12-01 10:00:00')");
             var fila = new InsereLaudoNaFilaService(conexao);
+            string Ids() => string.Join(",", Banco.Linhas(smart, "SELECT id FROM fila_rcl_clickvita ORDER BY id").Cast<System.Data.DataRow>().Select(r => r[0]));
 
             fila.InserirNaFila("01/01/2026", "2026-01-01 00:00:00", "N");
-            string ids = string.Join(",", Banco.Linhas(smart, "SELECT id FROM fila_rcl_clickvita ORDER BY id").Cast<System.Data.DataRow>().Select(r => r[0]));
+            string ids = Ids();
             fila.InserirNaFila("01/01/2026", "2026-01-01 00:00:00", "N");
 
             Assert.Equal(2, ids.Split(',').Length);
-            Assert.Equal(ids, string.Join(",", Banco.Linhas(smart, "SELECT id FROM fila_rcl_clickvita ORDER BY id").Cast<System.Data.DataRow>().Select(r => r[0])));
+            Assert.Equal(ids, Ids());
         }
 
         [Fact]
