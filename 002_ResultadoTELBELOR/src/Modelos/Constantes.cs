@@ -140,10 +140,10 @@ namespace Resultado.TELBELOR.Modelos
         /// Asks wmic for the creation time of the given process. Returns a boxed DateTime, or null
         /// when wmic prints nothing.
         /// </summary>
-        public static object StartProcess(int processId)
+        public static object DataInicioProcesso(int processId)
         {
             
-            Process sb3 = Process.Start(new ProcessStartInfo()
+            Process processo = Process.Start(new ProcessStartInfo()
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -153,9 +153,9 @@ namespace Resultado.TELBELOR.Modelos
 
             // Waiting before reading works only while the output is small enough not to fill the
             // pipe buffer.
-            sb3.WaitForExit();
-            String V_RETORNO = sb3.StandardOutput.ReadToEnd();
-            sb3.Close();
+            processo.WaitForExit();
+            String V_RETORNO = processo.StandardOutput.ReadToEnd();
+            processo.Close();
             if (V_RETORNO != null && V_RETORNO.TrimStart().TrimEnd().Trim().Length > 0)
             {
                 // wmic prints the CreationDate header, then a timestamp whose first 14 digits are

@@ -25,7 +25,7 @@ namespace Resultado.TELBELOR.servico
             var falhaProcesso = false;
             Constantes.WriteLineLog("Inicio do processo EnviarLaudosConcatenados");
             var msgErro = string.Empty;
-            String listaDeItens2 = "";
+            String listaDeItens = "";
 
             Console.WriteLine("[04] - EnviarLaudos->BuscarLaudosConcatenarIntegrar_listaOs_EnviarLaudosConcatenados: inicio -> osnum: " + item.OsNum + " - serie: " + item.OsSerie);
             UtilSmart.RegistrarLogWindows("[04] - EnviarLaudos->BuscarLaudosConcatenarIntegrar_listaOs_EnviarLaudosConcatenados: inicio -> osnum: " + item.OsNum + " - serie: " + item.OsSerie);
@@ -41,12 +41,12 @@ namespace Resultado.TELBELOR.servico
                 var listaLaudoPorOsSerieOsNum = minhaLista.Where(x => x.OsNum == item.OsNum && x.OsSerie == item.OsSerie).ToList();
                 BuscarBase64LaudosConcatenarIntegrar(listaLaudoPorOsSerieOsNum);
 
-                listaDeItens2 = string.Join(", ", listaLaudoPorOsSerieOsNum.Select(p => p.OsSmmNUm));
+                listaDeItens = string.Join(", ", listaLaudoPorOsSerieOsNum.Select(p => p.OsSmmNUm));
 
                 Console.WriteLine("[04] - EnviarLaudos->BuscarLaudosConcatenarIntegrar_listaOs_EnviarLaudosConcatenados inicio -> osnum: " + listaLaudoPorOsSerieOsNum.FirstOrDefault().OsNum
-                    + " - serie: " + listaLaudoPorOsSerieOsNum.FirstOrDefault().OsSerie + " - itens: " + listaDeItens2);
+                    + " - serie: " + listaLaudoPorOsSerieOsNum.FirstOrDefault().OsSerie + " - itens: " + listaDeItens);
                 UtilSmart.RegistrarLogWindows("[04] - EnviarLaudos->BuscarLaudosConcatenarIntegrar_listaOs_EnviarLaudosConcatenados inicio -> osnum: " + listaLaudoPorOsSerieOsNum.FirstOrDefault().OsNum
-                    + " - serie: " + listaLaudoPorOsSerieOsNum.FirstOrDefault().OsSerie + " - itens: " + listaDeItens2);
+                    + " - serie: " + listaLaudoPorOsSerieOsNum.FirstOrDefault().OsSerie + " - itens: " + listaDeItens);
 
                 var filaEnvioClickvitaHeader = listaLaudoPorOsSerieOsNum.Where(x => x.tipo == "HEAD").FirstOrDefault();
                 var filaEnvioClickvitaLaudosEmtermosDeExams = listaLaudoPorOsSerieOsNum.Where(x => x.tipo == "EXAM");
@@ -59,9 +59,9 @@ namespace Resultado.TELBELOR.servico
                 var headerJson = DecodeBase64(filaEnvioClickvitaHeader.arquivo);
                 var filaEnvioClickvita64LaudosEmtermosDeExamsPorListajson = filaEnvioClickvitaLaudosEmtermosDeExams.Select(x => x.arquivo).ToList();
 
-                foreach (var base64q in filaEnvioClickvita64LaudosEmtermosDeExamsPorListajson)
+                foreach (var laudoBase64 in filaEnvioClickvita64LaudosEmtermosDeExamsPorListajson)
                 {
-                    filaEnvioClickvitabase64LaudoInListJson.Add(DecodeBase64(base64q));
+                    filaEnvioClickvitabase64LaudoInListJson.Add(DecodeBase64(laudoBase64));
                 }
 
                 var requesteHeader = JsonConvert.DeserializeObject<ReceiverRequest>(headerJson);
@@ -84,7 +84,7 @@ namespace Resultado.TELBELOR.servico
                     _smartTransaction.Execute("UPDATE arquivos_integracao_clickvita SET status = 'COMUNICANDO(1)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='CONCATENANDOLAUDOS' and os_smm_num=" + itensEnvio.OsSmmNUm);
                 }
 
-                var response1 = requisicao(urlReq, "POST", "application/json", "*/*", JsonConvert.SerializeObject(requesteHeader), "", "");
+                var respostaCabecalho = requisicao(urlReq, "POST", "application/json", "*/*", JsonConvert.SerializeObject(requesteHeader), "", "");
 
                 if (logarDadosClickVita.Equals("S"))
                 {
@@ -96,10 +96,10 @@ namespace Resultado.TELBELOR.servico
                     catch (Exception) { }
                 }
 
-                if (!response1[0].Trim().Equals("ok"))
+                if (!respostaCabecalho[0].Trim().Equals("ok"))
                 {
-                    var fgf = JsonConvert.DeserializeObject<ErroRequest>(response1[1]);
-                    msgErro = String.Join(',', fgf.errors);
+                    var erroRequest = JsonConvert.DeserializeObject<ErroRequest>(respostaCabecalho[1]);
+                    msgErro = String.Join(',', erroRequest.errors);
 
                     if (msgErro.Length > 500)
                     {
@@ -127,7 +127,7 @@ namespace Resultado.TELBELOR.servico
 
                 foreach (var itens in filaEnvioClickvitabase64LaudoInListJson)
                 {
-                    var response3 = requisicao(urlExame, "POST", "application/json", "*/*", itens, "", "");
+                    var respostaExame = requisicao(urlExame, "POST", "application/json", "*/*", itens, "", "");
 
                     if (logarDadosClickVita.Equals("S"))
                     {
@@ -139,10 +139,10 @@ namespace Resultado.TELBELOR.servico
                         catch (Exception) { }
                     }
 
-                    if (!response3[0].Trim().Equals("ok"))
+                    if (!respostaExame[0].Trim().Equals("ok"))
                     {
-                        var fgf = JsonConvert.DeserializeObject<ErroRequest>(response3[1]);
-                        msgErro = String.Join(',', fgf.errors);
+                        var erroRequest = JsonConvert.DeserializeObject<ErroRequest>(respostaExame[1]);
+                        msgErro = String.Join(',', erroRequest.errors);
 
                         if (msgErro.Length > 500)
                         {
@@ -234,19 +234,19 @@ namespace Resultado.TELBELOR.servico
                 if (falhaProcesso)
                 {
                     Console.WriteLine($"[04] - EnviarLaudos->BuscarLaudosConcatenarIntegrar_listaOs_EnviarLaudosConcatenados ##ERRO## - {DateTimeOffset.Now} - final -> {(int)Math.Round(sw.Elapsed.TotalSeconds)}"
-                    + " | osnum: " + item.OsNum + " - serie: " + item.OsSerie + " - itens: " + listaDeItens2);
+                    + " | osnum: " + item.OsNum + " - serie: " + item.OsSerie + " - itens: " + listaDeItens);
 
                     UtilSmart.RegistrarLogErroWindows($"[04] - EnviarLaudos->BuscarLaudosConcatenarIntegrar_listaOs_EnviarLaudosConcatenados ##ERRO## - {DateTimeOffset.Now} - final -> {(int)Math.Round(sw.Elapsed.TotalSeconds)}"
-                    + " | osnum: " + item.OsNum + " - serie: " + item.OsSerie + " - itens: " + listaDeItens2);
+                    + " | osnum: " + item.OsNum + " - serie: " + item.OsSerie + " - itens: " + listaDeItens);
 
                 }
                 else
                 {
                     Console.WriteLine($"[04] - EnviarLaudos->BuscarLaudosConcatenarIntegrar_listaOs_EnviarLaudosConcatenados final -> {(int)Math.Round(sw.Elapsed.TotalSeconds)}"
-                    + " | osnum: " + item.OsNum + " - serie: " + item.OsSerie + " - itens: " + listaDeItens2);
+                    + " | osnum: " + item.OsNum + " - serie: " + item.OsSerie + " - itens: " + listaDeItens);
 
                     UtilSmart.RegistrarLogErroWindows($"[04] - EnviarLaudos->BuscarLaudosConcatenarIntegrar_listaOs_EnviarLaudosConcatenados final -> {(int)Math.Round(sw.Elapsed.TotalSeconds)}"
-                    + " | osnum: " + item.OsNum + " - serie: " + item.OsSerie + " - itens: " + listaDeItens2);
+                    + " | osnum: " + item.OsNum + " - serie: " + item.OsSerie + " - itens: " + listaDeItens);
                 }
 
             }
@@ -325,11 +325,11 @@ namespace Resultado.TELBELOR.servico
 
             List<FilaEnvioClickvita> lista = new List<FilaEnvioClickvita>();
 
-            var _smartTra = _iconexaoDB.getInstacia();
+            var smart = _iconexaoDB.getInstacia();
 
             string query = "select rcl_cod, rcl_pac, rcl_smm, rcl_stat from rcl where rcl_osm_serie = " + OsSerie + " and rcl_osm = " + OsNum;
 
-            var dataSet = _smartTra.getDataSet(query);
+            var dataSet = smart.getDataSet(query);
 
 
             foreach (DataRow dataRow in dataSet.Tables[0].Rows)
@@ -390,7 +390,7 @@ namespace Resultado.TELBELOR.servico
 
             if (Process.GetProcessesByName("geralaudoConcatenar").Count() >= totalProcessosParalelos)
             {
-                ColocanarNaFilaNovamente(OsSerie, OsNum);
+                ColocarNaFilaNovamente(OsSerie, OsNum);
                 Constantes.WriteLineLog("GeraLaudoConcatenadoEIndividual_ColocadoNaFila: os: " + OsNum + " serie: " + OsSerie + " itens:" + itensJuntar);
                 throw new Exception("GeraLaudoConcatenadoEIndividual_ColocadoNaFila: os: " + OsNum + " serie: " + OsSerie + " itens:" + itensJuntar);
             }
@@ -442,7 +442,7 @@ namespace Resultado.TELBELOR.servico
 
             if (Process.GetProcessesByName("geralaudoConcatenar").Count() >= totalProcessosParalelos)
             {
-                ColocanarNaFilaNovamente(OsSerie, OsNum);
+                ColocarNaFilaNovamente(OsSerie, OsNum);
                 Constantes.WriteLineLog("GeraLaudoConcatenadoEIndividual_ColocadoNaFila: os: " + OsNum + " serie: " + OsSerie + " itens:" + itensJuntar);
                 throw new Exception("GeraLaudoConcatenadoEIndividual_ColocadoNaFila: os: " + OsNum + " serie: " + OsSerie + " itens:" + itensJuntar);
             }
@@ -477,7 +477,7 @@ namespace Resultado.TELBELOR.servico
             return laudoCaminhoIndividual;
         }
 
-        private void ColocanarNaFilaNovamente(string osSerie, string osNum)
+        private void ColocarNaFilaNovamente(string osSerie, string osNum)
         {
             var _smart = _iconexaoDB.getInstacia();
 
@@ -523,7 +523,7 @@ namespace Resultado.TELBELOR.servico
 
                 if (proc != null)
                 {
-                    var t = Constantes.StartProcess(proc.Id);
+                    var t = Constantes.DataInicioProcesso(proc.Id);
                     if (t != null)
                     {
                         if (DateTime.Now.Subtract((DateTime)t).TotalSeconds > (tempoParaProcessarMinutos * 60))

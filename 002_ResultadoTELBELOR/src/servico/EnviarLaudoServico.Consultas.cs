@@ -206,10 +206,10 @@ namespace Resultado.TELBELOR.servico
             // Ordered newest first because execConsulta keeps only the first row.
             string query = "select dll_edl_cod from dll where dll_osm_serie=" + Numero(OsSerie) + " and dll_osm_num=" + Numero(OsNum) + " and dll_smm_num=" + Numero(OsSmmNUm) + " order by dll_dthr desc";
 
-            DataRow drai = execConsulta(query, smart);
-            if (ValidaDataRow(drai, "dll_edl_cod"))
+            DataRow dllDr = execConsulta(query, smart);
+            if (ValidaDataRow(dllDr, "dll_edl_cod"))
             {
-                string query2 = "select edl_ind_laudo_quarentena, edl_ind_bloq_weblaudos from edl where edl_cod ='" + TratarAspas(drai["dll_edl_cod"].ToString().Trim()) + "'";
+                string query2 = "select edl_ind_laudo_quarentena, edl_ind_bloq_weblaudos from edl where edl_cod ='" + TratarAspas(dllDr["dll_edl_cod"].ToString().Trim()) + "'";
                 DataRow dr = execConsulta(query2, smart);
                 if(ValidaDataRow(dr, "edl_ind_laudo_quarentena"))
                 {

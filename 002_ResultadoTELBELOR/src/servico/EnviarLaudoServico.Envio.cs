@@ -50,9 +50,9 @@ namespace Resultado.TELBELOR.servico
 
                 // Removes duplicates, because the same item can come from both the in-memory list
                 // and the table.
-                lSmmNumsPendentes = lSmmNumsPendentes.Select(x => x).Distinct().ToList();
+                lSmmNumsPendentes = lSmmNumsPendentes.Distinct().ToList();
 
-                lSmmNums = string.Join(", ", lSmmNumsPendentes.Select(p => p));
+                lSmmNums = string.Join(", ", lSmmNumsPendentes);
 
                 // Status moves through AGD_PROCESSAMENTO, PROCESSANDO(1), PROCESSANDO(2),
                 // PROCESSANDO(3) and CONCATENANDOLAUDOS. Each update matches only rows in the
@@ -102,19 +102,17 @@ namespace Resultado.TELBELOR.servico
 
                 var osStr = minhaLista.Where(w => w.OsSerie.Equals(item.OsSerie) && w.OsNum.Equals(item.OsNum)).FirstOrDefault().OsStr;
                 var setor = buscarUnidadeSetor(osStr, banco);
-                // setordr1 holds the same value as setordr and is not read afterwards.
                 var setordr = setor["str_str_cod"].ToString().Trim();
-                var setordr1 = setor["str_str_cod"].ToString().Trim();
                 osStr = setor["str_cod"].ToString().Trim();
 
                 if (setordr != null && setordr.Length > 0)
                 {
                     // Buscar gcc do setor informado
-                    var datarow1 = buscarUnidadeGcc(setordr, banco);
+                    var gccDr = buscarUnidadeGcc(setordr, banco);
                     // An unknown sector sends every unfinished item of the order to ERRO, logs the
                     // first item's details with the step 'SETOR NAO CADASTRADO', and stops without
                     // queuing anything.
-                    if (datarow1 == null)
+                    if (gccDr == null)
                     {
                         var date = DateTime.Now;
                         string data = date.ToString("yyyy-MM-dd HH:mm:ss");
@@ -133,7 +131,7 @@ namespace Resultado.TELBELOR.servico
                     }
                     else
                     {
-                        osStr = datarow1["gcc_str_cod"].ToString();
+                        osStr = gccDr["gcc_str_cod"].ToString();
                         var empDr = buscarUnidadeSetor(osStr, banco);
                         // The company code is read and then discarded; only osStr changes in this
                         // branch.
@@ -144,11 +142,11 @@ namespace Resultado.TELBELOR.servico
                 else
                 {
                     // Buscar gcc default
-                    var datarow1 = buscarEmpresaDefault(banco);
+                    var gccDr = buscarEmpresaDefault(banco);
                     // With no parent sector, the default company's cost-center sector is used for
                     // both setordr and osStr.
-                    setordr = datarow1["gcc_str_cod"].ToString();
-                    osStr = datarow1["gcc_str_cod"].ToString();
+                    setordr = gccDr["gcc_str_cod"].ToString();
+                    osStr = gccDr["gcc_str_cod"].ToString();
                     var empDr = buscarUnidadeSetor(osStr, banco);
                     empDr["str_emp_cod"].ToString().Trim();
                 }
@@ -225,7 +223,7 @@ namespace Resultado.TELBELOR.servico
 
                 var drcnvplano = getDrCnvPlano(plano, convenio);
 
-                List<string> js = new List<string>();
+                List<string> itensRetidos = new List<string>();
 
                 //Verifica se OS tem Pendência Financeira;
                 var PendenciaFinanceiraOs = GetPendenciaFinanceiraOS(item.OsSerie, item.OsNum, drcnvplano);
@@ -272,13 +270,13 @@ namespace Resultado.TELBELOR.servico
                                               " inner join smm on smm.smm_cod = smk.smk_cod and smm.smm_tpcod = smk.smk_tipo and smm.smm_osm = rcl_osm and smm_osm_serie = rcl_osm_serie and smm.smm_num = rcl_smm " +
                                               " where rcl_osm_serie=" + NumeroSql(itemExame.OsSerie) + " and rcl_osm=" + NumeroSql(itemExame.OsNum) + " and rcl_smm=" + NumeroSql(itemExame.OsSmmNUm);
                     var rowSmk = execConsulta(sqlRegistro, banco);
-                    var isLaudoLiberado = false;
+                    var isLaudoPendente = false;
                     // Looks for the item key by its whole number. A "P" value here counts as a
                     // hold and blanks the file.
                     if (PendenciaFinanceiraItensOs.Count > 0)
                     {
                         var res = PendenciaFinanceiraItensOs.Where(k => k.Key.Trim().Equals(itemExame.OsSmmNUm.Trim())).FirstOrDefault();
-                        isLaudoLiberado = res.Value.Equals("P") ? true : false;
+                        isLaudoPendente = res.Value.Equals("P");
                     }
 
                     var diligenciamento = "";
@@ -298,19 +296,19 @@ namespace Resultado.TELBELOR.servico
                     banco.Execute("UPDATE arquivos_integracao_clickvita SET id_integracao_item='" + EscaparSql(id_integracao_item) + "' WHERE os_serie = " + NumeroSql(itemExame.OsSerie) + " and os_num=" + NumeroSql(itemExame.OsNum) + " and os_smm_num=" + NumeroSql(itemExame.OsSmmNUm) + " and status ='PROCESSANDO(3)'");
                     // A filled rcl_ret_num marks the item as RF and also marks the whole order RF,
                     // unless a withheld item later sets the order to DU.
-                    var lstat = DrMedico["rcl_ret_num"].ToString().Trim().Length > 0 ? "RF" : "L";
+                    var statusItem = DrMedico["rcl_ret_num"].ToString().Trim().Length > 0 ? "RF" : "L";
 
-                    if (lstat.Equals("RF"))
+                    if (statusItem.Equals("RF"))
                     {
-                        status_os = lstat;
+                        status_os = statusItem;
                     }
 
                     // Each hold check below replaces the file with a blank PDF and sets the status
                     // to DU. The checks are independent, and any one of them is enough.
                     // Non-short-circuit | is used, so both sides are always evaluated.
-                    if (PendenciaFinanceiraOs | isLaudoLiberado)
+                    if (PendenciaFinanceiraOs | isLaudoPendente)
                     {
-                        lstat = "DU";
+                        statusItem = "DU";
                         DrMedico["arquivo"] = Constantes.getPdfBase64EmBranco();
                     }
 
@@ -318,27 +316,27 @@ namespace Resultado.TELBELOR.servico
                     // diligence holds in the observation text written below.
                     if (diligenciamento.Equals("C") | diligenciamento.Equals("E"))
                     {
-                        lstat = "DU";
+                        statusItem = "DU";
                         DrMedico["arquivo"] = Constantes.getPdfBase64EmBranco();
                         lSmmch.Add(itemExame.OsSmmNUm.Trim());
                     }
 
                     if (Situacao_laudo.Equals("B"))
                     {
-                        lstat = "DU";
+                        statusItem = "DU";
                         DrMedico["arquivo"] = Constantes.getPdfBase64EmBranco();
                         lSmmch.Add(itemExame.OsSmmNUm.Trim());
                     }
 
                     if (DrMedico["smk_ind_sigiloso"].ToString().Trim().Equals("S"))
                     {
-                        lstat = "DU";
+                        statusItem = "DU";
                         DrMedico["arquivo"] = Constantes.getPdfBase64EmBranco();
                     }
 
                     if (DrMedico["smk_ind_web_laudo"].ToString().Trim().Equals("N"))
                     {
-                        lstat = "DU";
+                        statusItem = "DU";
                         DrMedico["arquivo"] = Constantes.getPdfBase64EmBranco();
                     }
 
@@ -348,17 +346,17 @@ namespace Resultado.TELBELOR.servico
                     {
                         if (DrMedico["rcl_conclusao"].ToString().Trim().Equals("A") || DrMedico["rcl_conclusao"].ToString().Trim().Equals("?"))
                         {
-                            lstat = "DU";
+                            statusItem = "DU";
                             DrMedico["arquivo"] = Constantes.getPdfBase64EmBranco();
                         }
                     }
 
-                    if (lstat.Equals("DU"))
+                    if (statusItem.Equals("DU"))
                     {
-                        js.Add(itemExame.OsSmmNUm.Trim());
+                        itensRetidos.Add(itemExame.OsSmmNUm.Trim());
                     }
 
-                    var itenExamePayload = getPayloadExame(lstat, unitid, id_integracao, id_integracao_item, cod_instituicao, qtItensOs, dtemissao, rowSmk, drcnvplano, DrMedico);
+                    var itenExamePayload = getPayloadExame(statusItem, unitid, id_integracao, id_integracao_item, cod_instituicao, qtItensOs, dtemissao, rowSmk, drcnvplano, DrMedico);
                     listaItensOs.Add(new ItemOs { OsSmmNUm = itemExame.OsSmmNUm.Trim(), rcl_dthr_lib = itemExame.rcl_dthr_lib.Trim(), Id = itemExame.Id.Trim(), json = itenExamePayload });
 
                 }
@@ -369,18 +367,18 @@ namespace Resultado.TELBELOR.servico
 
                 // The header status is DU if any item was withheld, otherwise RF or L from the
                 // loop.
-                payload.information.report.status = js.Count > 0 ? "DU" : status_os;
-                string li_sul = "";
-                // li_sul lists the items that were not withheld, each followed by a comma, for
+                payload.information.report.status = itensRetidos.Count > 0 ? "DU" : status_os;
+                string itensCabecalho = "";
+                // itensCabecalho lists the items that were not withheld, each followed by a comma, for
                 // example "3,5,". When every item is withheld, the list is refilled with all items
                 // so the header is still queued. It is empty only when there are no items at all.
-                if (js.Count > 0)
+                if (itensRetidos.Count > 0)
                 {
                     foreach (var itemExame in itemsEnvio)
                     {
-                        if (js.Where(x => x.Equals(itemExame.OsSmmNUm)).Count() == 0)
+                        if (itensRetidos.Where(x => x.Equals(itemExame.OsSmmNUm)).Count() == 0)
                         {
-                            li_sul += itemExame.OsSmmNUm + ",";
+                            itensCabecalho += itemExame.OsSmmNUm + ",";
                         }
                     }
                 }
@@ -388,33 +386,33 @@ namespace Resultado.TELBELOR.servico
                 {
                     foreach (var itemExame in itemsEnvio)
                     {
-                        li_sul += itemExame.OsSmmNUm + ",";
+                        itensCabecalho += itemExame.OsSmmNUm + ",";
                     }
                 }
-                if (li_sul.Length == 0 && js.Count() == itemsEnvio.Count())
+                if (itensCabecalho.Length == 0 && itensRetidos.Count() == itemsEnvio.Count())
                 {
                     foreach (var itemExame in itemsEnvio)
                     {
-                        li_sul += itemExame.OsSmmNUm + ",";
+                        itensCabecalho += itemExame.OsSmmNUm + ",";
                     }
                 }
 
-                if (li_sul.Length > 0)
+                if (itensCabecalho.Length > 0)
                 {
-                    string smms = li_sul;
+                    string smms = itensCabecalho;
                     // Adds items of the order that are already finished or being concatenated, so
                     // the header covers every item sent so far and not only this run.
                     var sql_emcM = "select os_smm_num FROM arquivos_integracao_clickvita WHERE os_serie = " + osSerieSql + " AND os_num = " + osNumSql + " and status in ('FINALIZADO','CONCATENANDOLAUDOS')";
                     var dados_adicionados = execConsultaDados(sql_emcM, banco);
                     if (dados_adicionados != null)
                     {
-                        var adicionadosAoCabecalho = li_sul.Split(',').Where(x => x.Trim().Length > 0);
+                        var adicionadosAoCabecalho = itensCabecalho.Split(',').Where(x => x.Trim().Length > 0);
                         foreach (System.Data.DataRow dr in dados_adicionados.Tables[0].Rows)
                         {
                             string smm = dr["os_smm_num"].ToString().Trim();
                             if (adicionadosAoCabecalho.Where(x => x == smm).Count() == 0)
                             {
-                                li_sul += smm + ",";
+                                itensCabecalho += smm + ",";
                             }
                         }
                     }
@@ -427,7 +425,7 @@ namespace Resultado.TELBELOR.servico
                     try
                     {
                         var insertH = "INSERT INTO arq_intconc_clickvita (id, os_serie, os_num, os_smm_nums, dt_integracao, status, tipo, arquivo) values ('" + Guid.NewGuid() + "',"
-                        + osSerieSql + "," + osNumSql + ",'" + EscaparSql(li_sul) + "','" + data + "','PENDENTE', 'HEAD','" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(payload))) + "')";
+                        + osSerieSql + "," + osNumSql + ",'" + EscaparSql(itensCabecalho) + "','" + data + "','PENDENTE', 'HEAD','" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(payload))) + "')";
                         banco.Execute(insertH);
                     }
                     catch (Exception erh)
@@ -438,22 +436,22 @@ namespace Resultado.TELBELOR.servico
                     }
 
                     var insert = "INSERT INTO arq_intconc_clickvita (id, os_serie, os_num, os_smm_nums, dt_integracao, status, tipo, arquivo) values ('" + Guid.NewGuid() + "',"
-                    + osSerieSql + "," + osNumSql + ",'" + EscaparSql(li_sul) + "','" + data + "','PENDENTE', 'BASE64',NULL)";
+                    + osSerieSql + "," + osNumSql + ",'" + EscaparSql(itensCabecalho) + "','" + data + "','PENDENTE', 'BASE64',NULL)";
                     banco.Execute(insert);
 
                     // smms keeps the list as it was before items from the table were added, so
                     // only EXAM rows of items handled in this run are removed before they are
                     // inserted again.
-                    foreach (var _itemsmonSenvio in smms.Split(',').Where(x => x.Trim().Length > 0))
+                    foreach (var smmEnvio in smms.Split(',').Where(x => x.Trim().Length > 0))
                     {
-                        var sql_smmEnv = "select count(os_smm_nums) total FROM arq_intconc_clickvita WHERE os_serie = " + osSerieSql + " AND os_num = " + osNumSql + " and os_smm_nums='" + EscaparSql(_itemsmonSenvio) + "'";
+                        var sql_smmEnv = "select count(os_smm_nums) total FROM arq_intconc_clickvita WHERE os_serie = " + osSerieSql + " AND os_num = " + osNumSql + " and os_smm_nums='" + EscaparSql(smmEnvio) + "'";
                         // This overload is called without the connection, unlike the other
                         // queries.
                         var row_smmEnv = execConsulta(sql_smmEnv);
                         if (row_smmEnv != null && int.Parse(row_smmEnv["total"].ToString()) > 0)
                         {
                             //Deleta caso smm seja existente para reinserir
-                            deleteh = "DELETE FROM arq_intconc_clickvita WHERE os_serie = " + osSerieSql + " AND os_num=" + osNumSql + " and os_smm_nums='" + EscaparSql(_itemsmonSenvio) + "' and tipo in ('EXAM')";
+                            deleteh = "DELETE FROM arq_intconc_clickvita WHERE os_serie = " + osSerieSql + " AND os_num=" + osNumSql + " and os_smm_nums='" + EscaparSql(smmEnvio) + "' and tipo in ('EXAM')";
                             banco.Execute(deleteh);
                         }
                     }

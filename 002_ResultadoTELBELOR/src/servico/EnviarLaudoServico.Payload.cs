@@ -31,10 +31,10 @@ namespace Resultado.TELBELOR.servico
             // DateTime.MinValue and the second formats the result, so both calls must keep the
             // same arguments.
             header.requestedAt = tratarData(osm_dthr.Trim(), 1) == DateTime.MinValue ? "" : tratarData(osm_dthr.Trim(), 1).ToString("yyyy-MM-dd");
-            var instituitio = new Institution();
-            instituitio.token = tokenNotification.ToString().Trim();
-            instituitio.unitID = unitId.ToString().Trim();
-            header.institution = instituitio;
+            var instituicao = new Institution();
+            instituicao.token = tokenNotification.ToString().Trim();
+            instituicao.unitID = unitId.ToString().Trim();
+            header.institution = instituicao;
             var examObj = new Exam();
             examObj.id = contadorItem;
             examObj.codeTUSS = exameDataRow["smk_cod_tuss"].ToString().Trim();
@@ -126,16 +126,16 @@ namespace Resultado.TELBELOR.servico
             performer.id = medicosEBase64ExameDataRow["psv4_psv_cod"].ToString().Trim();
             performer.name = medicosEBase64ExameDataRow["psv4_psv_nome"].ToString().Trim();
             performer.phones = new List<Phone>();
-            var phone2 = new Phone();
-            phone2.number = medicosEBase64ExameDataRow["psv4_psv_fone1"].ToString().Trim();
-            performer.phones.Add(phone2);
-            var license2 = new License();
-            license2.type = "CRM";
-            license2.number = medicosEBase64ExameDataRow["psv4_psv_crm"].ToString().Trim();
-            var state2 = new State();
-            state2.abbreviation = medicosEBase64ExameDataRow["psv4_psv_uf"].ToString().Trim();
-            license2.state = state2;
-            performer.license = license2;
+            var phonePerformer = new Phone();
+            phonePerformer.number = medicosEBase64ExameDataRow["psv4_psv_fone1"].ToString().Trim();
+            performer.phones.Add(phonePerformer);
+            var licensePerformer = new License();
+            licensePerformer.type = "CRM";
+            licensePerformer.number = medicosEBase64ExameDataRow["psv4_psv_crm"].ToString().Trim();
+            var statePerformer = new State();
+            statePerformer.abbreviation = medicosEBase64ExameDataRow["psv4_psv_uf"].ToString().Trim();
+            licensePerformer.state = statePerformer;
+            performer.license = licensePerformer;
             examObj.performers = new List<Performer>();
             examObj.performers.Add(performer);
             var informationObj = new Information();
@@ -236,14 +236,14 @@ namespace Resultado.TELBELOR.servico
             // DefaultValueHandling.Ignore also drops numeric zeros and false booleans from the
             // output. Any int or bool member whose zero value matters would disappear from the
             // JSON.
-            var jsonSerializerSettings_3 = new JsonSerializerSettings()
+            var jsonSerializerSettings = new JsonSerializerSettings()
             {
                 NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore,
                 DefaultValueHandling = Newtonsoft.Json.DefaultValueHandling.Ignore,
                 MissingMemberHandling = Newtonsoft.Json.MissingMemberHandling.Ignore,
                 TypeNameHandling = TypeNameHandling.None
             };
-            return JsonConvert.SerializeObject(exam, Formatting.Indented, jsonSerializerSettings_3);
+            return JsonConvert.SerializeObject(exam, Formatting.Indented, jsonSerializerSettings);
         }
         /// <summary>
         /// Builds the receiver payload as an object, not as JSON. The caller serializes it. Every
@@ -257,10 +257,10 @@ namespace Resultado.TELBELOR.servico
             header.id = numerador.ToString().Trim();
             header.numberExams = numeroExames;
             header.requestedAt = tratarData(osm_dthr.Trim(), 1) == DateTime.MinValue ? "" : tratarData(osm_dthr.Trim(), 1).ToString("yyyy-MM-dd");
-            Receptor.Institution instituitio = new Receptor.Institution();
-            instituitio.token = tokenNotification;
-            instituitio.unitID = unitId;
-            header.institution = instituitio;
+            Receptor.Institution instituicao = new Receptor.Institution();
+            instituicao.token = tokenNotification;
+            instituicao.unitID = unitId;
+            header.institution = instituicao;
             Receptor.Protocol protocol = new Receptor.Protocol();
             protocol.identifier = numeradorPIC;
             protocol.password = numeradorPCC;
@@ -483,8 +483,7 @@ namespace Resultado.TELBELOR.servico
                 httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 using (var responseErr = httpResponse)
                 {
-                    var errorResponse = (HttpWebResponse)responseErr;
-                    Constantes.WriteLineLog("Error code: {0}", errorResponse.StatusCode.ToString());
+                    Constantes.WriteLineLog("Error code: {0}", responseErr.StatusCode.ToString());
                     using (Stream data = httpResponse.GetResponseStream())
                     using (var reader = new StreamReader(data))
                     {
@@ -558,8 +557,7 @@ namespace Resultado.TELBELOR.servico
                 httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 using (var responseErr = httpResponse)
                 {
-                    var errorResponse = (HttpWebResponse)responseErr;
-                    Constantes.WriteLineLog("Comunication code: {0}", errorResponse.StatusCode.ToString());
+                    Constantes.WriteLineLog("Comunication code: {0}", responseErr.StatusCode.ToString());
                     using (Stream data = httpResponse.GetResponseStream())
                     using (var reader = new StreamReader(data))
                     { 

@@ -78,7 +78,7 @@ namespace Resultado.TELBELOR.servico
                 {
                     _processoId = process.Id;
                     tempoProcessamento =string.Empty;
-                    var startTime = Constantes.StartProcess(process.Id);
+                    var startTime = Constantes.DataInicioProcesso(process.Id);
                     if(startTime!=null)
                     {
                         // The limit is compared in seconds. Example: tempoMinutos 10 gives 600, so
@@ -112,7 +112,7 @@ namespace Resultado.TELBELOR.servico
                 {
                     _processoId = process.Id;
                     tempoProcessamento = string.Empty;
-                    var startTime = Constantes.StartProcess(process.Id);
+                    var startTime = Constantes.DataInicioProcesso(process.Id);
                     if (startTime != null)
                     {
                         if ((DateTime.Now.Subtract((DateTime)startTime).TotalSeconds) > (tempoMinutos * 60))
@@ -147,8 +147,8 @@ namespace Resultado.TELBELOR.servico
                         // GetProcessById throws when no process has that id. The catch below
                         // treats that as an orphaned row. A processo_id that does not parse also
                         // ends up there.
-                        var processaux = Process.GetProcessById(int.Parse(linha["processo_id"].ToString()));
-                        if (processaux==null)
+                        var processo = Process.GetProcessById(int.Parse(linha["processo_id"].ToString()));
+                        if (processo==null)
                         {
                             smart.Execute("UPDATE arq_intconc_clickvita SET STATUS ='PENDENTE' WHERE id ='" + linha["id"].ToString() + "' and status = 'EM_PROCESSAMENTO'");
                         }
@@ -230,9 +230,9 @@ namespace Resultado.TELBELOR.servico
                     bool achou = false;
                     // The process list is read again for each row, so a process that exits while
                     // this loop runs is seen as missing.
-                    foreach (var lb in Process.GetProcessesByName("geralaudo"))
+                    foreach (var processo in Process.GetProcessesByName("geralaudo"))
                     {
-                        if(lb.Id.ToString()==linha["processo_id"].ToString().Trim())
+                        if(processo.Id.ToString()==linha["processo_id"].ToString().Trim())
                         {
                             achou = true;
                         }
@@ -342,7 +342,7 @@ namespace Resultado.TELBELOR.servico
             Smart smart = _iconexaoDB.getInstacia();
             foreach (var retorno in listaRetorno)
             {
-                var idc = "";
+                var idArquivo = "";
                 // The numeric columns are concatenated without quotes, so they must hold numbers.
                 // An empty value breaks the SQL.
                 string query2 = "select id_arquivo from arquivos_integracao_clickvita where os_serie=" + retorno.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num=" + retorno.OsSmmNUm;
@@ -352,14 +352,14 @@ namespace Resultado.TELBELOR.servico
                 {
                     foreach (DataRow dr2 in dataSet2.Tables[0].Rows)
                     {
-                        idc = dr2["id_arquivo"].ToString();
+                        idArquivo = dr2["id_arquivo"].ToString();
                         break;
                     }
                 }
 
                 // No existing row means a new insert. Otherwise the existing row is updated and
                 // queued again.
-                if (string.IsNullOrEmpty(idc))
+                if (string.IsNullOrEmpty(idArquivo))
                 {
                     // The id is a 32-character uppercase hex string with the dashes removed.
                     var id_arquivo = Guid.NewGuid().ToString().ToUpper().Replace("-", "");
@@ -403,7 +403,7 @@ namespace Resultado.TELBELOR.servico
                 {
                     // Clearing arquivo and setting AGD_PROCESSAMENTO makes the file be generated
                     // again for the new release.
-                    query2 = @"UPDATE arquivos_integracao_clickvita SET rcl_dthr_lib = '" + retorno.rcl_dthr_lib + "', dt_reg='" + retorno.dt_reg + "', status = 'AGD_PROCESSAMENTO', arquivo = '' WHERE id_arquivo = '" + idc + "'";
+                    query2 = @"UPDATE arquivos_integracao_clickvita SET rcl_dthr_lib = '" + retorno.rcl_dthr_lib + "', dt_reg='" + retorno.dt_reg + "', status = 'AGD_PROCESSAMENTO', arquivo = '' WHERE id_arquivo = '" + idArquivo + "'";
 
                     smart.Execute(query2);
                 }

@@ -25,7 +25,7 @@ namespace Resultado.TELBELOR.servico
             int totalProcessosParalelos)
         {
 
-            Smart stdbasePaciente = _iconexaoDB.getInstacia();
+            Smart banco = _iconexaoDB.getInstacia();
             List<string> smmNumbers;
             string id_integracao;
 
@@ -36,14 +36,14 @@ namespace Resultado.TELBELOR.servico
 
             string sqlExame = "select os_smm_num from arquivos_integracao_clickvita where os_serie=" + item.OsSerie + " and	os_num=" + item.OsNum;
 
-            foreach (DataRow dr in stdbasePaciente.getDataSet(sqlExame).Tables[0].Rows)
+            foreach (DataRow dr in banco.getDataSet(sqlExame).Tables[0].Rows)
             {
                 smmNumbers.Add(dr["os_smm_num"].ToString().Trim());
             }
-            smmNumbers = smmNumbers.Select(x => x).Distinct().ToList();
+            smmNumbers = smmNumbers.Distinct().ToList();
             foreach (var smm_num_item in smmNumbers)
             {
-                stdbasePaciente.Execute("UPDATE arquivos_integracao_clickvita SET status ='PROCESSANDO(1)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num= " + smm_num_item + " and status = 'AGD_PROCESSAMENTO'");
+                banco.Execute("UPDATE arquivos_integracao_clickvita SET status ='PROCESSANDO(1)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num= " + smm_num_item + " and status = 'AGD_PROCESSAMENTO'");
             }
 
             id_integracao = "";
@@ -51,7 +51,7 @@ namespace Resultado.TELBELOR.servico
             if (minhaLista.Where(w => w.OsSerie.Equals(item.OsSerie) && w.OsNum.Equals(item.OsNum)).FirstOrDefault().id_integracao.ToString().Trim().Length == 0)
             {
                 var sqlSelectIntecacao = "select min(id_integracao) id_integracao from arquivos_integracao_clickvita where os_serie = " + item.OsSerie + " and os_num=" + item.OsNum;
-                var resultIntegracao = execConsulta(sqlSelectIntecacao, stdbasePaciente);
+                var resultIntegracao = execConsulta(sqlSelectIntecacao, banco);
 
                 if (ValidaDataRow(resultIntegracao, "id_integracao"))
                 {
@@ -62,16 +62,16 @@ namespace Resultado.TELBELOR.servico
                     //gerar um guid e validar se nao existe na tabela
                     id_integracao = Guid.NewGuid().ToString();
                     var sqlSelectIntecacaoExiste = "select count(*) total from arquivos_integracao_clickvita where id_integracao='" + id_integracao + "'";
-                    var resultIntegracaoExiste = execConsulta(sqlSelectIntecacaoExiste, stdbasePaciente);
+                    var resultIntegracaoExiste = execConsulta(sqlSelectIntecacaoExiste, banco);
                     while (!resultIntegracaoExiste["total"].ToString().Trim().Equals("0"))
                     {
                         //se existir gerar outro guid
                         id_integracao = Guid.NewGuid().ToString();
                         sqlSelectIntecacaoExiste = "select count(*) total from arquivos_integracao_clickvita where id_integracao='" + id_integracao + "'";
-                        resultIntegracaoExiste = execConsulta(sqlSelectIntecacaoExiste, stdbasePaciente);
+                        resultIntegracaoExiste = execConsulta(sqlSelectIntecacaoExiste, banco);
                     }
                     // atualizat id integracao na fila
-                    stdbasePaciente.Execute("UPDATE arquivos_integracao_clickvita SET id_integracao='" + id_integracao + "' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
+                    banco.Execute("UPDATE arquivos_integracao_clickvita SET id_integracao='" + id_integracao + "' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
                 }
             }
             else
@@ -83,19 +83,18 @@ namespace Resultado.TELBELOR.servico
             var osStr = minhaLista.Where(w => w.OsSerie.Equals(item.OsSerie) && w.OsNum.Equals(item.OsNum)).FirstOrDefault().OsStr;
 
             DataRow resultUnidSetor;
-            var setor = buscarUnidadeSetor(osStr, stdbasePaciente);
+            var setor = buscarUnidadeSetor(osStr, banco);
             var codSetor = setor["str_str_cod"].ToString().Trim();
-            var descSetor = setor["str_str_cod"].ToString().Trim();
             osStr = setor["str_cod"].ToString().Trim();
             if (codSetor != null && codSetor.Length > 0)
             {
-                resultUnidSetor = buscarUnidadeGcc(codSetor, stdbasePaciente);
+                resultUnidSetor = buscarUnidadeGcc(codSetor, banco);
                 if (resultUnidSetor == null)
                 {
                     var dt = System.DateTime.Now;
                     var dtStr = dt.ToString("yyyy-MM-dd HH:mm:ss");
                     var sqlUpdate = "UPDATE arquivos_integracao_clickvita SET status ='ERRO' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status <> 'FINALIZADO'";
-                    stdbasePaciente.Execute(sqlUpdate);
+                    banco.Execute(sqlUpdate);
                     sqlUpdate = "INSERT INTO logs_integracao_clickvita (id, os_serie, os_num, os_smm_num, rcl_cod, os_str, pac,\t" +
                                            "dthr_log, passo) VALUES ('" + Guid.NewGuid().ToString() + "', " + item.OsSerie.ToString() + ", " + item.OsNum.ToString() + ", " +
                                            minhaLista.Where(w => w.OsSerie.Equals(item.OsSerie) && w.OsNum.Equals(item.OsNum)).FirstOrDefault().OsSmmNUm + ", '" +
@@ -103,35 +102,35 @@ namespace Resultado.TELBELOR.servico
                                            minhaLista.Where(w => w.OsSerie.Equals(item.OsSerie) && w.OsNum.Equals(item.OsNum)).FirstOrDefault().OsStr + "', '" +
                                            minhaLista.Where(w => w.OsSerie.Equals(item.OsSerie) && w.OsNum.Equals(item.OsNum)).FirstOrDefault().pac_cod + "', '" +
                                            dtStr + "', 'SETOR NAO CADASTRADO: " + codSetor + "')";
-                    stdbasePaciente.Execute(sqlUpdate);
+                    banco.Execute(sqlUpdate);
                     return;
                 }
                 osStr = resultUnidSetor["gcc_str_cod"].ToString();
-                var codEmp = buscarUnidadeSetor(osStr, stdbasePaciente)["str_emp_cod"].ToString().Trim();
+                var codEmp = buscarUnidadeSetor(osStr, banco)["str_emp_cod"].ToString().Trim();
             }
             else
             {
-                var empDefault = buscarEmpresaDefault(stdbasePaciente);
+                var empDefault = buscarEmpresaDefault(banco);
                 codSetor = empDefault["gcc_str_cod"].ToString();
                 osStr = empDefault["gcc_str_cod"].ToString();
-                var setorOrigem = buscarUnidadeSetor(osStr, stdbasePaciente);
+                var setorOrigem = buscarUnidadeSetor(osStr, banco);
                 var codEmp = setorOrigem["str_emp_cod"].ToString().Trim();
             }
 
-            var resultConfigUnit = buscarUnidadeGcc(osStr, stdbasePaciente);
+            var resultConfigUnit = buscarUnidadeGcc(osStr, banco);
 
             var unitId = resultConfigUnit["config_unitid"].ToString().Trim();
             if (unitId == null)
             {
                 var sqlUpdate = "UPDATE arquivos_integracao_clickvita SET status ='Informar UNITID' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum;
-                stdbasePaciente.Execute(sqlUpdate);
+                banco.Execute(sqlUpdate);
                 WriteLineLog("UnitId nao configurado. os_serie = " + item.OsSerie + " os_num = " + item.OsNum);
                 return;
             }
             if (unitId.Trim().Length == 0)
             {
                 var sqlUpdate = "UPDATE arquivos_integracao_clickvita SET status ='Informar UNITID' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum;
-                stdbasePaciente.Execute(sqlUpdate);
+                banco.Execute(sqlUpdate);
                 WriteLineLog("UnitId nao configurado. os_serie = " + item.OsSerie + " os_num = " + item.OsNum);
                 return;
             }
@@ -166,18 +165,18 @@ namespace Resultado.TELBELOR.servico
             if (pcc_atualizar)
             {
                 var sqlAtualizaOSM = "update osm set osm_click_prot_id='" + protocol_identifier + "', osm_click_prot_senha='" + protocol_password + "' where osm_serie=" + item.OsSerie + " and	osm_num=" + item.OsNum;
-                stdbasePaciente.Execute(sqlAtualizaOSM);
+                banco.Execute(sqlAtualizaOSM);
             }
 
             var id_instituicao = resultConfigUnit["config_cod_instituicao"].ToString().Trim();
 
             foreach (var smm_num_item in smmNumbers)
             {
-                stdbasePaciente.Execute("UPDATE arquivos_integracao_clickvita SET status ='PROCESSANDO(2)', id_integracao='" + id_integracao + "', protocol_identifier= '" + protocol_identifier + "', protocol_password='" + protocol_password + "' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num = " + smm_num_item + " and status ='PROCESSANDO(1)'");
+                banco.Execute("UPDATE arquivos_integracao_clickvita SET status ='PROCESSANDO(2)', id_integracao='" + id_integracao + "', protocol_identifier= '" + protocol_identifier + "', protocol_password='" + protocol_password + "' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num = " + smm_num_item + " and status ='PROCESSANDO(1)'");
             }
             var versao = minhaLista.Where(d => d.OsSerie == item.OsSerie && d.OsNum == item.OsNum).Count();
             var sqlOsm = "select osm_dthr, osm_cnv, osm_pln_cod from osm where osm_serie = " + item.OsSerie + " and osm_num=" + item.OsNum;
-            var resultOsm = execConsulta(sqlOsm, stdbasePaciente);
+            var resultOsm = execConsulta(sqlOsm, banco);
 
             var osm_dthr = resultOsm["osm_dthr"].ToString();
             var osm_cnv = resultOsm["osm_cnv"].ToString();
@@ -189,7 +188,7 @@ namespace Resultado.TELBELOR.servico
 
             var pac_cod_reg = minhaLista.Where(c => c.OsSerie.Equals(item.OsSerie) && c.OsNum.Equals(item.OsNum)).FirstOrDefault().pac_cod.Trim();
             var sql_medico_pac = "select pac_reg, pac_nome, pac_sexo, pac_email, pac_nasc, pac_numrg, pac_numcpf, pac_numrg_uf, pac_fone, pac_flag_social, pac_nome_social from pac where pac_reg = '" + pac_cod_reg + "'";
-            var res_medico_pac = execConsulta(sql_medico_pac, stdbasePaciente);
+            var res_medico_pac = execConsulta(sql_medico_pac, banco);
 
             var listaSmm = minhaLista.Where(y => y.OsSerie.Equals(item.OsSerie) && y.OsNum.Equals(item.OsNum)).OrderBy(x => x.OsSmmNUm).ToList();
             var exames = new List<DataRow>();
@@ -203,7 +202,7 @@ namespace Resultado.TELBELOR.servico
 
             foreach (var smm_num in smmNumbers)
             {
-                stdbasePaciente.Execute("UPDATE arquivos_integracao_clickvita SET status ='PROCESSANDO(3)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num = " + smm_num + " and status ='PROCESSANDO(2)'");
+                banco.Execute("UPDATE arquivos_integracao_clickvita SET status ='PROCESSANDO(3)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num = " + smm_num + " and status ='PROCESSANDO(2)'");
             }
 
             var exam_montados = new List<ItemOs>();
@@ -220,7 +219,7 @@ namespace Resultado.TELBELOR.servico
                                         "inner join rcl on rcl.rcl_cod = smk.smk_cod and rcl.rcl_tpcod = smk.smk_tipo " +
                                         "inner join smm on smm.smm_cod = smk.smk_cod and smm.smm_tpcod = smk.smk_tipo and smm.smm_osm = rcl_osm and smm_osm_serie = rcl_osm_serie and smm.smm_num = rcl_smm " +
                         "where rcl_osm_serie=" + itemExame.OsSerie.Trim() + " and rcl_osm=" + itemExame.OsNum.Trim() + " and rcl_smm=" + itemExame.OsSmmNUm.Trim();
-                var resultCodTuss = execConsulta(sqlSelectCodTuss, stdbasePaciente);
+                var resultCodTuss = execConsulta(sqlSelectCodTuss, banco);
 
                 var diligenciamento = "";
                 var applicable_medicalrecord_type = "";
@@ -239,7 +238,7 @@ namespace Resultado.TELBELOR.servico
                     link_doc_clickvita = resultMedico["id_integracao_item"].ToString().Trim();
                 }
 
-                stdbasePaciente.Execute("UPDATE arquivos_integracao_clickvita SET id_integracao_item='" + link_doc_clickvita + "' WHERE os_serie = " + itemExame.OsSerie.Trim() + " and os_num=" + itemExame.OsNum.Trim() + " and os_smm_num=" + itemExame.OsSmmNUm.Trim() + " and status ='PROCESSANDO(3)'");
+                banco.Execute("UPDATE arquivos_integracao_clickvita SET id_integracao_item='" + link_doc_clickvita + "' WHERE os_serie = " + itemExame.OsSerie.Trim() + " and os_num=" + itemExame.OsNum.Trim() + " and os_smm_num=" + itemExame.OsSmmNUm.Trim() + " and status ='PROCESSANDO(3)'");
 
                 reqExameWs = getPayloadExame(status_fila, unitId, id_integracao, link_doc_clickvita, id_instituicao, versao, osm_dthr, resultCodTuss, result_dr_cnv_plano, resultMedico);
                 exam_montados.Add(new ItemOs { OsSmmNUm = itemExame.OsSmmNUm.Trim(), rcl_dthr_lib = itemExame.rcl_dthr_lib.Trim(), Id = itemExame.Id.Trim(), json = reqExameWs });
@@ -247,7 +246,7 @@ namespace Resultado.TELBELOR.servico
             }
             foreach (var smm_num in smmNumbers)
             {
-                stdbasePaciente.Execute("UPDATE arquivos_integracao_clickvita SET status ='CONCATENANDOLAUDOS' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num = " + smm_num + " and status ='PROCESSANDO(3)'");
+                banco.Execute("UPDATE arquivos_integracao_clickvita SET status ='CONCATENANDOLAUDOS' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and os_smm_num = " + smm_num + " and status ='PROCESSANDO(3)'");
             }
 
             //FIM
@@ -289,7 +288,7 @@ namespace Resultado.TELBELOR.servico
 
                 //remover os ja alterados
                 var str_sql_extras = "select os_smm_num FROM arquivos_integracao_clickvita WHERE os_serie = " + item.OsSerie + " AND os_num = " + item.OsNum + " and status in ('FINALIZADO','CONCATENANDOLAUDOS')";
-                var sqlExtra = execConsultaDados(str_sql_extras, stdbasePaciente);
+                var sqlExtra = execConsultaDados(str_sql_extras, banco);
                 if (sqlExtra != null)
                 {
                     var existentes = smm_nums.Split(',').Where(x => x.Trim().Length > 0);
@@ -305,14 +304,14 @@ namespace Resultado.TELBELOR.servico
 
                 //remover head antigo para exames adicionais
                 var sql = "DELETE FROM arq_intconc_clickvita WHERE os_serie = " + item.OsSerie + " AND os_num=" + item.OsNum + " and tipo in ('HEAD','BASE64')";
-                stdbasePaciente.Execute(sql);
+                banco.Execute(sql);
                 var dt = System.DateTime.Now;
                 var dtStr = dt.ToString("yyyy-MM-dd HH:mm:ss");
 
                 var InsertHead = "INSERT INTO arq_intconc_clickvita (id, os_serie, os_num, os_smm_nums, dt_integracao, status, tipo, arquivo) values ('"
                     + Guid.NewGuid().ToString() + "'," + item.OsSerie + "," + item.OsNum
                     + ",'" + smm_nums + "','" + dtStr + "','PENDENTE', 'HEAD','" + Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(reqWS))) + "')";
-                stdbasePaciente.Execute(InsertHead);
+                banco.Execute(InsertHead);
 
                 foreach (var smmInsert in str_smm_nums.Split(',').Where(x => x.Trim().Length > 0))
                 {
@@ -321,7 +320,7 @@ namespace Resultado.TELBELOR.servico
                     if (resultIntegracao != null && int.Parse(resultIntegracao["total"].ToString()) > 0)
                     {
                         sql = "DELETE FROM arq_intconc_clickvita WHERE os_serie = " + item.OsSerie + " AND os_num=" + item.OsNum + " and os_smm_nums='" + smmInsert + "' and tipo in ('EXAM')";
-                        stdbasePaciente.Execute(sql);
+                        banco.Execute(sql);
                     }
                 }
 
@@ -330,17 +329,17 @@ namespace Resultado.TELBELOR.servico
                     var InsertExam = "INSERT INTO arq_intconc_clickvita (id, os_serie, os_num, os_smm_nums, dt_integracao, status, tipo, arquivo) values ('"
                         + Guid.NewGuid().ToString() + "'," + item.OsSerie + "," + item.OsNum
                         + ",'" + exame_montado.OsSmmNUm + "','" + dtStr + "','PENDENTE', 'EXAM','" + Convert.ToBase64String(Encoding.UTF8.GetBytes(exame_montado.json)) + "')";
-                    stdbasePaciente.Execute(InsertExam);
+                    banco.Execute(InsertExam);
                 }
             }
             else
             {
-                stdbasePaciente.Execute("UPDATE arquivos_integracao_clickvita SET status ='SEM_DADOS' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
+                banco.Execute("UPDATE arquivos_integracao_clickvita SET status ='SEM_DADOS' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
                 WriteLineLog("Sem dados para integrar OS: " + item.OsNum + " e serie:" + item.OsSerie);
                 return;
             }
 
-            stdbasePaciente.Execute("UPDATE arq_intconc_clickvita SET STATUS ='PROCESSADO' WHERE os_serie =" + item.OsSerie + " and os_num=" + item.OsNum);
+            banco.Execute("UPDATE arq_intconc_clickvita SET STATUS ='PROCESSADO' WHERE os_serie =" + item.OsSerie + " and os_num=" + item.OsNum);
             WriteLineLog("Adicionado na fila para gerar o laudo concatenado: OS: " + item.OsNum + " e serie:" + item.OsSerie);
 
         }

@@ -380,7 +380,7 @@ namespace Resultado.TELBELOR.servico
             // them. At or above the cap the item goes back to the queue instead of waiting.
             if (Process.GetProcessesByName("geralaudo").Count() >= totalProcessosParalelos)
             {
-                ColocanarNaFilaNovamente(item);
+                ColocarNaFilaNovamente(item);
                 Constantes.WriteLineLog($"GeraLaudoIndividualQtdProcessos_ColocanarNaFilaNovamente: os: {item.OsNum} serie: {item.OsSerie} item: {item.OsSmmNUm}");
                 UtilSmart.RegistrarLogWindows($"GeraLaudoIndividualQtdProcessos_ColocanarNaFilaNovamente: os: {item.OsNum} serie: {item.OsSerie} item: {item.OsSmmNUm}");
                 return "";
@@ -414,7 +414,7 @@ namespace Resultado.TELBELOR.servico
             Constantes.WriteLineLog($"GeraLaudoIndividualQtdProcessosConcatenados inicio: os: {item.OsNum} serie: {item.OsSerie} item: {item.OsSmmNUm}");
             return GeraLaudoIndividualConcatenado(item, totalProcessosParalelos);
         }
-        public void ColocanarNaFilaNovamente(FilaRCLClickvita item)
+        public void ColocarNaFilaNovamente(FilaRCLClickvita item)
         {
             var smart = _iconexaoDB.getInstacia();
             // Requeueing sets dthr_insert to now, so the item is timestamped as freshly inserted.
@@ -431,26 +431,26 @@ namespace Resultado.TELBELOR.servico
             var processos = Process.GetProcessesByName("geralaudo");
             foreach (var p in processos)
             {
-                var dtInicioProcessamento = Constantes.StartProcess(p.Id);
+                var dtInicioProcessamento = Constantes.DataInicioProcesso(p.Id);
                 if (dtInicioProcessamento == null) continue;
                 var NumberOfSecondsRunning = DateTime.Now.Subtract((DateTime)dtInicioProcessamento).TotalSeconds;
                 // tempoMinutos is turned into seconds. For example, 5 minutes gives a limit of 300
                 // seconds.
                 if (NumberOfSecondsRunning > (tempoMinutos * 60))
                 {
-                    var ProcesssIdFinalizado = p.Id;
+                    var ProcessoIdFinalizado = p.Id;
                     var SegundosAtivo = DateTime.Now.Subtract((DateTime)dtInicioProcessamento).TotalSeconds.ToString();
                     try
                     {
                         // The row is reset before the kill is sent. Rows already PROCESSADO keep
                         // their status.
                         smart.Execute(string.Format($"UPDATE fila_rcl_clickvita SET STATUS_FILA ='PENDENTE' WHERE processo_id = '{p.Id}' and STATUS_FILA <> 'PROCESSADO'"));
-                        Process.Start("taskkill", "/F /PID " + ProcesssIdFinalizado);
-                        Constantes.WriteLineLog($"ProcesasarLaudoService_ResetarStatusLaudosComTempoAltoProcessamentoProcessId: Finalizado o ProcessId: {ProcesssIdFinalizado} estava processando a {SegundosAtivo} segundos.");
+                        Process.Start("taskkill", "/F /PID " + ProcessoIdFinalizado);
+                        Constantes.WriteLineLog($"ProcesasarLaudoService_ResetarStatusLaudosComTempoAltoProcessamentoProcessId: Finalizado o ProcessId: {ProcessoIdFinalizado} estava processando a {SegundosAtivo} segundos.");
                     }
                     finally
                     {
-                        Constantes.WriteLineLog($"ProcesasarLaudoService_ResetarStatusLaudosComTempoAltoProcessamentoProcessId: Erro ao finalizar processo: {ProcesssIdFinalizado} alto tempo de processamento.");
+                        Constantes.WriteLineLog($"ProcesasarLaudoService_ResetarStatusLaudosComTempoAltoProcessamentoProcessId: Erro ao finalizar processo: {ProcessoIdFinalizado} alto tempo de processamento.");
                     }
                 }
             }

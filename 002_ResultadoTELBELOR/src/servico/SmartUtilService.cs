@@ -18,13 +18,13 @@ namespace Resultado.TELBELOR.servico
         {
         }
 
-        public object CallInterop(string ProgamId, string method, object[] arrayInputParams)
+        public object CallInterop(string programId, string method, object[] arrayInputParams)
         {
             try
             {
-                Type m_pSmartUtil = Type.GetTypeFromProgID(ProgamId);
-                object m_pSmartUtilInstance = Activator.CreateInstance(m_pSmartUtil);
-                return m_pSmartUtil.InvokeMember(method, BindingFlags.InvokeMethod, null, m_pSmartUtilInstance, arrayInputParams);
+                Type tipo = Type.GetTypeFromProgID(programId);
+                object instancia = Activator.CreateInstance(tipo);
+                return tipo.InvokeMember(method, BindingFlags.InvokeMethod, null, instancia, arrayInputParams);
 
             }
             catch (COMException e)
