@@ -160,7 +160,7 @@ namespace Resultado.Monitor
             serviceLaudo.QuantidadeRegistros = QuantidadeRegistros;
         }
 
-        protected async Task ExecuteAsync3(CancellationToken stoppingToken)
+        protected async Task ExecutarTesteContador(CancellationToken stoppingToken)
         {
             int contadorParalelos = 0;
             _logger.LogInformation("ExecuteAsync rodando as: {time}", DateTimeOffset.Now);
@@ -202,7 +202,7 @@ namespace Resultado.Monitor
             this.StartApp(stoppingToken);
         }
 
-        public void StartApp2()
+        public void StartAppUmaVez()
         {
             _logger.LogInformation("ExecuteAsync rodando as: {time}", DateTimeOffset.Now);
 
@@ -624,7 +624,7 @@ namespace Resultado.Monitor
         public void InicializarVariaveis()
         {
             //obtem os dados do ini do Clickvita
-            GetIniService x = new GetIniService(new ConexaoDB());
+            GetIniService getIniService = new GetIniService(new ConexaoDB());
 
             var builder = new ConfigurationBuilder()
             .AddJsonFile("appsettings.json");
@@ -640,12 +640,12 @@ namespace Resultado.Monitor
             this.DataCorte = config.GetValue<string>("DataCorte");
 
             //obtem o tempo do interva da thread
-            var getIntervaloSegundosThread = config.GetValue<string>("IntervaloThread");
+            var intervaloMinutosThread = config.GetValue<string>("IntervaloThread");
             // Minutes times 60000 gives milliseconds, so "3" becomes 180000. A missing, empty or
             // "0" value falls back to 5 minutes (300000). A non-numeric value makes int.Parse
             // throw.
-            this.IntervaloThread = ((getIntervaloSegundosThread != null) && (getIntervaloSegundosThread != "") && getIntervaloSegundosThread != "0") ?
-                int.Parse(getIntervaloSegundosThread) * 60000 : 5 * 60000; //valor default de 5;
+            this.IntervaloThread = ((intervaloMinutosThread != null) && (intervaloMinutosThread != "") && intervaloMinutosThread != "0") ?
+                int.Parse(intervaloMinutosThread) * 60000 : 5 * 60000; //valor default de 5;
 
             //obtem o tipo de volume que somente uma thread atuara no tratamento 
             var strQtdRegProcessarPeloCliente = config.GetValue<string>("QuantidadeRegistros");
@@ -664,7 +664,7 @@ namespace Resultado.Monitor
             //obtem o flag de processar os laudos no geralaudoconcatenar
             var processarConcatenar = config.GetValue<string>("ProcessarGeraLaudoConcatenar");
             // Concatenation stays on unless the key holds something other than "S".
-            this.ProcessarGeraLaudoConcatenar = (processarConcatenar == null || processarConcatenar == "" || processarConcatenar == "S") ? true : false;
+            this.ProcessarGeraLaudoConcatenar = (processarConcatenar == null || processarConcatenar == "" || processarConcatenar == "S");
 
             string getDataAtualDiasBuscar = config.GetValue<string>("DataAtualDiasBuscar");
             // 0 is the default when the key is missing or empty.
@@ -730,8 +730,8 @@ namespace Resultado.Monitor
             if (this.envioRetroativo.Trim().Length == 0) this.envioRetroativo = "N";
 
             //busca do ini as datas de corte
-            this.dataCorteIni = x.GetIniValue(this.pathIni, this.ini_ing_cod, this.Ing_Cod_CorteIni, "");
-            this.dataCorteFin = x.GetIniValue(this.pathIni, this.ini_ing_cod, this.Ing_Cod_CorteFin, "");
+            this.dataCorteIni = getIniService.GetIniValue(this.pathIni, this.ini_ing_cod, this.Ing_Cod_CorteIni, "");
+            this.dataCorteFin = getIniService.GetIniValue(this.pathIni, this.ini_ing_cod, this.Ing_Cod_CorteFin, "");
 
             //pega a quantidade de processos paralelos para subir para o sistema
             this.totalProcessosParalelos = 1; //default
@@ -852,11 +852,11 @@ namespace Resultado.Monitor
 
 
             //obtem dos dados do INi os valor do request e exam
-            this.urlReq = x.GetIniValue(this.pathIni, this.ini_ing_cod, this.Ing_Cod_Request, "");
+            this.urlReq = getIniService.GetIniValue(this.pathIni, this.ini_ing_cod, this.Ing_Cod_Request, "");
             // Both URLs come from the INI file under the section named by Ini_Ing_Cod, and both
             // are required.
             if (this.urlReq.Trim().Length == 0) throw new Exception("Erro ao carregar a variável Ing_Cod_Request do CADGF ou não informada no INI.");
-            this.urlExame = x.GetIniValue(this.pathIni, this.ini_ing_cod, this.Ing_Cod_Exam, "");
+            this.urlExame = getIniService.GetIniValue(this.pathIni, this.ini_ing_cod, this.Ing_Cod_Exam, "");
             if (this.urlExame.Trim().Length == 0) throw new Exception("Erro ao carregar a variável Ing_Cod_Exam do CADGF ou não informada no INI.");
         }
 

@@ -1211,15 +1211,15 @@ namespace Resultado.Monitor.Service
                 {
                     // Only the year, month and day of the last stored date are kept, so time of
                     // day never carries into the next value.
-                    DateTime dat = new DateTime(Convert.ToDateTime(dataUltimaExecucao).Year, Convert.ToDateTime(dataUltimaExecucao).Month, Convert.ToDateTime(dataUltimaExecucao).Day);
+                    DateTime proximaData = new DateTime(Convert.ToDateTime(dataUltimaExecucao).Year, Convert.ToDateTime(dataUltimaExecucao).Month, Convert.ToDateTime(dataUltimaExecucao).Day);
 
                     // The stored date moves forward by exactly one day, not to today. After
                     // several missed days, each successful run covers the next single day in turn.
-                    dat = dat.AddDays(1);
+                    proximaData = proximaData.AddDays(1);
 
                     // The value is written back as dd/MM/yyyy because
                     // BuscaUltimaDataExecStatusExame reads it by those fixed positions.
-                    AddOrUpdateAppSettings("UltimaDataExecucaoStatusIntClickVita", dat.ToString("dd/MM/yyyy"));
+                    AddOrUpdateAppSettings("UltimaDataExecucaoStatusIntClickVita", proximaData.ToString("dd/MM/yyyy"));
                 }
             }
 
