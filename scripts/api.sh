@@ -6,7 +6,7 @@ set -euo pipefail
 SAIDA="$(cd "$(dirname "$0")/.." && pwd)/001_Resultado/bin/Debug/net10.0"
 source "$(dirname "$0")/standins.sh" 001_Resultado "$SAIDA"
 # ExecutarApenasWebService=S in the environment (N when unset) is written into the settings beside
-# the program, where JobsHanFire reads it.
+# the program, where JobsHangFire reads it.
 sed -i "s/\"ExecutarApenasWebService\": \"[^\"]*\"/\"ExecutarApenasWebService\": \"${ExecutarApenasWebService:-N}\"/" "$SAIDA/appsettings.json"
 cd "$SAIDA"
 if [ $# -eq 0 ]; then set -- --urls http://127.0.0.1:5080; fi

@@ -11,7 +11,7 @@ using System.IO;
 namespace Resultado.Api
 {
 
-    public static class JobsHanFire
+    public static class JobsHangFire
     {
         /// <summary>
         /// Reads appsettings.json from the working directory and the INI file, validates paths and
@@ -41,7 +41,7 @@ namespace Resultado.Api
                 if (tamanhoLimiteTabelaJob == 0) tamanhoLimiteTabelaJob = 5000;
                 var IntervaloTempoVerificarTabelaJob = config.GetValue<string>("IntervaloTempoVerificarTabelaJob").Length > 0 ? config.GetValue<string>("IntervaloTempoVerificarTabelaJob") : "0 */12 * * *"; //padrao 12 horas "0 */12 * * *"
                 var HabilitarIntervaloTempoVerificarTabelaJob = config.GetValue<string>("HabilitarIntervaloTempoVerificarTabelaJob").Length > 0 ? config.GetValue<string>("HabilitarIntervaloTempoVerificarTabelaJob") : "N";
-                var processosManuntecao = config.GetValue<string>("ProcessosManutencao");
+                var processosManutencao = config.GetValue<string>("ProcessosManutencao");
 
                 var pathIni = config.GetValue<string>("PathIni");
                 var chaveIng = config.GetValue<string>("Ini_Ing_Cod");
@@ -194,7 +194,7 @@ namespace Resultado.Api
                     // Runs once at startup, before any job is registered or executed.
                     serviceLaudo.Inicializa();
 
-                    if (processosManuntecao.Equals("S"))
+                    if (processosManutencao.Equals("S"))
                     {
                         // Each step below follows the same rule. With Hangfire on, it is
                         // registered as a recurring job under a fixed id. With Hangfire off, it

@@ -141,7 +141,7 @@ namespace Resultado.Api.Service
                 // Groups rows by series and number, so every service order appears once however
                 // many exam rows it has. The group key and the status of the order's first row
                 // build listaOs.
-                var listaAgrupada2 = from lista in minhaLista
+                var listaAgrupada = from lista in minhaLista
                                      group lista by new { lista.OsSerie, lista.OsNum } into grupos
                                      select new
                                      {
@@ -154,7 +154,7 @@ namespace Resultado.Api.Service
 
                 //montar lista
                 List<OsAgrupada> listaOs = new List<OsAgrupada>();
-                listaAgrupada2.ToList().ForEach(x => listaOs.Add(
+                listaAgrupada.ToList().ForEach(x => listaOs.Add(
 
                     new OsAgrupada()
                     {
@@ -218,7 +218,7 @@ namespace Resultado.Api.Service
                 var minhaLista = minhaListaCabecalho.Where(x => x.OsSerie == osm_serie && x.OsNum == osm_num).ToList();
 
 
-                var listaAgrupada2 = from lista in minhaLista
+                var listaAgrupada = from lista in minhaLista
                                      group lista by new { lista.OsSerie, lista.OsNum } into grupos
                                      select new
                                      {
@@ -231,7 +231,7 @@ namespace Resultado.Api.Service
 
                 //montar lista
                 List<OsAgrupada> listaOs = new List<OsAgrupada>();
-                listaAgrupada2.ToList().ForEach(x => listaOs.Add(
+                listaAgrupada.ToList().ForEach(x => listaOs.Add(
                     new OsAgrupada()
                     {
                         OsNum = x.key.OsNum,
@@ -283,7 +283,7 @@ namespace Resultado.Api.Service
 
 
 
-                var listaAgrupada2 = from lista in minhaLista
+                var listaAgrupada = from lista in minhaLista
                                      group lista by new { lista.OsSerie, lista.OsNum } into grupos
                                      select new
                                      {
@@ -296,7 +296,7 @@ namespace Resultado.Api.Service
 
                 //montar lista
                 List<OsAgrupada> listaOs = new List<OsAgrupada>();
-                listaAgrupada2.ToList().ForEach(x => listaOs.Add(
+                listaAgrupada.ToList().ForEach(x => listaOs.Add(
                     new OsAgrupada()
                     {
                         OsNum = x.key.OsNum,
@@ -354,7 +354,7 @@ namespace Resultado.Api.Service
                     minhaLista = _ienviaLaudo.BuscarLaudosConcatenarIntegrarDt(dataCorteIni, dataCorteFin, dtViaIni);
                 }
 
-                var listaAgrupada2 = from lista in minhaLista
+                var listaAgrupada = from lista in minhaLista
                                      group lista by new { lista.OsSerie, lista.OsNum } into grupos
                                      select new
                                      {
@@ -367,7 +367,7 @@ namespace Resultado.Api.Service
 
                 //montar lista
                 List<OsAgrupada> listaOs = new List<OsAgrupada>();
-                listaAgrupada2.ToList().ForEach(x => listaOs.Add(
+                listaAgrupada.ToList().ForEach(x => listaOs.Add(
                     new OsAgrupada()
                     {
                         OsNum = x.key.OsNum,
