@@ -170,7 +170,7 @@ namespace Resultado.Informacoes
             adm = pAdm != null && pAdm != "" ? pAdm : adm;
             // Buttons that check clickLiberado work only when ADM is exactly "S". button21 can
             // toggle this at runtime.
-            clickLiberado = adm == "S" ? true : false;
+            clickLiberado = adm == "S";
 
 
             // The monitoring loop runs on a thread-pool thread, so it never blocks the form's
@@ -824,9 +824,7 @@ namespace Resultado.Informacoes
             var pathWorkDir = Path.GetDirectoryName(files[0]);
             string fileNameRegistros = "log_quantidade_registros.txt";
             var path = Path.Combine(pathWorkDir, fileNameRegistros);
-            List<string> listRegistros = new List<string>();
-
-            listRegistros = ReadFileTentativas(path, 2);
+            List<string> listRegistros = ReadFileTentativas(path, 2);
 
             // Each line of this file is expected as "text@count", and the first of the last two
             // lines is used. For example, "x@7" followed by "y@9" gives 7. An empty file or an
@@ -837,18 +835,14 @@ namespace Resultado.Informacoes
 
             string fileNameRegistrosReset = "log_quantidade_registros_filareset.txt";
             path = Path.Combine(pathWorkDir, fileNameRegistrosReset);
-            List<string> listRegistrosReset = new List<string>();
-
-            listRegistrosReset = ReadFileTentativas(path, 1);
+            List<string> listRegistrosReset = ReadFileTentativas(path, 1);
             // This file holds a bare integer on its last line. An empty or unread file counts as
             // 0.
             int qtdRegistrosFilaReset = int.Parse(listRegistrosReset.Count > 0 ? listRegistrosReset.ToArray()[0] : "0");
 
             string fileNameRegistrosHost = "log_quantidade_registros_filahost.txt";
             path = Path.Combine(pathWorkDir, fileNameRegistrosHost);
-            List<string> listRegistrosHost = new List<string>();
-
-            listRegistrosHost = ReadFileTentativas(path, 1);
+            List<string> listRegistrosHost = ReadFileTentativas(path, 1);
             int qtdRegistrosFilaHost = int.Parse((listRegistrosHost.Count() > 0 ? listRegistrosHost.ToArray() : new string[] { "0" })[0]);
             if (listRegistros.Count() > 0)
             {
@@ -874,16 +868,12 @@ namespace Resultado.Informacoes
 
                         fileNameRegistrosReset = "log_quantidade_registros_filareset.txt";
                         path = Path.Combine(pathWorkDir, fileNameRegistrosReset);
-                        listRegistrosReset = new List<string>();
-
                         listRegistrosReset = ReadFileTentativas(path, 1);
 
                         qtdRegistrosFilaReset = int.Parse(listRegistrosReset.Count > 0 ? listRegistrosReset.ToArray()[0] : "0");
 
                         fileNameRegistrosHost = "log_quantidade_registros_filahost.txt";
                         path = Path.Combine(pathWorkDir, fileNameRegistrosHost);
-                        listRegistrosHost = new List<string>();
-
                         listRegistrosHost = ReadFileTentativas(path, 1);
                         qtdRegistrosFilaHost = int.Parse((listRegistrosHost.Count() > 0 ? listRegistrosHost.ToArray() : new string[] { "0" })[0]);
                     }
@@ -908,7 +898,7 @@ namespace Resultado.Informacoes
                         else
                         {
                             bool resetBitOk = false;
-                            List<string> listFileResetMonitorOK = new List<string>();
+                            List<string> listFileResetMonitorOK;
                             // This has no time limit. Any last line other than "OK", including an
                             // empty or missing file, keeps it polling about once per second plus
                             // the read retries.
@@ -924,7 +914,6 @@ namespace Resultado.Informacoes
                                 // therefore read from the CROK working folder.
                                 path = Path.Combine(Path.GetDirectoryName(files[0]), fileNameRegistrosHost);
 
-                                listFileResetMonitorOK = new List<string>();
                                 listFileResetMonitorOK = ReadFileTentativas(path, 1);
                                 var valorResetBit = (listFileResetMonitorOK.Count() > 0 ? listFileResetMonitorOK.ToArray() : new string[] { "NOK" })[0];
 
@@ -942,7 +931,7 @@ namespace Resultado.Informacoes
                         DateTime dataRegistroRemovido = DateTime.Now;
                         // temporeset is in minutes. The default of 30 gives 30 × 60 × 1000 =
                         // 1,800,000 ms, so the wait lasts until 30 minutes from now.
-                        DateTime date1 = DateTime.Now.AddMilliseconds((temporeset * 60 * 1000));
+                        DateTime dataLimite = DateTime.Now.AddMilliseconds((temporeset * 60 * 1000));
                         // Counts completed restarts for display only. It is never reset while the
                         // form lives.
                         contadorResetQtd++;
@@ -950,7 +939,7 @@ namespace Resultado.Informacoes
                         // Exits early as soon as the reset queue count rises above 0. Otherwise it
                         // exits when the deadline passes. Each pass takes at least 4 seconds plus
                         // the CRF run.
-                        while (date1 > dataRegistroRemovido)
+                        while (dataLimite > dataRegistroRemovido)
                         {
                             DefinirTexto(lblWait, "Aguardando fila reset(2)...");
                             Thread.Sleep(2000);
@@ -959,8 +948,6 @@ namespace Resultado.Informacoes
 
                             fileNameRegistrosReset = "log_quantidade_registros_filareset.txt";
                             path = Path.Combine(pathWorkDir, fileNameRegistrosReset);
-                            listRegistrosReset = new List<string>();
-
                             listRegistrosReset = ReadFileTentativas(path, 1);
                             qtdRegistrosFilaReset = int.Parse(listRegistrosReset.Count > 0 ? listRegistrosReset.ToArray()[0] : "0");
                             if (qtdRegistrosFilaReset > 0)
