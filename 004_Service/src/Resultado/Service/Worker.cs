@@ -42,7 +42,7 @@ namespace Resultado.Service
 
                 // Only the exact value "S" turns automatic execution on; a missing key or any
                 // other value leaves it off.
-                autoExec = config.GetValue<string>("AutoExec") == "S" ? true : false;
+                autoExec = config.GetValue<string>("AutoExec") == "S";
 
                 while (!stoppingToken.IsCancellationRequested)
                 {
@@ -74,11 +74,10 @@ namespace Resultado.Service
                         {                            
                             Console.WriteLine($"Iniciando a execucao: {DateTimeOffset.Now}");
 
-                            var args = processo;
                             var startInfo = new ProcessStartInfo
                             {
                                 FileName = filePath,
-                                Arguments = args,
+                                Arguments = processo,
                                 Verb = "runas",
                                 UseShellExecute = false,
                                 RedirectStandardOutput = true,
@@ -88,17 +87,17 @@ namespace Resultado.Service
 
                             // The using block releases the process handle once the output has been
                             // read and the process has exited.
-                            using (Process processo1 = new Process { StartInfo = startInfo })
+                            using (Process processoInformacoes = new Process { StartInfo = startInfo })
                             {
-                                processo1.Start();
+                                processoInformacoes.Start();
 
                                 // Lê a saída e o erro de forma assíncrona, os dois ao mesmo tempo
-                                Task<string> saida = processo1.StandardOutput.ReadToEndAsync();
-                                string error = await processo1.StandardError.ReadToEndAsync();
+                                Task<string> saida = processoInformacoes.StandardOutput.ReadToEndAsync();
+                                string error = await processoInformacoes.StandardError.ReadToEndAsync();
                                 string output = await saida;
 
                                 // Aguarda o término do processo
-                                processo1.WaitForExit();
+                                processoInformacoes.WaitForExit();
 
                                 // Exibe a saída no console do C#
                                 Console.WriteLine("Saída: " + output);
@@ -127,7 +126,7 @@ namespace Resultado.Service
             {
                 // Any exception ends the loop, which sits inside this try; it is rethrown so the
                 // host stops with the failure instead of running on without the loop.
-                Console.WriteLine(ex.Message.ToString() + ":" + ex.StackTrace);
+                Console.WriteLine(ex.Message + ":" + ex.StackTrace);
                 throw;
             }
         }
@@ -208,11 +207,10 @@ namespace Resultado.Service
             {
                 if (File.Exists(exePath))
                 {
-                    var args = arguments;
                     var startInfo = new ProcessStartInfo
                     {
                         FileName = exePath,
-                        Arguments = args,
+                        Arguments = arguments,
                         UseShellExecute = false,
                         CreateNoWindow = false,                        
                     };
@@ -238,11 +236,10 @@ namespace Resultado.Service
             {
                 if (File.Exists(exePath))
                 {
-                    var args = arguments;
                     var startInfo = new ProcessStartInfo
                     {
                         FileName = exePath,
-                        Arguments = args,
+                        Arguments = arguments,
                         UseShellExecute = false,
                         CreateNoWindow = false,
                     };
