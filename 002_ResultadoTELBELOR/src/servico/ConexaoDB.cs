@@ -23,9 +23,7 @@ namespace Resultado.TELBELOR.servico
             _tipoBanco = pDBMS;
             String pDSN = arq.ProfileString("SMART", "DSN", "");
 
-            PxLibrary.Dados.Smart d = new PxLibrary.Dados.Smart(new PxLibrary.Models.DataConn(pServer, pUser, pPassword, pCatalog, pDBMS, pDSN));
-
-            _smart = d;
+            _smart = new PxLibrary.Dados.Smart(new PxLibrary.Models.DataConn(pServer, pUser, pPassword, pCatalog, pDBMS, pDSN));
         }
 
         public PxLibrary.Dados.Smart getInstacia()
