@@ -36,7 +36,7 @@ namespace Resultado.TELBELOR.servico
             {
 
                 var streamBase64 = "";
-                var _smartTransaction = _iconexaoDB.getInstacia();
+                var smart = _iconexaoDB.getInstacia();
                 var filaEnvioClickvitabase64LaudoInListJson = new List<string>();
                 var listaLaudoPorOsSerieOsNum = minhaLista.Where(x => x.OsNum == item.OsNum && x.OsSerie == item.OsSerie).ToList();
                 BuscarBase64LaudosConcatenarIntegrar(listaLaudoPorOsSerieOsNum);
@@ -81,7 +81,7 @@ namespace Resultado.TELBELOR.servico
                 //marca os itens que estao sendo enviados
                 foreach (var itensEnvio in filaEnvioClickvitaLaudosEmtermosDeExams)
                 {
-                    _smartTransaction.Execute("UPDATE arquivos_integracao_clickvita SET status = 'COMUNICANDO(1)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='CONCATENANDOLAUDOS' and os_smm_num=" + itensEnvio.OsSmmNUm);
+                    smart.Execute("UPDATE arquivos_integracao_clickvita SET status = 'COMUNICANDO(1)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='CONCATENANDOLAUDOS' and os_smm_num=" + itensEnvio.OsSmmNUm);
                 }
 
                 var respostaCabecalho = requisicao(urlReq, "POST", "application/json", "*/*", JsonConvert.SerializeObject(requesteHeader), "", "");
@@ -108,12 +108,12 @@ namespace Resultado.TELBELOR.servico
 
                     msgErro = msgErro.Replace("'", "''");
 
-                    foreach (var itensErro in filaEnvioClickvitaLaudosEmtermosDeExams)
+                    foreach (var itemExame in filaEnvioClickvitaLaudosEmtermosDeExams)
                     {
-                        _smartTransaction.Execute("UPDATE arquivos_integracao_clickvita SET status = 'ERRO_ENVIOH:" + msgErro + "' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(1)' and os_smm_num = " + itensErro.OsSmmNUm);
+                        smart.Execute("UPDATE arquivos_integracao_clickvita SET status = 'ERRO_ENVIOH:" + msgErro + "' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(1)' and os_smm_num = " + itemExame.OsSmmNUm);
                     }
 
-                    _smartTransaction.Execute("UPDATE arq_intconc_clickvita SET status = 'PROCESSADO' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
+                    smart.Execute("UPDATE arq_intconc_clickvita SET status = 'PROCESSADO' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
 
                     return;
                 }
@@ -122,7 +122,7 @@ namespace Resultado.TELBELOR.servico
                 //atualizar status clickvita do registro de header
                 foreach (var itensEnvio in filaEnvioClickvitaLaudosEmtermosDeExams)
                 {
-                    _smartTransaction.Execute("UPDATE arquivos_integracao_clickvita SET status = 'COMUNICANDO(2)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(1)' and os_smm_num = " + itensEnvio.OsSmmNUm);
+                    smart.Execute("UPDATE arquivos_integracao_clickvita SET status = 'COMUNICANDO(2)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(1)' and os_smm_num = " + itensEnvio.OsSmmNUm);
                 }
 
                 foreach (var itens in filaEnvioClickvitabase64LaudoInListJson)
@@ -151,12 +151,12 @@ namespace Resultado.TELBELOR.servico
 
                         msgErro = msgErro.Replace("'", "''");
 
-                        foreach (var itensErro in filaEnvioClickvitaLaudosEmtermosDeExams)
+                        foreach (var itemExame in filaEnvioClickvitaLaudosEmtermosDeExams)
                         {
-                            _smartTransaction.Execute("UPDATE arquivos_integracao_clickvita SET status ='ERRO_ENVIOI:" + msgErro + "' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itensErro.OsSmmNUm);
+                            smart.Execute("UPDATE arquivos_integracao_clickvita SET status ='ERRO_ENVIOI:" + msgErro + "' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itemExame.OsSmmNUm);
                         }
 
-                        _smartTransaction.Execute("UPDATE arq_intconc_clickvita SET status = 'PROCESSADO' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
+                        smart.Execute("UPDATE arq_intconc_clickvita SET status = 'PROCESSADO' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum);
 
                         return;
                     }
@@ -167,32 +167,32 @@ namespace Resultado.TELBELOR.servico
                 if (anexaPDF)
                 {
 
-                    foreach (var itensErro in filaEnvioClickvitaLaudosEmtermosDeExams)
+                    foreach (var itemExame in filaEnvioClickvitaLaudosEmtermosDeExams)
                     {
-                        var updateUp = "UPDATE arquivos_integracao_clickvita SET status ='FINALIZADO' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itensErro.OsSmmNUm;
+                        var updateUp = "UPDATE arquivos_integracao_clickvita SET status ='FINALIZADO' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itemExame.OsSmmNUm;
 
                         if (LimparRegistroarquivos_integracao_clickvita == "S")
                         {
-                            updateUp = "UPDATE arquivos_integracao_clickvita SET status ='FINALIZADO', arquivo = '' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itensErro.OsSmmNUm;
+                            updateUp = "UPDATE arquivos_integracao_clickvita SET status ='FINALIZADO', arquivo = '' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itemExame.OsSmmNUm;
                         }
-                        _smartTransaction.Execute(updateUp);
+                        smart.Execute(updateUp);
                     }
                 }
                 else
                 {
-                    foreach (var itensErro in filaEnvioClickvitaLaudosEmtermosDeExams)
+                    foreach (var itemExame in filaEnvioClickvitaLaudosEmtermosDeExams)
                     {
-                        var updateUp = "UPDATE arquivos_integracao_clickvita SET status ='FINALIZADO(2)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itensErro.OsSmmNUm;
+                        var updateUp = "UPDATE arquivos_integracao_clickvita SET status ='FINALIZADO(2)' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itemExame.OsSmmNUm;
 
                         if (LimparRegistroarquivos_integracao_clickvita == "S")
                         {
-                            updateUp = "UPDATE arquivos_integracao_clickvita SET status ='FINALIZADO(2)', arquivo = '' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itensErro.OsSmmNUm;
+                            updateUp = "UPDATE arquivos_integracao_clickvita SET status ='FINALIZADO(2)', arquivo = '' WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status ='COMUNICANDO(2)' and os_smm_num = " + itemExame.OsSmmNUm;
                         }
-                        _smartTransaction.Execute(updateUp);
+                        smart.Execute(updateUp);
                     }
                 }
 
-                _smartTransaction.Execute("DELETE FROM arq_intconc_clickvita WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status = 'ENVIANDO'");
+                smart.Execute("DELETE FROM arq_intconc_clickvita WHERE os_serie = " + item.OsSerie + " and os_num=" + item.OsNum + " and status = 'ENVIANDO'");
             }
 
             catch (Exception ex)
@@ -259,7 +259,7 @@ namespace Resultado.TELBELOR.servico
 
             int sequencial = 0;
 
-            var _smart = _iconexaoDB.getInstacia();
+            var smart = _iconexaoDB.getInstacia();
             int.TryParse((execConsulta("select max(rcl_c_seq) sequencial from rcl_status_clickvita"))["sequencial"].ToString(), out sequencial);
 
             if (sequencial == 0)
@@ -271,8 +271,8 @@ namespace Resultado.TELBELOR.servico
                 sequencial++;
             }
 
-            var dataBase = BuscarDadosComplementaresRCL(item.OsSerie, item.OsNum);
-            var dataRow = execConsulta("select count(1) totalIntFinalizadas from arquivos_integracao_clickvita where os_serie = " + item.OsSerie + " and os_num = " + item.OsNum + " and status = 'FINALIZADO(2)'", _smart);
+            var dadosComplementares = BuscarDadosComplementaresRCL(item.OsSerie, item.OsNum);
+            var dataRow = execConsulta("select count(1) totalIntFinalizadas from arquivos_integracao_clickvita where os_serie = " + item.OsSerie + " and os_num = " + item.OsNum + " and status = 'FINALIZADO(2)'", smart);
 
             if (ValidaDataRow(dataRow, "totalIntFinalizadas"))
             {
@@ -287,9 +287,9 @@ namespace Resultado.TELBELOR.servico
                     if (totalIntFinalizadas > 0)
                     {
 
-                        foreach (var dataIte in dataBase)
+                        foreach (var dadoRcl in dadosComplementares)
                         {
-                            if (obj.OsSmmNUm == dataIte.OsSmmNUm)
+                            if (obj.OsSmmNUm == dadoRcl.OsSmmNUm)
                             {
                                 Constantes.WriteLineLog("Insere controle. Serie: " + obj.OsSerie + " OS: " + obj.OsNum + " SmmNum: " + obj.OsSmmNUm);
 
@@ -299,13 +299,13 @@ namespace Resultado.TELBELOR.servico
                                         + obj.OsSerie + ", "
                                         + obj.OsNum + ", "
                                         + obj.OsSmmNUm + ", "
-                                        + "'" + dataIte.RclCod + "', "
-                                        + dataIte.pac_cod + ", "
-                                        + "'" + dataIte.status + "', "
-                                        + "'" + dataIte.status + "', "
+                                        + "'" + dadoRcl.RclCod + "', "
+                                        + dadoRcl.pac_cod + ", "
+                                        + "'" + dadoRcl.status + "', "
+                                        + "'" + dadoRcl.status + "', "
                                         + "'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "')";
 
-                                _smart.Execute(insert);
+                                smart.Execute(insert);
                             }
                         }
                     }
@@ -352,12 +352,12 @@ namespace Resultado.TELBELOR.servico
 
 
             string dir = Directory.GetCurrentDirectory();
-            var _smart = _iconexaoDB.getInstacia();
+            var smart = _iconexaoDB.getInstacia();
 
 
             Constantes.WriteLineLog("Inicio do processo de concatenacao de laudos.");
 
-            var validaSeJaFoiInserido = _smart.getDataSet("select count(*) total from arq_intconc_clickvita where os_serie = " + OsSerie + " and os_num = " + OsNum);
+            var validaSeJaFoiInserido = smart.getDataSet("select count(*) total from arq_intconc_clickvita where os_serie = " + OsSerie + " and os_num = " + OsNum);
             var total = "0";
 
             foreach (DataRow dataRow in validaSeJaFoiInserido.Tables[0].Rows)
@@ -372,7 +372,7 @@ namespace Resultado.TELBELOR.servico
 
             if (int.Parse(total) == 0)
             {
-                _smart.Execute("INSERT INTO arq_intconc_clickvita(id, os_serie, os_num, os_smm_nums, dt_integracao, status)" +
+                smart.Execute("INSERT INTO arq_intconc_clickvita(id, os_serie, os_num, os_smm_nums, dt_integracao, status)" +
                                      " VALUES ('" + Guid.NewGuid().ToString() + "', " +
                                      OsSerie + ", " +
                                      OsNum + ", '" +
@@ -398,7 +398,7 @@ namespace Resultado.TELBELOR.servico
             var processId = Process.Start(start).Id;
             Constantes.WriteLineLog("GeraLaudoConcatenadoEIndividual_geralaudoConcatenar: os: " + OsNum + " serie: " + OsSerie + " itens:" + itensJuntar + " processId: " + processId.ToString() + " concluido");
 
-            _smart.Execute("UPDATE arq_intconc_clickvita SET processo_id ='" + processId.ToString() + "' where os_serie = " + OsSerie + " and os_num = " + OsNum);
+            smart.Execute("UPDATE arq_intconc_clickvita SET processo_id ='" + processId.ToString() + "' where os_serie = " + OsSerie + " and os_num = " + OsNum);
 
             //aguarda ate o arquivo de concatenacao seja gerado
             while (validaConcatenacao(OsSerie, OsNum, tempoParaProcessarMinutos, processId) == false)
@@ -413,7 +413,7 @@ namespace Resultado.TELBELOR.servico
 
             string query = "SELECT max(arquivo) arquivo from arq_intconc_clickvita WHERE status like 'CONCLUIDO' AND os_serie = " + OsSerie + " and os_num = " + OsNum;
 
-            var laudoIndividual = _smart.getDataSet(query);
+            var laudoIndividual = smart.getDataSet(query);
             var laudoCaminhoIndividual = "";
 
             if (laudoIndividual.Tables[0].Rows.Count > 0)
@@ -431,7 +431,7 @@ namespace Resultado.TELBELOR.servico
         {
 
             string dir = Directory.GetCurrentDirectory();
-            var _smart = _iconexaoDB.getInstacia();
+            var smart = _iconexaoDB.getInstacia();
 
            Constantes.WriteLineLog("GeraLaudoConcatenadoEIndividual_geralaudoConcatenar: os: " + OsNum + " serie: " + OsSerie + " itens:" + itensJuntar);
             ProcessStartInfo start = new ProcessStartInfo();
@@ -450,7 +450,7 @@ namespace Resultado.TELBELOR.servico
             var processId = Process.Start(start).Id;
             Constantes.WriteLineLog("GeraLaudoConcatenadoEIndividual_geralaudoConcatenar: os: " + OsNum + " serie: " + OsSerie + " itens:" + itensJuntar + " processId: " + processId.ToString() + " concluido");
 
-            _smart.Execute("UPDATE arq_intconc_clickvita SET processo_id ='" + processId.ToString() + "' where os_serie = " + OsSerie + " and os_num = " + OsNum);
+            smart.Execute("UPDATE arq_intconc_clickvita SET processo_id ='" + processId.ToString() + "' where os_serie = " + OsSerie + " and os_num = " + OsNum);
 
             //aguarda ate o arquivo de concatenacao seja gerado
             while (validaConcatenacao(OsSerie, OsNum, tempoParaProcessarMinutos, processId) == false)
@@ -462,7 +462,7 @@ namespace Resultado.TELBELOR.servico
 
             string query = "SELECT max(arquivo) arquivo from arq_intconc_clickvita WHERE status like 'CONCLUIDO' AND os_serie = " + OsSerie + " and os_num = " + OsNum;
 
-            var laudoIndividual = _smart.getDataSet(query);
+            var laudoIndividual = smart.getDataSet(query);
             var laudoCaminhoIndividual = "";
 
             if (laudoIndividual.Tables[0].Rows.Count > 0)
@@ -479,10 +479,10 @@ namespace Resultado.TELBELOR.servico
 
         private void ColocarNaFilaNovamente(string osSerie, string osNum)
         {
-            var _smart = _iconexaoDB.getInstacia();
+            var smart = _iconexaoDB.getInstacia();
 
-            _smart.Execute("DELETE FROM arq_intconc_clickvita WHERE os_serie=" + osSerie + " AND os_num=" + osNum);
-            _smart.Execute("UPDATE arquivos_integracao_clickvita SET status ='PENDENTE_ENVIO' WHERE os_serie =" + osSerie + " and os_num=" + osNum);
+            smart.Execute("DELETE FROM arq_intconc_clickvita WHERE os_serie=" + osSerie + " AND os_num=" + osNum);
+            smart.Execute("UPDATE arquivos_integracao_clickvita SET status ='PENDENTE_ENVIO' WHERE os_serie =" + osSerie + " and os_num=" + osNum);
         }
 
         public bool validaConcatenacao(String OsSerie, String OsNum, int tempoParaProcessarMinutos, int numberProcess)
@@ -490,11 +490,11 @@ namespace Resultado.TELBELOR.servico
             int totalConcluido = 0;
             var total = "0";
 
-            var _smart = _iconexaoDB.getInstacia();
+            var smart = _iconexaoDB.getInstacia();
 
             String query1 = "SELECT count(*) total from arq_intconc_clickvita WHERE status like 'CONCLUIDO' AND os_serie = " + OsSerie + " and os_num = " + OsNum;
 
-            var count = _smart.getDataSet(query1);
+            var count = smart.getDataSet(query1);
 
             if (count.Tables[0].Rows.Count > 0)
             {
@@ -523,13 +523,13 @@ namespace Resultado.TELBELOR.servico
 
                 if (proc != null)
                 {
-                    var t = Constantes.DataInicioProcesso(proc.Id);
-                    if (t != null)
+                    var dataInicio = Constantes.DataInicioProcesso(proc.Id);
+                    if (dataInicio != null)
                     {
-                        if (DateTime.Now.Subtract((DateTime)t).TotalSeconds > (tempoParaProcessarMinutos * 60))
+                        if (DateTime.Now.Subtract((DateTime)dataInicio).TotalSeconds > (tempoParaProcessarMinutos * 60))
                         {
-                            _smart.Execute("DELETE FROM arq_intconc_clickvita WHERE os_serie = " + OsSerie + " and os_num = " + OsNum);
-                            _smart.Execute("update arquivos_integracao_clickvita set status = 'PENDENTE_ENVIO' WHERE os_serie = " + OsSerie + " and os_num = " + OsNum);
+                            smart.Execute("DELETE FROM arq_intconc_clickvita WHERE os_serie = " + OsSerie + " and os_num = " + OsNum);
+                            smart.Execute("update arquivos_integracao_clickvita set status = 'PENDENTE_ENVIO' WHERE os_serie = " + OsSerie + " and os_num = " + OsNum);
 
                             Process.Start("taskkill", "/F /PID " + numberProcess.ToString());
                             throw new Exception("GeraLaudoConcatenadoEIndividual_geralaudoConcatenar: os: " + OsNum + " serie: " + OsSerie + " itens:. Problemas ao matar o processo: " + numberProcess.ToString());
@@ -548,10 +548,10 @@ namespace Resultado.TELBELOR.servico
 
         public void AtualizaJobIdConcatenado(string OsSerie, string OsNum, string jobId)
         {
-            var _smart = _iconexaoDB.getInstacia();
+            var smart = _iconexaoDB.getInstacia();
 
             Constantes.WriteLineLog("Atualizando o JOBID");
-            _smart.Execute("UPDATE arq_intconc_clickvita SET job_id ='" + (jobId ?? string.Empty).Replace("'", "''") + "' WHERE os_serie = " + OsSerie + " and os_num=" + OsNum);
+            smart.Execute("UPDATE arq_intconc_clickvita SET job_id ='" + (jobId ?? string.Empty).Replace("'", "''") + "' WHERE os_serie = " + OsSerie + " and os_num=" + OsNum);
 
         }
 

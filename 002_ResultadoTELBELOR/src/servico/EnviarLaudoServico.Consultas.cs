@@ -229,7 +229,7 @@ namespace Resultado.TELBELOR.servico
         /// </summary>
         public bool GetPendenciaFinanceiraOS(string OsSerie, string OsNum, DataRow CnvDataRow)
         {
-            bool getPendenciaFinanceiraItensOs = false;
+            bool pendenciaFinanceiraOs = false;
 
             Smart smart = _iconexaoDB.getInstacia();
 
@@ -241,7 +241,7 @@ namespace Resultado.TELBELOR.servico
                 DataRow ret02 = execConsulta(query02, smart);
                 if (ValidaDataRow(ret02, "mte_status") && !ret02["mte_status"].Equals("D"))
                 {
-                    getPendenciaFinanceiraItensOs = true;
+                    pendenciaFinanceiraOs = true;
                 }
 
                 // Counts nonzero 'A'-type payments still not marked as received, on billing
@@ -256,12 +256,12 @@ namespace Resultado.TELBELOR.servico
                     int.TryParse(ret03["totalPendencia03"].ToString(), out totalPendencia03);
                     if (totalPendencia03 > 0)
                     {
-                        getPendenciaFinanceiraItensOs = true;
+                        pendenciaFinanceiraOs = true;
                     }
                 }
             }
 
-            return getPendenciaFinanceiraItensOs;
+            return pendenciaFinanceiraOs;
         }
 
         /// <summary>
