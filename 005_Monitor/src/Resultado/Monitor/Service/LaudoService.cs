@@ -173,15 +173,15 @@ namespace Resultado.Monitor.Service
                     String jobId = "";
 
                     // adiciona dentro do laco desta forma ele sempre verifica os processos e contabiliza
-                    Process[] pname = Process.GetProcessesByName(Constantes.GERALAUDO());
+                    Process[] processosGerador = Process.GetProcessesByName(Constantes.GERALAUDO());
 
                     // This loop polls once a second until fewer than totalProcessosParalelos
                     // generator processes are running. A cap of zero or less never lets it
                     // through.
-                    while (pname.Length >= totalProcessosParalelos)
+                    while (processosGerador.Length >= totalProcessosParalelos)
                     {
                         System.Threading.Thread.Sleep(1000);
-                        pname = Process.GetProcessesByName(Constantes.GERALAUDO());
+                        processosGerador = Process.GetProcessesByName(Constantes.GERALAUDO());
                     }
 
                     // processa laudo de uma os individualmente
@@ -591,7 +591,7 @@ namespace Resultado.Monitor.Service
             try
             {
                 // Process names are matched without the file extension.
-                var name = "geralaudo";
+                var name = Constantes.GERALAUDO();
                 TimeSpan limite = TimeSpan.FromMinutes(tempo);
 
                 // Obtém todos os processos com o nome especificado
@@ -624,7 +624,7 @@ namespace Resultado.Monitor.Service
                 }
 
 
-                name = "geralaudoConcatenar";
+                name = Constantes.GERALAUDOCONCATENAR();
 
                 // Obtém todos os processos com o nome especificado
                 processos = Process.GetProcessesByName(name);
@@ -858,12 +858,12 @@ namespace Resultado.Monitor.Service
                     {
                         String jobId = "";
 
-                        Process[] pname = Process.GetProcessesByName(Constantes.GERALAUDOCONCATENAR());
+                        Process[] processosGerador = Process.GetProcessesByName(Constantes.GERALAUDOCONCATENAR());
 
-                        while (pname.Length >= totalProcessosParalelos)
+                        while (processosGerador.Length >= totalProcessosParalelos)
                         {
                             System.Threading.Thread.Sleep(1000);
-                            pname = Process.GetProcessesByName(Constantes.GERALAUDOCONCATENAR());
+                            processosGerador = Process.GetProcessesByName(Constantes.GERALAUDOCONCATENAR());
                         }
 
                         Task.Run(async () =>
@@ -1015,10 +1015,9 @@ namespace Resultado.Monitor.Service
             #endregion verifica pendencia financeira
 
             #region verifica status diligenciamento atual vs périodo
-            var statusLib = "";
-            var statusLibDataDate = "";
-            _ienviaLaudo.GetDiligenciamento((item.OsSerie).Trim(), (item.OsNum).Trim(), (item.OsSmmNUm).Trim(), out statusLib, out statusLibDataDate);
-            String statusDiligenciamento = statusLib;
+            var statusDiligenciamento = "";
+            var situacaoLaudo = "";
+            _ienviaLaudo.GetDiligenciamento((item.OsSerie).Trim(), (item.OsNum).Trim(), (item.OsSmmNUm).Trim(), out statusDiligenciamento, out situacaoLaudo);
             #endregion
 
 
@@ -1135,9 +1134,9 @@ namespace Resultado.Monitor.Service
             if (item.obs.Contains(Constantes.PENDENCIA_DILIGENCIAMENTO()))
             {
                 // A diligence pending note causes a resend unless the status is C or E, or the
-                // date flag is B.
+                // report situation is B.
                 if (!statusDiligenciamento.Equals("C") &&
-                    !statusDiligenciamento.Equals("E") && !statusLibDataDate.Equals("B"))
+                    !statusDiligenciamento.Equals("E") && !situacaoLaudo.Equals("B"))
                 {
                     //retorna registro para verificar novamente, pois esse pac ainda não foi liberado                    
                     return true;
