@@ -62,12 +62,11 @@ namespace Resultado.Api.Controllers
                 // Hangfire serializes the call and its arguments; the status update runs later in
                 // a background worker, not in this request.
                 jobId = Hangfire.BackgroundJob.Enqueue(() => _atualizarStatusService.AtualizarStatus(request.id, request.item_id, request.status, usuario));
-                string mensagemRetorno = jobId.Length > 0 ? jobId.ToString() : "JobId nao criado.";
 
                 // A job id of zero length is treated as failure to enqueue and answered with 400.
                 if (jobId.Length > 0)
                 {
-                    return Ok("Dados recebidos e adicionados na fila para processamento. Id:" + jobId.ToString());
+                    return Ok("Dados recebidos e adicionados na fila para processamento. Id:" + jobId);
                 }
 
                 return BadRequest("Problema ao adicionar dados na fila para processamento.");

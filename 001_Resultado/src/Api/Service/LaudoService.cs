@@ -538,7 +538,7 @@ namespace Resultado.Api.Service
         {
             string os_num = "";
             string os_serie = "";
-            string osm_num = "";
+            string smm_num = "";
             string smk_cod_adendo = "";
             int contador = 0;
             Constantes.WriteLineLog("IntegrarLaudoEnviado com click vita");
@@ -554,11 +554,11 @@ namespace Resultado.Api.Service
                     minhaLista = _ienviaLaudo.BuscarLaudosEnviadosAlteradosDt(dataCorteIni, dataCorteFin, dtViaIni);
                 }
 
-                GetIniService miGetIniService = new GetIniService(new ConexaoDB());
+                GetIniService getIniService = new GetIniService(new ConexaoDB());
                 // The addendum code is read from the local ini file first. Only when that gives an
                 // empty value is the ini table in the database used. If neither has it, the
                 // addendum check in ValidaRegistroAntesReenviar is skipped.
-                smk_cod_adendo = miGetIniService.ProfileString("c:\\smart\\smart.ini", "CONSULT", "SMK_ADENDO", "");
+                smk_cod_adendo = getIniService.ProfileString("c:\\smart\\smart.ini", "CONSULT", "SMK_ADENDO", "");
                 if (smk_cod_adendo.Length == 0)
                 {
                     var scriptRcl = "select ini_valor from ini where ini_ing_cod = 'CONSULT' and ini_cod = 'SMK_ADENDO'";
@@ -580,7 +580,7 @@ namespace Resultado.Api.Service
                     // it. contador is the 1-based position of that item.
                     os_num = itemOs.OsNum;
                     os_serie = itemOs.OsSerie;
-                    osm_num = itemOs.OsSmmNUm;
+                    smm_num = itemOs.OsSmmNUm;
                     contador++;
                     if (ValidaRegistroAntesReenviar(itemOs, smk_cod_adendo))
                     {
@@ -606,7 +606,7 @@ namespace Resultado.Api.Service
             {
                 // When fetching or reading the addendum code fails before the loop starts, these
                 // fields still hold their initial empty values and zero.
-                string msgErro = " OS: " + os_num + " Serie:" + os_serie + " SMM: " + osm_num + " cod adendo:" + smk_cod_adendo  + " reg: " + contador.ToString() + ". ";
+                string msgErro = " OS: " + os_num + " Serie:" + os_serie + " SMM: " + smm_num + " cod adendo:" + smk_cod_adendo  + " reg: " + contador.ToString() + ". ";
                 Constantes.LogArquivoLocal("IntegrarLaudo.IntegrarLaudoEnviadosAlterados - Erro ao carregar Distribuição de Laudos" + msgErro, ex.Message, ex.StackTrace.ToString() + " - " + ex.Message);
                 throw new Exception("IntegrarLaudo.IntegrarLaudoEnviadosAlterados: " + msgErro + ex.Message);
             }

@@ -26,10 +26,10 @@ namespace Resultado.Api.Service
 
         public AutenticaResponse GenerateToken(AutenticaRequest request)
         {
-            var getUserInformation = _userInformationService.GetUserInformation(request.client_id, request.client_secret);
+            var usuarioValido = _userInformationService.GetUserInformation(request.client_id, request.client_secret);
             // Both checks throw rather than return, so the caller turns any rejection into an
             // error response.
-            if (!getUserInformation)
+            if (!usuarioValido)
             {
                 throw new Exception("Dados de autenticação inválidos[4]!");
             }
