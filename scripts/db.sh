@@ -33,7 +33,7 @@ start)
                      -c "CREATE DATABASE smart OWNER smart" \
                      -c "CREATE DATABASE hangfire OWNER smart" -c "CREATE DATABASE hangfire_retroativo OWNER smart" \
                      -c "ALTER DATABASE smart SET datestyle = 'ISO, DMY'"
-        "${PSQL[@]}" -d smart -f "$ROOT/stubs/db/lab.sql" -f "$ROOT/002_ResultadoTELBELOR/sql/integracao.sql"
+        "${PSQL[@]}" -d smart -f "$ROOT/stubs/db/lab.sql" -f "$ROOT/Resultado.TELBELOR/sql/integracao.sql"
     fi
     shift || true
     for dir in "$@"; do mkdir -p "$dir"; smart_ini "$dir"; done
