@@ -5,7 +5,7 @@
 # and geralaudo (the Monitor's build output). The first argument, if any, is its execMain.
 #   scripts/informacoes.sh [MAIN]
 set -euo pipefail
-SMART="$(cd "$(dirname "$0")/.." && pwd)/005_Monitor/bin/Debug/net10.0"
+SMART="$(cd "$(dirname "$0")/.." && pwd)/Resultado.Monitor/bin/Debug/net10.0"
 source "$(dirname "$0")/standins.sh" 003_ResultadoInformacoes "$SMART"
 cd "$SMART"
 if [ -z "${DISPLAY:-}" ]; then

@@ -5,7 +5,7 @@
 # header (as root).
 #   scripts/service.sh
 set -euo pipefail
-SMART="$(cd "$(dirname "$0")/.." && pwd)/005_Monitor/bin/Debug/net10.0"
+SMART="$(cd "$(dirname "$0")/.." && pwd)/Resultado.Monitor/bin/Debug/net10.0"
 source "$(dirname "$0")/standins.sh" 004_Service "$SMART"
 BINFMT=/proc/sys/fs/binfmt_misc
 [ -f "$BINFMT/register" ] || mount -t binfmt_misc binfmt_misc "$BINFMT"
