@@ -3,8 +3,8 @@
 # database (and its Hangfire databases), the portal receiver on 127.0.0.1:5599, geralaudo beside
 # the program and wmic/taskkill on PATH.   scripts/api.sh [--urls http://127.0.0.1:5080]
 set -euo pipefail
-SAIDA="$(cd "$(dirname "$0")/.." && pwd)/001_Resultado/bin/Debug/net10.0"
-source "$(dirname "$0")/standins.sh" 001_Resultado "$SAIDA"
+SAIDA="$(cd "$(dirname "$0")/.." && pwd)/Resultado.Api/bin/Debug/net10.0"
+source "$(dirname "$0")/standins.sh" Resultado.Api "$SAIDA"
 # ExecutarApenasWebService=S in the environment (N when unset) is written into the settings beside
 # the program, where JobsHangFire reads it.
 sed -i "s/\"ExecutarApenasWebService\": \"[^\"]*\"/\"ExecutarApenasWebService\": \"${ExecutarApenasWebService:-N}\"/" "$SAIDA/appsettings.json"
