@@ -6,9 +6,9 @@
 #   scripts/informacoes.sh [MAIN]
 set -euo pipefail
 SMART="$(cd "$(dirname "$0")/.." && pwd)/Resultado.Monitor/bin/Debug/net10.0"
-source "$(dirname "$0")/standins.sh" 003_ResultadoInformacoes "$SMART"
+source "$(dirname "$0")/standins.sh" Resultado.Informacoes "$SMART"
 cd "$SMART"
 if [ -z "${DISPLAY:-}" ]; then
-    exec xvfb-run -a -s "-screen 0 1280x800x24" mono "$ROOT/003_ResultadoInformacoes/bin/Debug/net48/Resultado.Informacoes.exe" "$@"
+    exec xvfb-run -a -s "-screen 0 1280x800x24" mono "$ROOT/Resultado.Informacoes/bin/Debug/net48/Resultado.Informacoes.exe" "$@"
 fi
-exec mono "$ROOT/003_ResultadoInformacoes/bin/Debug/net48/Resultado.Informacoes.exe" "$@"
+exec mono "$ROOT/Resultado.Informacoes/bin/Debug/net48/Resultado.Informacoes.exe" "$@"
