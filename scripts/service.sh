@@ -6,7 +6,7 @@
 #   scripts/service.sh
 set -euo pipefail
 SMART="$(cd "$(dirname "$0")/.." && pwd)/Resultado.Monitor/bin/Debug/net10.0"
-source "$(dirname "$0")/standins.sh" 004_Service "$SMART"
+source "$(dirname "$0")/standins.sh" Resultado.Service "$SMART"
 BINFMT=/proc/sys/fs/binfmt_misc
 [ -f "$BINFMT/register" ] || mount -t binfmt_misc binfmt_misc "$BINFMT"
 if ! grep -qs "$ROOT/stubs/bin/mono-exe" "$BINFMT/CLR"; then
@@ -15,6 +15,6 @@ if ! grep -qs "$ROOT/stubs/bin/mono-exe" "$BINFMT/CLR"; then
 fi
 cd "$SMART"
 if [ -z "${DISPLAY:-}" ]; then
-    exec xvfb-run -a -s "-screen 0 1280x800x24" "$ROOT/004_Service/bin/Debug/net10.0/Resultado.Service"
+    exec xvfb-run -a -s "-screen 0 1280x800x24" "$ROOT/Resultado.Service/bin/Debug/net10.0/Resultado.Service"
 fi
-exec "$ROOT/004_Service/bin/Debug/net10.0/Resultado.Service"
+exec "$ROOT/Resultado.Service/bin/Debug/net10.0/Resultado.Service"
